@@ -1,0 +1,40 @@
+using Microsoft.Data.Sqlite;
+
+namespace EvreRia.Tests;
+
+/// <summary>
+/// Apunta la carpeta de datos de la aplicación (XDG_CONFIG_HOME en Linux) a una carpeta temporal
+/// vacía, la misma para todo el proceso de pruebas.
+/// </summary>
+public static class TestEnvironment
+{
+    private static readonly object Gate = new();
+    private static string? _root;
+
+    public static string UseTempAppData()
+    {
+        lock (Gate)
+        {
+            if (_root == null)
+            {
+                _root = Path.Combine(Path.GetTempPath(), "evreria-tests-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(_root);
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _root);
+            }
+            return _root;
+        }
+    }
+
+    public static List<string> Tables(SqliteConnection conn)
+    {
+        using (conn)
+        {
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "SELECT name FROM sqlite_master WHERE type='table'";
+            using var r = cmd.ExecuteReader();
+            var names = new List<string>();
+            while (r.Read()) names.Add(r.GetString(0));
+            return names;
+        }
+    }
+}
