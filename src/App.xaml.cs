@@ -167,7 +167,7 @@ public partial class App : Application
             // a login is still required unless setup left a session logged in.
             if (hayOperadores && !session.IsLoggedIn)
             {
-                var loginDialog = new Views.Dialogs.LoginDialog(new LoginViewModel(operatorsRepo, session), mustLogin: true);
+                var loginDialog = new Views.Dialogs.LoginDialog(new LoginViewModel(operatorsRepo, session), canCancel: false);
                 if (loginDialog.ShowDialog() != true) { _splash.Close(); Shutdown(); return; }
             }
         }
@@ -178,7 +178,7 @@ public partial class App : Application
             // The setup path does not call it.
             await _serviceProvider.GetRequiredService<RelojViewModel>().RunLicenseStartupCheckAsync();
             _splash.Hide();
-            var loginDialog = new Views.Dialogs.LoginDialog(new LoginViewModel(operatorsRepo, session), mustLogin: true);
+            var loginDialog = new Views.Dialogs.LoginDialog(new LoginViewModel(operatorsRepo, session), canCancel: false);
             if (loginDialog.ShowDialog() != true) { _splash.Close(); Shutdown(); return; }
         }
 

@@ -12,7 +12,7 @@ using EvreRia.ViewModels;
 
 namespace EvreRia.Views.ChildWindows;
 
-public class PautasWindow : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+public partial class PautasWindow : System.Windows.Controls.UserControl
 {
     private System.Windows.Point _dragStart;
     private bool _isDragging;
@@ -21,12 +21,6 @@ public class PautasWindow : System.Windows.Controls.UserControl, System.Windows.
     private bool _cmdIsDragging;
     private System.Windows.FrameworkElement? _cmdDragSource;
     private const string ColumnKey = "Audio.Pautas";
-    internal System.Windows.Controls.Button BtnAddDecirHora;
-    internal System.Windows.Controls.Button BtnAddPausa;
-    internal System.Windows.Controls.DataGrid DgEnTurno;
-    internal System.Windows.Controls.Canvas DropCanvas;
-    internal System.Windows.Shapes.Rectangle DropLine;
-    private bool _contentLoaded;
 
     private EvreRia.ViewModels.PautasPlayerViewModel? Vm => base.DataContext as EvreRia.ViewModels.PautasPlayerViewModel;
 
@@ -393,81 +387,5 @@ public class PautasWindow : System.Windows.Controls.UserControl, System.Windows.
         }
 
         return null;
-    }
-
-    [System.Diagnostics.DebuggerNonUserCode]
-    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "9.0.11.0")]
-    public void InitializeComponent()
-    {
-        if (this._contentLoaded)
-            return;
-        this._contentLoaded = true;
-        Uri resourceLocator = new Uri("/EvreRia;component/views/childwindows/pautaswindow.xaml", UriKind.Relative);
-        System.Windows.Application.LoadComponent(this, resourceLocator);
-    }
-
-    [System.Diagnostics.DebuggerNonUserCode]
-    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "9.0.11.0")]
-    internal System.Delegate _CreateDelegate(System.Type delegateType, string handler) =>
-        System.Delegate.CreateDelegate(delegateType, this, handler);
-
-    [System.Diagnostics.DebuggerNonUserCode]
-    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "9.0.11.0")]
-    [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-    void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-    {
-        switch (connectionId)
-        {
-            case 1:
-                ((PautasWindow)target).Loaded += new System.Windows.RoutedEventHandler(this.OnWindowLoaded);
-                break;
-            case 2:
-                this.BtnAddDecirHora = (System.Windows.Controls.Button)target;
-                this.BtnAddDecirHora.PreviewMouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.OnCommandButtonMouseDown);
-                this.BtnAddDecirHora.PreviewMouseMove += new System.Windows.Input.MouseEventHandler(this.OnCommandButtonMouseMove);
-                break;
-            case 3:
-                this.BtnAddPausa = (System.Windows.Controls.Button)target;
-                this.BtnAddPausa.PreviewMouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.OnCommandButtonMouseDown);
-                this.BtnAddPausa.PreviewMouseMove += new System.Windows.Input.MouseEventHandler(this.OnCommandButtonMouseMove);
-                break;
-            case 4:
-                this.DgEnTurno = (System.Windows.Controls.DataGrid)target;
-                this.DgEnTurno.DragLeave += new System.Windows.DragEventHandler(this.OnEnTurnoDragLeave);
-                this.DgEnTurno.DragOver += new System.Windows.DragEventHandler(this.OnDragOver);
-                this.DgEnTurno.Drop += new System.Windows.DragEventHandler(this.OnEnTurnoDrop);
-                this.DgEnTurno.Loaded += new System.Windows.RoutedEventHandler(this.OnDgEnTurnoLoaded);
-                this.DgEnTurno.MouseDoubleClick += new System.Windows.Input.MouseButtonEventHandler(this.OnDgEnTurnoDoubleClick);
-                this.DgEnTurno.MouseMove += new System.Windows.Input.MouseEventHandler(this.OnEnTurnoMouseMove);
-                this.DgEnTurno.PreviewKeyDown += new System.Windows.Input.KeyEventHandler(this.OnEnTurnoKeyDown);
-                this.DgEnTurno.PreviewMouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.OnEnTurnoMouseDown);
-                this.DgEnTurno.PreviewMouseRightButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.OnDgPreviewMouseRightButtonDown);
-                this.DgEnTurno.Unloaded += new System.Windows.RoutedEventHandler(this.OnDgEnTurnoUnloaded);
-                break;
-            case 6:
-                this.DropCanvas = (System.Windows.Controls.Canvas)target;
-                break;
-            case 7:
-                this.DropLine = (System.Windows.Shapes.Rectangle)target;
-                break;
-            default:
-                this._contentLoaded = true;
-                break;
-        }
-    }
-
-    [System.Diagnostics.DebuggerNonUserCode]
-    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "9.0.11.0")]
-    [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-    void System.Windows.Markup.IStyleConnector.Connect(int connectionId, object target)
-    {
-        if (connectionId != 5)
-            return;
-        System.Windows.EventSetter eventSetter = new EventSetter()
-        {
-            Event = UIElement.MouseRightButtonUpEvent,
-            Handler = new System.Windows.Input.MouseButtonEventHandler(this.OnColumnHeaderRightClick)
-        };
-        ((System.Windows.Style)target).Setters.Add(eventSetter);
     }
 }
