@@ -1,0 +1,164 @@
+using EvreRia.Core;
+using EvreRia.Core.AudioEngine;
+using EvreRia.Data;
+using EvreRia.Data.Models;
+using EvreRia.Data.Repositories;
+using EvreRia.ViewModels;
+using NAudio.Wave;
+using Xunit;
+
+namespace EvreRia.Tests;
+
+/// <summary>
+/// Los view models de reproducción unidos como en App.xaml.cs; sin dispositivo de audio, la salida
+/// de cada mixer se lee a mano.
+/// </summary>
+public class ViewModelPlayerTests
+{
+    private const int Rate = 44100;
+
+    private static string Tone(string path, double seconds = 0.2)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using var w = new WaveFileWriter(path, WaveFormat.CreateIeeeFloatWaveFormat(Rate, 2));
+        int n = (int)(Rate * seconds);
+        for (int i = 0; i < n; i++)
+        {
+            float s = 0.5f * MathF.Sin(2 * MathF.PI * 440 * i / Rate);
+            w.WriteSample(s); w.WriteSample(s);
+        }
+        return path;
+    }
+
+    private static ISampleProvider Silence() =>
+        new SilenceProvider(WaveFormat.CreateIeeeFloatWaveFormat(Rate, 2)).ToSampleProvider();
+
+    /// <summary>Lee bloques de la salida hasta que la condición se cumple; devuelve el pico leído.</summary>
+    private static float ReadUntil(ISampleProvider output, Func<bool> done, int maxBlocks = 400)
+    {
+        var buf = new float[Rate / 10 * 2];
+        float peak = 0;
+        for (int b = 0; b < maxBlocks && !done(); b++)
+        {
+            int n = output.Read(buf, 0, buf.Length);
+            for (int i = 0; i < n; i++) peak = Math.Max(peak, Math.Abs(buf[i]));
+            Thread.Sleep(5);
+        }
+        return peak;
+    }
+
+    private static (DatabaseContext db, AppSettingsService settings, string dir) Setup()
+    {
+        var root = TestEnvironment.UseTempAppData();
+        var db = new DatabaseContext();
+        db.Initialize();
+        return (db, new AppSettingsService(), Path.Combine(root, "audio-" + Guid.NewGuid().ToString("N")));
+    }
+
+    [Fact]
+    public async Task Playlist_SendToPlayer_Play_SuenaEnElPlayerMixerYAvanzaAlTerminar()
+    {
+        var (db, settings, dir) = Setup();
+        var audioRepo = new AudioFileRepository(db);
+        var playlistRepo = new PlaylistRepository(db);
+        var mixer = new PlayerMixer(Silence(), settings, sampleRate: Rate);
+        var player = new PlayerViewModel(mixer, settings, audioRepo);
+        var playlists = new PlaylistViewModel(playlistRepo, audioRepo);
+        playlists.SetPlayer(player);
+
+        var path = Tone(Path.Combine(dir, "tema.wav"));
+        var file = new AudioFile { FilePath = path, FileName = "tema.wav", Title = "Tema", Duration = 0.2 };
+        file.Id = await audioRepo.UpsertAsync(file);
+        await playlists.LoadAsync();
+        playlists.NewPlaylistName = "Mañana";
+        await playlists.NewPlaylistAsync();
+        await playlists.AddTrackAsync(file);
+        playlists.SendToPlayer();
+
+        int ended = 0;
+        player.TrackEnded += () => Interlocked.Increment(ref ended);
+        player.Play();
+
+        Assert.True(player.IsPlaying);
+        Assert.Equal("Tema", player.CurrentEntry?.Title);
+        float peak = ReadUntil(mixer.WindowOutput, () => Volatile.Read(ref ended) > 0 && !player.IsPlaying);
+        Assert.True(peak > 0.1f, $"pico {peak}");
+        Assert.Equal(1, ended);
+        Assert.True(player.Playlist[0].IsPlayed);
+        Assert.Equal(1, (await audioRepo.GetByPathAsync(path))!.PlayCount);
+    }
+
+    [Fact]
+    public async Task Shots_DispararBotonDeLaGrilla_SuenaEnElShotsMixerYSeApagaAlTerminar()
+    {
+        var (db, settings, dir) = Setup();
+        var repo = new ShotRepository(db);
+        var programId = await repo.SaveProgramAsync(new ShotProgram { Name = "Jingles" });
+        await repo.AddItemAsync(new ShotItem { ProgramId = programId, Slot = 2, FilePath = Tone(Path.Combine(dir, "jingle.wav")), Name = "Jingle" });
+        var mixer = new ShotsMixer(Silence(), settings, sampleRate: Rate);
+        var shots = new ShotsViewModel(repo, settings, mixer);
+        await shots.LoadProgramsAsync();
+        shots.SelectedProgram = shots.Programs.First(p => p.Id == programId);
+        await shots.LoadShotsAsync(shots.SelectedProgram);
+
+        var button = shots.Shots[2];
+        Assert.Equal("Jingle", button.Name);
+        shots.FireShotCommand.Execute(button);
+
+        Assert.True(button.IsPlaying);
+        float peak = ReadUntil(mixer.WindowOutput, () => !button.IsPlaying);
+        Assert.True(peak > 0.1f, $"pico {peak}");
+        Assert.False(shots.IsPlaying);
+    }
+
+    [Fact]
+    public void Pautas_BloqueEnSuHora_SuenaEnElPautasMixerYLiberaLaCola()
+    {
+        var (_, settings, dir) = Setup();
+        var mixer = new PautasMixer(Silence(), settings, sampleRate: Rate);
+        var pautas = new PautasPlayerViewModel(settings, mixer) { IsAutomatic = true };
+        var block = new PautaBlock { HoraId = 7, FechaHora = DateTime.Now.ToString("yyyy-MM-dd HH:mm") };
+        block.Audios.Add(new PautaAudio { HoraId = 7, FilePath = Tone(Path.Combine(dir, "spot1.wav")), Title = "Spot 1", SortOrder = 0 });
+        block.Audios.Add(new PautaAudio { HoraId = 7, FilePath = Tone(Path.Combine(dir, "spot2.wav")), Title = "Spot 2", SortOrder = 1 });
+        int interrupted = 0, finished = 0;
+        pautas.AboutToInterruptPlayer += () => interrupted++;
+        pautas.AllBlocksFinished += () => Interlocked.Increment(ref finished);
+
+        Assert.True(pautas.TryLoadIfEmpty(block));
+        Assert.False(pautas.TryLoadIfEmpty(new PautaBlock { HoraId = 8 }));
+        Assert.Equal(7, pautas.ActiveHoraId);
+        pautas.PlayAutomatic();
+
+        Assert.Equal(1, interrupted);
+        Assert.True(pautas.IsPlaying);
+        float peak = ReadUntil(mixer.WindowOutput, () => Volatile.Read(ref finished) > 0);
+        Assert.True(peak > 0.1f, $"pico {peak}");
+        Assert.All(block.Audios, a => Assert.Equal("Transmitido", a.Estado));
+        Assert.False(pautas.HasItems);
+        Assert.False(pautas.IsPlaying);
+        Assert.Null(pautas.ActiveHoraId);
+    }
+
+    [Fact]
+    public void DecirHora_ComandoEnLaCola_LlegaAlSequencerYSuenaLaLocucion()
+    {
+        var (db, settings, _) = Setup();
+        settings.Settings.SelectedLocutor = "Locutor" + Guid.NewGuid().ToString("N")[..6];
+        var folder = Path.Combine(AppSettingsService.DecirHoraDir, settings.Settings.SelectedLocutor);
+        for (int h = 1; h <= 12; h++) Tone(Path.Combine(folder, $"h{h:D2}.wav"), 0.1);
+        var mixer = new PlayerMixer(Silence(), settings, sampleRate: Rate);
+        var player = new PlayerViewModel(mixer, settings, new AudioFileRepository(db));
+        player.Playlist.Add(PlaylistEntry.CreateCommand(PlaylistEntryType.DecirHora));
+        player.Playlist.Add(PlaylistEntry.CreateCommand(PlaylistEntryType.Pause));
+
+        player.Play();
+
+        Assert.True(player.IsPlaying);
+        Assert.Equal(PlaylistEntryType.DecirHora, player.CurrentEntry?.Type);
+        float peak = ReadUntil(mixer.WindowOutput, () => player.Playlist[1].IsPlayed);
+        Assert.True(peak > 0.1f, $"pico {peak}");
+        // La pausa que sigue detiene la cola.
+        Assert.True(player.Playlist[0].IsPlayed);
+        Assert.False(player.IsPlaying);
+    }
+}
