@@ -76,7 +76,7 @@ public class ShoutcastV2Streamer : IDisposable
             _stream.Flush();
 
             // Espera hasta 3s a que llegue la respuesta del servidor.
-            var response = App2.ResponseReader.ReadResponse(_stream, 3000);
+            var response = App2.ResponseReader.ReadHttpResponse(_stream, 3000);
             // La línea de respuesta en sí (ej "HTTP/1.0 200 OK") — el resto son
             // cabeceras que solo sirven para decidir acceptado/rechazado.
             var statusLine = response.Split('\n')[0].Trim();
