@@ -1,0 +1,176 @@
+using EvreRia.Core;
+using EvreRia.Data;
+using EvreRia.Data.Models;
+using EvreRia.Data.Repositories;
+using EvreRia.ViewModels;
+using Xunit;
+
+namespace EvreRia.Tests;
+
+/// <summary>Repositorios sobre las bases SQLite de una carpeta de datos temporal.</summary>
+public class DataTests
+{
+    private static DatabaseContext Main()
+    {
+        TestEnvironment.UseTempAppData();
+        var db = new DatabaseContext();
+        db.Initialize();
+        return db;
+    }
+
+    private static OperatorsRepository Operators()
+    {
+        TestEnvironment.UseTempAppData();
+        var security = new SecurityDatabaseContext();
+        security.Initialize();
+        return new OperatorsRepository(security);
+    }
+
+    private static AuditLogRepository AuditRepo()
+    {
+        TestEnvironment.UseTempAppData();
+        var audit = new AuditDatabaseContext();
+        audit.Initialize();
+        return new AuditLogRepository(audit);
+    }
+
+    [Fact]
+    public async Task PrimerInicio_CreaAdmin_YElLoginCompruebaLaContrasena()
+    {
+        var repo = Operators();
+        // Lo que hace FirstRunSetupDialog: crear el SuperAdmin y autenticarlo.
+        await repo.CreateAsync("admin-dt", "admin-dt", "secreta1", OperatorRole.SuperAdmin);
+        Assert.True(await repo.AnyAsync());
+
+        var op = await repo.AuthenticateAsync("admin-dt", "secreta1");
+        Assert.NotNull(op);
+        Assert.Equal(OperatorRole.SuperAdmin, op!.Role);
+        Assert.Null(await repo.AuthenticateAsync("admin-dt", "otra"));
+        Assert.DoesNotContain("secreta1", op.PasswordHash);
+    }
+
+    [Fact]
+    public async Task OperadorDesactivado_NoEntra_YElCambioDeContrasenaVale()
+    {
+        var repo = Operators();
+        var id = await repo.CreateAsync("op-dt", "Op", "clave123", OperatorRole.Operator);
+        await repo.ChangePasswordAsync(id, "nueva456");
+        Assert.Null(await repo.AuthenticateAsync("op-dt", "clave123"));
+        Assert.NotNull(await repo.AuthenticateAsync("op-dt", "nueva456"));
+
+        await repo.UpdateAsync(id, "Op", OperatorRole.Operator, false);
+        Assert.Null(await repo.AuthenticateAsync("op-dt", "nueva456"));
+        await repo.DeleteAsync(id);
+        Assert.DoesNotContain(await repo.GetAllAsync(), o => o.Id == id);
+    }
+
+    [Fact]
+    public async Task Login_PorLoginViewModel_FijaSesionYRol_YQuedaEnLaAuditoria()
+    {
+        var repo = Operators();
+        await repo.CreateAsync("basico-dt", "Básico", "clave123", OperatorRole.Basic);
+        await repo.CreateAsync("jefe-dt", "Jefe", "clave123", OperatorRole.Admin);
+        var audit = AuditRepo();
+        var session = new OperatorSession();
+        session.AttachAuditService(new AuditService(audit, session));
+
+        var login = new LoginViewModel(repo, session) { Username = "basico-dt" };
+        await login.LoginAsync("mala");
+        Assert.False(session.IsLoggedIn);
+        Assert.NotEmpty(login.ErrorMessage);
+
+        await login.LoginAsync("clave123");
+        Assert.True(session.IsLoggedIn);
+        Assert.False(session.CanManageOperators);
+
+        login.Username = "jefe-dt";
+        await login.LoginAsync("clave123");
+        Assert.True(session.CanManageOperators);
+
+        await Task.Delay(200);
+        var rows = await audit.QueryAsync(new AuditFilter { Category = AuditCategory.Operator, SearchText = "Jefe" });
+        Assert.Contains(rows, r => r.Event == AuditEvent.OperatorLogin && r.OperatorName == "Jefe");
+    }
+
+    [Fact]
+    public async Task Auditoria_FiltraPorCategoriaYRangoDeFechas()
+    {
+        var repo = AuditRepo();
+        var day = new DateTime(2020, 3, 10, 12, 0, 0);
+        await repo.InsertAsync(new AuditLog { Timestamp = day, Category = AuditCategory.Streaming, Event = AuditEvent.StreamConnected, Details = "rango-a" });
+        await repo.InsertAsync(new AuditLog { Timestamp = day.AddDays(5), Category = AuditCategory.Streaming, Event = AuditEvent.StreamError, Details = "rango-b" });
+        await repo.InsertAsync(new AuditLog { Timestamp = day, Category = AuditCategory.Playback, Event = AuditEvent.SongPlayed, Details = "rango-c" });
+
+        var f = new AuditFilter { Category = AuditCategory.Streaming, From = day.AddDays(-1), To = day.AddDays(1) };
+        var rows = await repo.QueryAsync(f);
+        Assert.Equal(["rango-a"], rows.Select(r => r.Details));
+        Assert.Equal(1, await repo.CountAsync(f));
+    }
+
+    [Fact]
+    public async Task Playlist_GuardaYLeeSusItemsEnOrden()
+    {
+        var db = Main();
+        var files = new AudioFileRepository(db);
+        var playlists = new PlaylistRepository(db);
+        var ids = new List<long>();
+        foreach (var n in new[] { "uno", "dos", "tres" })
+            ids.Add(await files.UpsertAsync(new AudioFile { FilePath = $"/musica/pl-{n}.mp3", FileName = $"pl-{n}.mp3", Title = n }));
+
+        var pl = await playlists.CreateAsync(new Playlist { Name = "Mañana" });
+        for (int i = 0; i < ids.Count; i++)
+            await playlists.AddItemAsync(new PlaylistItem { PlaylistId = pl, AudioFileId = ids[i], Position = i });
+        var items = await playlists.GetItemsAsync(pl);
+        await playlists.ReorderItemsAsync(pl, [items[2].Id, items[0].Id, items[1].Id]);
+
+        Assert.Equal(["tres", "uno", "dos"], (await playlists.GetItemsAsync(pl)).Select(i => i.AudioFile!.Title));
+        Assert.Contains(await playlists.GetAllAsync(), p => p.Id == pl && p.Name == "Mañana");
+    }
+
+    [Fact]
+    public async Task ProgramaProgramado_ConSegmentosMarcasYEventoSemanal()
+    {
+        var repo = new ScheduledProgramRepository(Main());
+        var pid = await repo.CreateProgramAsync("Noticias", "Informativo");
+        var s1 = await repo.AddSegmentAsync(pid, "/p/a.mp3", "Apertura", 60_000, 0);
+        await repo.AddSegmentAsync(pid, "/p/b.mp3", "Cierre", 30_000, 1);
+        await repo.AddMarkerAsync(s1, 15_000, "Pausa");
+        // Lunes y miércoles desde el lunes 2 de marzo de 2026.
+        await repo.CreateEventAsync(pid, new DateTime(2026, 3, 2, 8, 0, 0), true, RecurrenceType.Weekly, "1,3", "");
+
+        var segs = await repo.GetSegmentsWithMarkersAsync(pid);
+        Assert.Equal(["Apertura", "Cierre"], segs.Select(s => s.Title));
+        Assert.Equal(15_000, Assert.Single(segs[0].Markers).PositionMs);
+        Assert.Equal(TimeSpan.FromSeconds(90), await repo.GetProgramDurationAsync(pid));
+
+        var wed = await repo.GetEventsForDateAsync(new DateOnly(2026, 3, 11));
+        var ev = Assert.Single(wed, e => e.ProgramId == pid);
+        Assert.Equal(new DateTime(2026, 3, 11, 8, 0, 0), ev.StartDateTime);
+        Assert.DoesNotContain(await repo.GetEventsForDateAsync(new DateOnly(2026, 3, 10)), e => e.ProgramId == pid);
+    }
+
+    [Fact]
+    public async Task Shots_ProgramasEItemsSeGuardanYLeen()
+    {
+        var repo = new ShotRepository(Main());
+        var pid = await repo.SaveProgramAsync(new ShotProgram { Name = "Jingles", Category = "Estación" });
+        await repo.AddItemAsync(new ShotItem { ProgramId = pid, Slot = 3, FilePath = "/s/id.wav", Name = "ID" });
+        await repo.AddItemAsync(new ShotItem { ProgramId = pid, Slot = 0, FilePath = "/s/hora.wav", Name = "Hora" });
+
+        Assert.Contains(await repo.GetProgramsAsync(), p => p.Id == pid && p.Name == "Jingles");
+        var items = await repo.GetItemsAsync(pid);
+        Assert.Equal([(0, "Hora"), (3, "ID")], items.OrderBy(i => i.Slot).Select(i => (i.Slot, i.Name)));
+    }
+
+    [Fact]
+    public async Task CarpetasVigiladas_SeAgreganActualizanYBorran()
+    {
+        var repo = new FolderRepository(Main());
+        await repo.AddOrUpdateAsync(new WatchedFolder { FolderPath = "/musica/vigilada", FileCount = 2 });
+        await repo.AddOrUpdateAsync(new WatchedFolder { FolderPath = "/musica/vigilada", FileCount = 5 });
+        Assert.Equal(5, Assert.Single(await repo.GetAllAsync(), f => f.FolderPath == "/musica/vigilada").FileCount);
+
+        await repo.DeleteAsync("/musica/vigilada");
+        Assert.DoesNotContain(await repo.GetAllAsync(), f => f.FolderPath == "/musica/vigilada");
+    }
+}
