@@ -23,6 +23,8 @@ public partial class FileBrowserViewModel : ObservableObject
     private readonly AudioFileRepository _repo;
     private readonly FileIndexer _indexer;
     private readonly AppSettingsService _settings;
+    /// <summary>Reindexa las carpetas de las raíces cuando cambian sus archivos en disco.</summary>
+    private readonly FolderWatcher _watcher;
 
     // ── Panel izquierdo: árbol de carpetas ───────────────────────────
     public ObservableCollection<FolderNode> RootNodes { get; } = new();
@@ -72,6 +74,7 @@ public partial class FileBrowserViewModel : ObservableObject
         _repo = repo;
         _indexer = indexer;
         _settings = settings;
+        _watcher = new FolderWatcher(indexer);
 
         // Indexer progress and settings changes are routed into this view model for its whole
         // lifetime.
@@ -109,6 +112,8 @@ public partial class FileBrowserViewModel : ObservableObject
             node.LoadChildren();
             RootNodes.Add(node);
         }
+
+        _watcher.WatchAll(RootNodes.Select(n => n.FullPath));
 
         StatusText = RootNodes.Count == 0
             ? $"No se encontró '{folderName}' en ninguna unidad fija."

@@ -273,17 +273,13 @@ public partial class PlayerViewModel : ObservableObject, IDisposable
     // ── Decir hora ───────────────────────────────────────────────────
 
     /// <summary>
-    /// Archivos de la hora en la carpeta del locutor elegido, con reloj de 12 horas: 15:30 da
-    /// h03.wav y m30.wav, 00:05 da h12.wav y m05.wav. Sin archivo de hora devuelve null; sin archivo
-    /// de minuto solo suena la hora.
+    /// Archivos de la hora (TimeAnnouncer) en la carpeta del locutor elegido. Sin archivo de hora
+    /// devuelve null; sin archivo de minuto solo suena la hora.
     /// </summary>
     internal static (string hora, string? minuto)? DecirHoraFiles(AppSettingsService settings, DateTime time)
     {
         var folder = Path.Combine(AppSettingsService.DecirHoraDir, settings.Settings.SelectedLocutor ?? string.Empty);
-        int hour12 = time.Hour % 12;
-        if (hour12 == 0) hour12 = 12;
-        var hora = Path.Combine(folder, $"h{hour12:D2}.wav");
-        var minuto = Path.Combine(folder, $"m{time.Minute:D2}.wav");
+        var (hora, minuto) = TimeAnnouncer.GetClipPaths(folder, time);
         if (!File.Exists(hora)) return null;
         return (hora, File.Exists(minuto) ? minuto : null);
     }

@@ -39,12 +39,7 @@ namespace EvreRia.Core.Automation
             if (string.IsNullOrEmpty(VoiceFolder) || !Directory.Exists(VoiceFolder))
                 return;
 
-            int hour12 = time.Hour % 12;
-            if (hour12 == 0) hour12 = 12;
-            int minute = time.Minute;
-
-            string hourFile = Path.Combine(VoiceFolder, $"h{hour12:D2}.wav");
-            string minFile = Path.Combine(VoiceFolder, $"m{minute:D2}.wav");
+            var (hourFile, minFile) = GetClipPaths(VoiceFolder, time);
 
             if (!File.Exists(hourFile))
                 return;
@@ -61,6 +56,20 @@ namespace EvreRia.Core.Automation
                 _mixer.PlayVoice();
                 await WaitForVoicePlayerEndAsync(_mixer.VoicePlayer);
             }
+        }
+
+        /// <summary>
+        /// The hour and minute clip paths for the given time in the voice folder.
+        /// </summary>
+        public static (string hourFile, string minFile) GetClipPaths(string voiceFolder, DateTime time)
+        {
+            int hour12 = time.Hour % 12;
+            if (hour12 == 0) hour12 = 12;
+            int minute = time.Minute;
+
+            string hourFile = Path.Combine(voiceFolder, $"h{hour12:D2}.wav");
+            string minFile = Path.Combine(voiceFolder, $"m{minute:D2}.wav");
+            return (hourFile, minFile);
         }
 
         private static async Task WaitForVoicePlayerEndAsync(EvreRia.Core.AudioEngine.DeckPlayer player)

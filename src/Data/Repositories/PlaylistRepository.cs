@@ -107,7 +107,8 @@ public class PlaylistRepository
         while (r.Read())
             results.Add(new PlaylistItem
             {
-                Id          = r.GetInt64(r.GetOrdinal("Id")),
+                // Column 0 is pi.Id; GetOrdinal("Id") would give af.Id, the last column of that name.
+                Id          = r.GetInt64(0),
                 PlaylistId  = playlistId,
                 AudioFileId = r.GetInt64(r.GetOrdinal("AudioFileId")),
                 Position    = r.GetInt32(r.GetOrdinal("Position")),
