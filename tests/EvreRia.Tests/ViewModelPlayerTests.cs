@@ -30,9 +30,6 @@ public class ViewModelPlayerTests
         return path;
     }
 
-    private static ISampleProvider Silence() =>
-        new SilenceProvider(WaveFormat.CreateIeeeFloatWaveFormat(Rate, 2)).ToSampleProvider();
-
     /// <summary>Lee bloques de la salida hasta que la condición se cumple; devuelve el pico leído.</summary>
     private static float ReadUntil(ISampleProvider output, Func<bool> done, int maxBlocks = 400)
     {
@@ -61,7 +58,7 @@ public class ViewModelPlayerTests
         var (db, settings, dir) = Setup();
         var audioRepo = new AudioFileRepository(db);
         var playlistRepo = new PlaylistRepository(db);
-        var mixer = new PlayerMixer(Silence(), settings, sampleRate: Rate);
+        var mixer = new PlayerMixer(new App2.AudioFormat(Rate, 2), settings, sampleRate: Rate);
         var player = new PlayerViewModel(mixer, settings, audioRepo);
         var playlists = new PlaylistViewModel(playlistRepo, audioRepo);
         playlists.SetPlayer(player);
@@ -95,7 +92,7 @@ public class ViewModelPlayerTests
         var repo = new ShotRepository(db);
         var programId = await repo.SaveProgramAsync(new ShotProgram { Name = "Jingles" });
         await repo.AddItemAsync(new ShotItem { ProgramId = programId, Slot = 2, FilePath = Tone(Path.Combine(dir, "jingle.wav")), Name = "Jingle" });
-        var mixer = new ShotsMixer(Silence(), settings, sampleRate: Rate);
+        var mixer = new ShotsMixer(new App2.AudioFormat(Rate, 2), settings, sampleRate: Rate);
         var shots = new ShotsViewModel(repo, settings, mixer);
         await shots.LoadProgramsAsync();
         shots.SelectedProgram = shots.Programs.First(p => p.Id == programId);
@@ -115,7 +112,7 @@ public class ViewModelPlayerTests
     public void Pautas_BloqueEnSuHora_SuenaEnElPautasMixerYLiberaLaCola()
     {
         var (_, settings, dir) = Setup();
-        var mixer = new PautasMixer(Silence(), settings, sampleRate: Rate);
+        var mixer = new PautasMixer(new App2.AudioFormat(Rate, 2), settings, sampleRate: Rate);
         var pautas = new PautasPlayerViewModel(settings, mixer) { IsAutomatic = true };
         var block = new PautaBlock { HoraId = 7, FechaHora = DateTime.Now.ToString("yyyy-MM-dd HH:mm") };
         block.Audios.Add(new PautaAudio { HoraId = 7, FilePath = Tone(Path.Combine(dir, "spot1.wav")), Title = "Spot 1", SortOrder = 0 });
@@ -146,7 +143,7 @@ public class ViewModelPlayerTests
         settings.Settings.SelectedLocutor = "Locutor" + Guid.NewGuid().ToString("N")[..6];
         var folder = Path.Combine(AppSettingsService.DecirHoraDir, settings.Settings.SelectedLocutor);
         for (int h = 1; h <= 12; h++) Tone(Path.Combine(folder, $"h{h:D2}.wav"), 0.1);
-        var mixer = new PlayerMixer(Silence(), settings, sampleRate: Rate);
+        var mixer = new PlayerMixer(new App2.AudioFormat(Rate, 2), settings, sampleRate: Rate);
         var player = new PlayerViewModel(mixer, settings, new AudioFileRepository(db));
         player.Playlist.Add(PlaylistEntry.CreateCommand(PlaylistEntryType.DecirHora));
         player.Playlist.Add(PlaylistEntry.CreateCommand(PlaylistEntryType.Pause));
@@ -160,5 +157,21 @@ public class ViewModelPlayerTests
         // La pausa que sigue detiene la cola.
         Assert.True(player.Playlist[0].IsPlayed);
         Assert.False(player.IsPlaying);
+    }
+
+    [Fact]
+    public void DecirHora_EligeLosArchivosDeLaHoraConRelojDe12Horas()
+    {
+        var (_, settings, _) = Setup();
+        settings.Settings.SelectedLocutor = "Locutor" + Guid.NewGuid().ToString("N")[..6];
+        var folder = Path.Combine(AppSettingsService.DecirHoraDir, settings.Settings.SelectedLocutor);
+        foreach (var name in new[] { "h12", "m05", "h03" }) Tone(Path.Combine(folder, name + ".wav"), 0.05);
+
+        Assert.Equal((Path.Combine(folder, "h12.wav"), Path.Combine(folder, "m05.wav")),
+            PlayerViewModel.DecirHoraFiles(settings, new DateTime(2026, 1, 1, 0, 5, 0)));
+        // Sin archivo del minuto suena sólo la hora; sin archivo de la hora no suena nada.
+        Assert.Equal((Path.Combine(folder, "h03.wav"), (string?)null),
+            PlayerViewModel.DecirHoraFiles(settings, new DateTime(2026, 1, 1, 15, 30, 0)));
+        Assert.Null(PlayerViewModel.DecirHoraFiles(settings, new DateTime(2026, 1, 1, 7, 5, 0)));
     }
 }

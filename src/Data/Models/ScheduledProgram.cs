@@ -14,6 +14,8 @@ public class ScheduledProgram
     public string Name { get; set; } = string.Empty;
     public string Description { get; set; } = string.Empty;
     public string CreatedAt { get; set; } = string.Empty;
+    /// <summary>Segmentos con sus marcadores; los carga ScheduleViewModel al iniciar la emisión.</summary>
+    public List<ScheduledProgramSegment> Segments { get; set; } = [];
 }
 
 /// <summary>Segmento de audio de un programa.</summary>
@@ -51,6 +53,7 @@ public class ScheduledEvent
     public bool IsActive { get; set; } = true;
     public string ProgramName { get; set; } = string.Empty;
     public TimeSpan ProgramDuration { get; set; }
+    public DateTime EndDateTime => StartDateTime + ProgramDuration;
 }
 
 /// <summary>Fila de bitácora de una emisión.</summary>
