@@ -174,4 +174,27 @@ public class ViewModelPlayerTests
             PlayerViewModel.DecirHoraFiles(settings, new DateTime(2026, 1, 1, 15, 30, 0)));
         Assert.Null(PlayerViewModel.DecirHoraFiles(settings, new DateTime(2026, 1, 1, 7, 5, 0)));
     }
+
+    [Fact]
+    public void Mixer_ElFaderDeLaTiraPlayer_BajaElNivelDelBus()
+    {
+        var (db, settings, _) = Setup();
+        var mixer = new PlayerMixer(new App2.AudioFormat(Rate, 2), settings, sampleRate: Rate);
+        var player = new PlayerViewModel(mixer, settings, new AudioFileRepository(db));
+        // La tira tal como la arma MixerViewModel para la columna Player.
+        var strip = new MixerChannel("Player", () => player.Volume, v => player.Volume = v,
+            () => (player.LevelL, player.LevelR, player.PeakL, player.PeakR));
+        mixer.AddSource(new NAudio.Wave.SampleProviders.SignalGenerator(Rate, 2) { Gain = 0.5, Frequency = 441 });
+
+        ReadUntil(mixer.WindowOutput, () => false, maxBlocks: 1);
+        strip.Refresh();
+        float full = strip.LevelL;
+        strip.Volume = 0.5f;
+        ReadUntil(mixer.WindowOutput, () => false, maxBlocks: 1);
+        strip.Refresh();
+
+        Assert.Equal(0.5f * 0.95f / MathF.Sqrt(2), full, 2);
+        Assert.Equal(full / 2, strip.LevelL, 2);
+        Assert.Equal(0.5f, player.Volume);
+    }
 }
