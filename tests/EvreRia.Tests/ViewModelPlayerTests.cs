@@ -118,6 +118,9 @@ public class ViewModelPlayerTests
         block.Audios.Add(new PautaAudio { HoraId = 7, FilePath = Tone(Path.Combine(dir, "spot1.wav")), Title = "Spot 1", SortOrder = 0 });
         block.Audios.Add(new PautaAudio { HoraId = 7, FilePath = Tone(Path.Combine(dir, "spot2.wav")), Title = "Spot 2", SortOrder = 1 });
         int interrupted = 0, finished = 0;
+        // La columna Estado de PautasWindow se refresca con el aviso de cambio.
+        var estados = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        block.Audios[0].PropertyChanged += (_, e) => { if (e.PropertyName == nameof(PautaAudio.Estado)) estados.Enqueue(block.Audios[0].Estado); };
         pautas.AboutToInterruptPlayer += () => interrupted++;
         pautas.AllBlocksFinished += () => Interlocked.Increment(ref finished);
 
@@ -131,6 +134,7 @@ public class ViewModelPlayerTests
         float peak = ReadUntil(mixer.WindowOutput, () => Volatile.Read(ref finished) > 0);
         Assert.True(peak > 0.1f, $"pico {peak}");
         Assert.All(block.Audios, a => Assert.Equal("Transmitido", a.Estado));
+        Assert.Equal("Transmitido", estados.Last());
         Assert.False(pautas.HasItems);
         Assert.False(pautas.IsPlaying);
         Assert.Null(pautas.ActiveHoraId);

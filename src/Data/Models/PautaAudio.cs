@@ -28,7 +28,7 @@ public class PautaAudio : ObservableObject
     public string Estado
     {
         get => _estado;
-        set => _estado = value; 
+        set => SetProperty(ref _estado, value);
     }
 
     /// <summary>
