@@ -11,26 +11,19 @@ namespace EvreRia.Core.AudioEngine;
 
 public static class WasapiHelper
 {
-    public static int GetOutputSampleRate(string? deviceId)
-    {
-        try
-        {
-            using var enumerator = new MMDeviceEnumerator();
-            using var device = enumerator.GetDevice(deviceId);
-            return device.AudioClient.MixFormat.SampleRate;
-        }
-        catch { return 44100; }
-    }
+    public static int GetOutputSampleRate(string? deviceId) => GetMixFormat(deviceId)?.SampleRate ?? 44100;
 
-    public static int GetOutputChannelCount(string? deviceId)
+    public static int GetOutputChannelCount(string? deviceId) => GetMixFormat(deviceId)?.Channels ?? 2;
+
+    private static WaveFormat? GetMixFormat(string? deviceId)
     {
         try
         {
             using var enumerator = new MMDeviceEnumerator();
             using var device = enumerator.GetDevice(deviceId);
-            return device.AudioClient.MixFormat.Channels;
+            return device.AudioClient.MixFormat;
         }
-        catch { return 2; }
+        catch { return null; }
     }
 
     /// <summary>Salida compartida con sincronización por eventos en el dispositivo indicado.</summary>
