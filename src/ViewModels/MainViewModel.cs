@@ -93,6 +93,14 @@ public partial class MainViewModel : ObservableObject
         reloj.SetStreamTitleDelegate(streaming.UpdateSongTitle);
         reloj.SetPautasDelegates(pautasRepo.GetOldestPendingBlockAsync, pautasRepo.UpsertBitacoraBlockAsync);
 
+        // Pauta transmitida u omitida → bitácora y auditoría; así su hora deja de estar pendiente.
+        pautas.AudioCompleted += (audio, played) =>
+        {
+            _ = played ? pautasRepo.MarkPlayedAsync(audio.HoraId, audio.FilePath, DateTime.Now)
+                       : pautasRepo.MarkOmitidoAsync(audio.HoraId, audio.FilePath);
+            Audit(AuditCategory.Playback, played ? AuditEvent.PautaPlayed : AuditEvent.PautaSkipped, audio.Title, audio.FilePath);
+        };
+
         // Doble clic / "Agregar al reproductor" del explorador.
         fileBrowser.AddToPlayerRequested += AddToPlayer;
 

@@ -62,6 +62,8 @@ public partial class PautasPlayerViewModel : ObservableObject, IDisposable
     public event Action? AboutToInterruptPlayer;
     /// <summary>Pautas cedió el aire a un programa del Schedule.</summary>
     public event Action? YieldedForSchedule;
+    /// <summary>Un audio del bloque quedó transmitido: true si sonó, false si se omitió (archivo ilegible).</summary>
+    public event Action<PautaAudio, bool>? AudioCompleted;
 
     public PautasPlayerViewModel(AppSettingsService settings, PautasMixer mixer)
     {
@@ -193,6 +195,7 @@ public partial class PautasPlayerViewModel : ObservableObject, IDisposable
         {
             // La pausa cierra la corrida aquí; el próximo Play sigue con el audio siguiente.
             audio.Estado = EstadoTransmitido;
+            AudioCompleted?.Invoke(audio, true);
             CurrentAudio = null;
             IsPlaying = false;
             return;
@@ -213,10 +216,10 @@ public partial class PautasPlayerViewModel : ObservableObject, IDisposable
         }
         catch (Exception ex)
         {
-            // Un archivo ilegible se da por transmitido y la corrida sigue.
+            // Un archivo ilegible se da por transmitido (omitido) y la corrida sigue.
             StatusText = "No se pudo reproducir: " + ex.Message;
             DisposeReader();
-            FinishCurrent();
+            FinishCurrent(played: false);
         }
     }
 
@@ -233,9 +236,13 @@ public partial class PautasPlayerViewModel : ObservableObject, IDisposable
         });
     }
 
-    private void FinishCurrent()
+    private void FinishCurrent(bool played = true)
     {
-        if (CurrentAudio is not null) CurrentAudio.Estado = EstadoTransmitido;
+        if (CurrentAudio is not null)
+        {
+            CurrentAudio.Estado = EstadoTransmitido;
+            AudioCompleted?.Invoke(CurrentAudio, played);
+        }
         CurrentAudio = null;
         if (IsPlaying && !_disposed) PlayNextPending();
     }

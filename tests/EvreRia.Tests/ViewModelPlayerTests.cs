@@ -109,14 +109,28 @@ public class ViewModelPlayerTests
     }
 
     [Fact]
-    public void Pautas_BloqueEnSuHora_SuenaEnElPautasMixerYLiberaLaCola()
+    public async Task Pautas_CatalogoDelAdmin_SuenaASuHoraYQuedaReproducidoEnLaBitacora()
     {
-        var (_, settings, dir) = Setup();
+        var (db, settings, dir) = Setup();
+        var repo = new PautasRepository(db);
         var mixer = new PautasMixer(new App2.AudioFormat(Rate, 2), settings, sampleRate: Rate);
         var pautas = new PautasPlayerViewModel(settings, mixer) { IsAutomatic = true };
-        var block = new PautaBlock { HoraId = 7, FechaHora = DateTime.Now.ToString("yyyy-MM-dd HH:mm") };
-        block.Audios.Add(new PautaAudio { HoraId = 7, FilePath = Tone(Path.Combine(dir, "spot1.wav")), Title = "Spot 1", SortOrder = 0 });
-        block.Audios.Add(new PautaAudio { HoraId = 7, FilePath = Tone(Path.Combine(dir, "spot2.wav")), Title = "Spot 2", SortOrder = 1 });
+        var admin = new PautasAdminViewModel(repo);
+        admin.SetPlayer(pautas);
+        // Como MainViewModel: cada audio transmitido se marca en la bitácora.
+        pautas.AudioCompleted += (a, played) => _ = played ? repo.MarkPlayedAsync(a.HoraId, a.FilePath, DateTime.Now) : repo.MarkOmitidoAsync(a.HoraId, a.FilePath);
+
+        var hora = DateTime.Now;
+        await admin.AddFechaAsync(hora.ToString("yyyy-MM-dd"));
+        await admin.AddHoraAsync(hora.ToString("HH:mm"));
+        await admin.AddAudioAsync(Tone(Path.Combine(dir, "spot1.wav")));
+        await admin.AddAudioAsync(Tone(Path.Combine(dir, "spot2.wav")));
+
+        // Lo que hace el Reloj al cambiar de minuto: bloque pendiente más antiguo → bitácora → en turno.
+        var block = await repo.GetOldestPendingBlockAsync();
+        Assert.NotNull(block);
+        Assert.Equal(new[] { "spot1", "spot2" }, block.Audios.Select(a => a.Title));
+        await repo.UpsertBitacoraBlockAsync(block);
         int interrupted = 0, finished = 0;
         // La columna Estado de PautasWindow se refresca con el aviso de cambio.
         var estados = new System.Collections.Concurrent.ConcurrentQueue<string>();
@@ -126,7 +140,8 @@ public class ViewModelPlayerTests
 
         Assert.True(pautas.TryLoadIfEmpty(block));
         Assert.False(pautas.TryLoadIfEmpty(new PautaBlock { HoraId = 8 }));
-        Assert.Equal(7, pautas.ActiveHoraId);
+        Assert.Equal(block.HoraId, pautas.ActiveHoraId);
+        Assert.False(admin.CanEditSelectedHora);
         pautas.PlayAutomatic();
 
         Assert.Equal(1, interrupted);
@@ -138,6 +153,13 @@ public class ViewModelPlayerTests
         Assert.False(pautas.HasItems);
         Assert.False(pautas.IsPlaying);
         Assert.Null(pautas.ActiveHoraId);
+
+        // Ya transmitido, el mismo bloque no vuelve a cargarse en el minuto siguiente.
+        for (int i = 0; i < 50 && await repo.GetOldestPendingBlockAsync() is not null; i++) await Task.Delay(100);
+        Assert.Null(await repo.GetOldestPendingBlockAsync());
+        var bitacora = new PautasBitacoraViewModel(repo, "Reproducido");
+        Assert.True(SpinWait.SpinUntil(() => !bitacora.IsLoading, 5000));
+        Assert.Equal(new[] { "spot1", "spot2" }, bitacora.Items.Select(b => b.Title).OrderBy(t => t));
     }
 
     [Fact]
