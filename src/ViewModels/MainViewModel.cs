@@ -2,7 +2,9 @@
  * Ventana principal: reúne los view models de cada área (explorador, playlist, reproductor, shots,
  * pautas, schedule, reloj, mixer y streaming) y los une entre sí, porque cada uno expone sus
  * Set...() y eventos pero ninguno conoce a los demás. También lleva a la auditoría lo que pasa al
- * aire (canción, stream, sesión) y arranca/detiene el streaming desde un solo botón.
+ * aire (canción, pauta, stream, sesión), marca en la bitácora cada pauta transmitida, pasa el
+ * bloqueo de edición por licencia del Reloj al explorador y a las pautas, y arranca/detiene el
+ * streaming desde un solo botón.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -34,6 +36,8 @@ public partial class MainViewModel : ObservableObject
     public MixerViewModel Mixer { get; }
     public RelojViewModel Reloj { get; }
     public ScheduleViewModel Schedule { get; }
+    /// <summary>Pestañas de la bitácora de pautas: por pasar, ya transmitidas y todas.</summary>
+    public IReadOnlyList<PautasBitacoraViewModel> Bitacoras { get; }
 
     public OperatorSession Session => _session;
     public bool CanManageOperators => _session.CanManageOperators;
@@ -79,6 +83,7 @@ public partial class MainViewModel : ObservableObject
         Mixer = mixer;
         Reloj = reloj;
         Schedule = schedule;
+        Bitacoras = [new(pautasRepo, "Pendiente"), new(pautasRepo, "Reproducido"), new(pautasRepo)];
 
         // ── Uniones entre áreas ──
         playlist.SetPlayer(player);
@@ -100,6 +105,14 @@ public partial class MainViewModel : ObservableObject
                        : pautasRepo.MarkOmitidoAsync(audio.HoraId, audio.FilePath);
             Audit(AuditCategory.Playback, played ? AuditEvent.PautaPlayed : AuditEvent.PautaSkipped, audio.Title, audio.FilePath);
         };
+
+        // Licencia: con la edición bloqueada, el explorador y la administración de pautas se deshabilitan.
+        void AplicarLicencia() => fileBrowser.IsHabilitado = pautasAdmin.IsHabilitado = !reloj.IsEdicionBloqueadaPorLicencia;
+        reloj.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(RelojViewModel.IsEdicionBloqueadaPorLicencia)) AplicarLicencia();
+        };
+        AplicarLicencia();
 
         // Doble clic / "Agregar al reproductor" del explorador.
         fileBrowser.AddToPlayerRequested += AddToPlayer;

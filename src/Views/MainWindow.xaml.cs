@@ -1,7 +1,8 @@
 /*
  * Ventana principal. El DataContext es MainViewModel; cada área toma su view model hijo por
  * binding. Aquí solo quedan los gestos que el XAML no puede expresar: seleccionar una carpeta,
- * el doble clic en un archivo y abrir las ventanas de preferencias, reportes y operadores.
+ * el doble clic en un archivo, elegir audios y moverlos en la pauta, y abrir las ventanas de
+ * preferencias, reportes, operadores y el asistente de horarios.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -23,6 +24,45 @@ public partial class MainWindow : Window
         _vm = vm;
         _settings = settings;
         DataContext = vm;
+        vm.PautasAdmin.OpenWizardRequested += ShowHorariosWizard;
+        vm.FileBrowser.OpenHorariosWizardRequested += files =>
+            ShowHorariosWizard(new HorariosWizardViewModel(App.Services.GetRequiredService<PautasRepository>(), files));
+    }
+
+    /// <summary>Asistente de horarios; al guardar, la administración de pautas relee sus fechas.</summary>
+    private void ShowHorariosWizard(HorariosWizardViewModel wizard)
+    {
+        wizard.Saved += () => _ = _vm.PautasAdmin.LoadFechasAsync();
+        new Dialogs.HorariosWizardWindow(wizard) { Owner = this }.ShowDialog();
+    }
+
+    private void OnScheduleFilesClick(object sender, RoutedEventArgs e)
+    {
+        var files = FilesGrid.SelectedItems.OfType<AudioFileItem>().Select(i => i.AudioFile).ToList();
+        if (files.Count > 0) _vm.FileBrowser.RequestOpenHorariosWizard(files);
+    }
+
+    private async void OnAddPautaAudiosClick(object sender, RoutedEventArgs e)
+    {
+        var dlg = new Microsoft.Win32.OpenFileDialog
+        {
+            Multiselect = true,
+            Filter = "Audio|*.mp3;*.wav;*.wma;*.aac;*.m4a;*.flac;*.ogg|Todos|*.*"
+        };
+        if (dlg.ShowDialog(this) != true) return;
+        foreach (var path in dlg.FileNames)
+            await _vm.PautasAdmin.AddAudioAsync(path);
+    }
+
+    private void OnPautaAudioUpClick(object sender, RoutedEventArgs e) => MovePautaAudio(-1);
+    private void OnPautaAudioDownClick(object sender, RoutedEventArgs e) => MovePautaAudio(+1);
+
+    private void MovePautaAudio(int offset)
+    {
+        var admin = _vm.PautasAdmin;
+        if (admin.SelectedAudio is not { } audio) return;
+        int index = admin.AudiosHora.IndexOf(audio);
+        admin.ReorderAudios(index, index + offset);
     }
 
     private void OnFolderSelected(object sender, RoutedPropertyChangedEventArgs<object> e)
@@ -45,23 +85,16 @@ public partial class MainWindow : Window
     private async void OnReportsClick(object sender, RoutedEventArgs e)
     {
         var vm = App.Services.GetRequiredService<ReportsViewModel>();
-        var grid = new DataGrid { ItemsSource = vm.Results, IsReadOnly = true, AutoGenerateColumns = false };
-        grid.Columns.Add(new DataGridTextColumn { Header = "Fecha", Binding = new System.Windows.Data.Binding(nameof(Data.Models.AuditLog.Timestamp)) });
-        grid.Columns.Add(new DataGridTextColumn { Header = "Categoría", Binding = new System.Windows.Data.Binding(nameof(Data.Models.AuditLog.CategoryLabel)) });
-        grid.Columns.Add(new DataGridTextColumn { Header = "Evento", Binding = new System.Windows.Data.Binding(nameof(Data.Models.AuditLog.EventLabel)) });
-        grid.Columns.Add(new DataGridTextColumn { Header = "Operador", Binding = new System.Windows.Data.Binding(nameof(Data.Models.AuditLog.OperatorName)) });
-        grid.Columns.Add(new DataGridTextColumn { Header = "Detalle", Binding = new System.Windows.Data.Binding(nameof(Data.Models.AuditLog.Details)) });
-        new Window { Title = "Reportes", Owner = this, Width = 900, Height = 600, Content = grid, DataContext = vm }.Show();
+        new Dialogs.ReportsWindow(vm) { Owner = this }.Show();
         await vm.SearchAsync();
     }
 
-    private async void OnOperatorsClick(object sender, RoutedEventArgs e)
+    private void OnOperatorsClick(object sender, RoutedEventArgs e)
     {
+        // El view model carga la lista al crearse.
         var vm = new OperatorAdminViewModel(
             App.Services.GetRequiredService<OperatorsRepository>(), _vm.Session);
-        var grid = new DataGrid { ItemsSource = vm.Operators, IsReadOnly = true };
-        new Window { Title = "Operadores", Owner = this, Width = 700, Height = 450, Content = grid, DataContext = vm }.Show();
-        await vm.LoadAsync();
+        new Dialogs.OperatorAdminWindow(vm) { Owner = this }.ShowDialog();
     }
 
     private void OnExitClick(object sender, RoutedEventArgs e) => Close();

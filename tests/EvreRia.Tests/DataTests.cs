@@ -163,6 +163,33 @@ public class DataTests
     }
 
     [Fact]
+    public async Task AsistenteDeHorarios_EnRotacionReparteLosAudiosPorFechaYHora()
+    {
+        var repo = new PautasRepository(Main());
+        var audios = new[] { "A", "B", "C" }.Select(t => new AudioFile { FilePath = $"/pautas/{t}.mp3", Title = t }).ToList();
+        var wizard = new HorariosWizardViewModel(repo, audios);
+        int saved = 0;
+        wizard.Saved += () => saved++;
+        // Fechas lejanas, para no cruzarse con el bloque pendiente de hoy de la prueba de pautas.
+        wizard.DateFrom = new DateTime(2040, 3, 10);
+        wizard.DateTo = new DateTime(2040, 3, 11);
+        wizard.SelectAllDays();
+        wizard.StartHourText = "08:00";
+        wizard.IntervalMinutes = 30;
+        wizard.SlotCount = 2;
+        wizard.IsModeRotacion = true;
+
+        await wizard.SaveAsync();
+
+        Assert.Equal(1, saved);
+        var slots = new List<string>();
+        foreach (var f in (await repo.GetFechasAsync()).Where(f => f.Fecha.StartsWith("2040-03-1")).OrderBy(f => f.Fecha))
+            foreach (var h in (await repo.GetHorasAsync(f.Id)).OrderBy(h => h.Hora))
+                slots.Add($"{f.Fecha} {h.Hora} " + string.Join(",", (await repo.GetAudiosAsync(h.Id)).Select(a => a.Title)));
+        Assert.Equal(new[] { "2040-03-10 08:00 A", "2040-03-10 08:30 B", "2040-03-11 08:00 C", "2040-03-11 08:30 A" }, slots);
+    }
+
+    [Fact]
     public async Task CarpetasVigiladas_SeAgreganActualizanYBorran()
     {
         var repo = new FolderRepository(Main());

@@ -155,8 +155,8 @@ public class ViewModelPlayerTests
         Assert.Null(pautas.ActiveHoraId);
 
         // Ya transmitido, el mismo bloque no vuelve a cargarse en el minuto siguiente.
-        for (int i = 0; i < 50 && await repo.GetOldestPendingBlockAsync() is not null; i++) await Task.Delay(100);
-        Assert.Null(await repo.GetOldestPendingBlockAsync());
+        for (int i = 0; i < 50 && (await repo.GetOldestPendingBlockAsync())?.HoraId == block.HoraId; i++) await Task.Delay(100);
+        Assert.NotEqual(block.HoraId, (await repo.GetOldestPendingBlockAsync())?.HoraId);
         var bitacora = new PautasBitacoraViewModel(repo, "Reproducido");
         Assert.True(SpinWait.SpinUntil(() => !bitacora.IsLoading, 5000));
         Assert.Equal(new[] { "spot1", "spot2" }, bitacora.Items.Select(b => b.Title).OrderBy(t => t));
