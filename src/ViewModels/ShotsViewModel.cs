@@ -32,6 +32,7 @@ public partial class ShotsViewModel : ObservableObject, IDisposable
 
     [ObservableProperty] private ShotProgram? _selectedProgram;
     [ObservableProperty] private string _statusText = string.Empty;
+    [ObservableProperty] private string _newProgramName = string.Empty;
 
     public ShotsViewModel(ShotRepository repo, AppSettingsService settings, ShotsMixer mixer)
     {
@@ -80,6 +81,18 @@ public partial class ShotsViewModel : ObservableObject, IDisposable
         foreach (var p in await _repo.GetProgramsAsync())
             Programs.Add(p);
         SelectedProgram = Programs.FirstOrDefault(p => p.Id == keepId) ?? Programs.FirstOrDefault();
+    }
+
+    /// <summary>Crea un programa de shots con el nombre escrito y lo deja elegido.</summary>
+    [RelayCommand]
+    public async Task NewProgramAsync()
+    {
+        var name = NewProgramName.Trim();
+        if (string.IsNullOrEmpty(name)) return;
+        var id = await _repo.SaveProgramAsync(new ShotProgram { Name = name });
+        NewProgramName = string.Empty;
+        await LoadProgramsAsync();
+        SelectedProgram = Programs.FirstOrDefault(p => p.Id == id);
     }
 
     partial void OnSelectedProgramChanged(ShotProgram? value) => _ = LoadShotsAsync(value);

@@ -1,11 +1,13 @@
 /*
  * Ventana principal. El DataContext es MainViewModel; cada área toma su view model hijo por
  * binding. Aquí solo quedan los gestos que el XAML no puede expresar: seleccionar una carpeta,
- * el doble clic en un archivo, elegir audios y moverlos en la pauta, y abrir las ventanas de
- * preferencias, reportes, operadores y el asistente de horarios.
+ * el doble clic en un archivo, pasar archivos a la playlist y a los shots, los atajos de teclado
+ * de los shots, elegir audios y moverlos en la pauta, y abrir las ventanas de preferencias,
+ * reportes, operadores y el asistente de horarios.
  */
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using Microsoft.Extensions.DependencyInjection;
 using EvreRia.Core;
 using EvreRia.Data.Repositories;
@@ -40,6 +42,40 @@ public partial class MainWindow : Window
     {
         var files = FilesGrid.SelectedItems.OfType<AudioFileItem>().Select(i => i.AudioFile).ToList();
         if (files.Count > 0) _vm.FileBrowser.RequestOpenHorariosWizard(files);
+    }
+
+    private async void OnAddToPlaylistClick(object sender, RoutedEventArgs e)
+    {
+        foreach (var item in FilesGrid.SelectedItems.OfType<AudioFileItem>().ToList())
+            await _vm.Playlist.AddTrackAsync(item.AudioFile);
+    }
+
+    private async void OnAssignShotClick(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is ShotButton shot && _vm.FileBrowser.SelectedFile is { } file)
+            await _vm.Shots.AssignFileAsync(shot.Index, file.AudioFile);
+    }
+
+    private async void OnClearShotClick(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is ShotButton shot) await _vm.Shots.ClearShotAsync(shot);
+    }
+
+    /// <summary>Atajos de los shots (ShotEntry.ShortcutLabel): F2–F12, Ctrl+1–Ctrl+0 y Ctrl+A–Ctrl+Z.</summary>
+    private void OnWindowKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    {
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
+        int slot = Keyboard.Modifiers switch
+        {
+            ModifierKeys.None when key is >= Key.F2 and <= Key.F12 => key - Key.F2,
+            ModifierKeys.Control when key is >= Key.D1 and <= Key.D9 => 11 + (key - Key.D1),
+            ModifierKeys.Control when key == Key.D0 => 20,
+            ModifierKeys.Control when key is >= Key.A and <= Key.Z => 21 + (key - Key.A),
+            _ => -1
+        };
+        if (slot < 0) return;
+        _vm.Shots.FireSlot(slot);
+        e.Handled = true;
     }
 
     private async void OnAddPautaAudiosClick(object sender, RoutedEventArgs e)

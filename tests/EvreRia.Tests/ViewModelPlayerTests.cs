@@ -90,17 +90,18 @@ public class ViewModelPlayerTests
     {
         var (db, settings, dir) = Setup();
         var repo = new ShotRepository(db);
-        var programId = await repo.SaveProgramAsync(new ShotProgram { Name = "Jingles" });
-        await repo.AddItemAsync(new ShotItem { ProgramId = programId, Slot = 2, FilePath = Tone(Path.Combine(dir, "jingle.wav")), Name = "Jingle" });
         var mixer = new ShotsMixer(new App2.AudioFormat(Rate, 2), settings, sampleRate: Rate);
         var shots = new ShotsViewModel(repo, settings, mixer);
-        await shots.LoadProgramsAsync();
-        shots.SelectedProgram = shots.Programs.First(p => p.Id == programId);
-        await shots.LoadShotsAsync(shots.SelectedProgram);
+        // Como la pestaña Shots: programa nuevo, archivo del explorador al botón 2 y su atajo (F4).
+        shots.NewProgramName = "Jingles " + Guid.NewGuid().ToString("N")[..6];
+        await shots.NewProgramAsync();
+        await shots.AssignFileAsync(2, new AudioFile { FilePath = Tone(Path.Combine(dir, "jingle.wav")), Title = "Jingle" });
+        var saved = await repo.GetItemsAsync(shots.SelectedProgram!.Id);
+        Assert.Equal((2, "Jingle"), (saved.Single().Slot, saved.Single().Name));
 
         var button = shots.Shots[2];
         Assert.Equal("Jingle", button.Name);
-        shots.FireShotCommand.Execute(button);
+        shots.FireSlot(2);
 
         Assert.True(button.IsPlaying);
         float peak = ReadUntil(mixer.WindowOutput, () => !button.IsPlaying);
