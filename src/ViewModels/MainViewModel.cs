@@ -2,7 +2,7 @@
  * Ventana principal: reúne los view models de cada área (explorador, playlist, reproductor, shots,
  * pautas, schedule, reloj, mixer y streaming) y los une entre sí, porque cada uno expone sus
  * Set...() y eventos pero ninguno conoce a los demás. También lleva a la auditoría lo que pasa al
- * aire (canción, pauta, stream, sesión), marca en la bitácora cada pauta transmitida, pasa el
+ * aire (canción, pauta, stream y su título, sesión), marca en la bitácora cada pauta transmitida, pasa el
  * bloqueo de edición por licencia del Reloj al explorador y a las pautas, y arranca/detiene el
  * streaming desde un solo botón.
  */
@@ -132,6 +132,7 @@ public partial class MainViewModel : ObservableObject
         streaming.Connected += info => Audit(AuditCategory.Streaming, AuditEvent.StreamConnected, info);
         streaming.Disconnected += info => Audit(AuditCategory.Streaming, AuditEvent.StreamDisconnected, info);
         streaming.StreamError += msg => Audit(AuditCategory.Streaming, AuditEvent.StreamError, msg);
+        streaming.MetaSent += title => Audit(AuditCategory.Streaming, AuditEvent.StreamMetaSent, title);
         streaming.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(StreamingViewModel.IsConnected))
