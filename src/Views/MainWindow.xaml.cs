@@ -3,7 +3,7 @@
  * binding. Aquí solo quedan los gestos que el XAML no puede expresar: seleccionar una carpeta,
  * el doble clic en un archivo, pasar archivos a la playlist y a los shots, los atajos de teclado
  * de los shots, elegir audios y moverlos en la pauta, y abrir las ventanas de preferencias,
- * reportes, operadores y el asistente de horarios.
+ * reportes, operadores, programas del Schedule y el asistente de horarios.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -131,6 +131,16 @@ public partial class MainWindow : Window
         var vm = new OperatorAdminViewModel(
             App.Services.GetRequiredService<OperatorsRepository>(), _vm.Session);
         new Dialogs.OperatorAdminWindow(vm) { Owner = this }.ShowDialog();
+    }
+
+    private void OnScheduleAdminClick(object sender, RoutedEventArgs e)
+    {
+        var admin = App.Services.GetRequiredService<ScheduleAdminViewModel>();
+        // El Schedule relee el día con cada cambio mientras la ventana está abierta.
+        Action reload = () => _ = _vm.Schedule.LoadAsync();
+        admin.Changed += reload;
+        new Dialogs.ScheduleAdminWindow(admin) { Owner = this }.ShowDialog();
+        admin.Changed -= reload;
     }
 
     private void OnExitClick(object sender, RoutedEventArgs e) => Close();

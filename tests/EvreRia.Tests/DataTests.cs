@@ -128,25 +128,48 @@ public class DataTests
     }
 
     [Fact]
-    public async Task ProgramaProgramado_ConSegmentosMarcasYEventoSemanal()
+    public async Task ProgramaProgramado_DesdeSuAdministracion_ConSegmentosMarcasYEventoSemanal()
     {
         var repo = new ScheduledProgramRepository(Main());
-        var pid = await repo.CreateProgramAsync("Noticias", "Informativo");
-        var s1 = await repo.AddSegmentAsync(pid, "/p/a.mp3", "Apertura", 60_000, 0);
-        await repo.AddSegmentAsync(pid, "/p/b.mp3", "Cierre", 30_000, 1);
-        await repo.AddMarkerAsync(s1, 15_000, "Pausa");
+        var admin = new ScheduleAdminViewModel(repo);
+        int changed = 0;
+        admin.Changed += () => changed++;
+        admin.NewProgramName = "Noticias";
+        await admin.NewProgramAsync();
+        var pid = admin.SelectedProgram!.Id;
+        var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "evreria-" + Guid.NewGuid().ToString("N"))).FullName;
+        await admin.AddSegmentAsync(Silence(Path.Combine(dir, "Apertura.wav"), 1.0));
+        await admin.AddSegmentAsync(Silence(Path.Combine(dir, "Cierre.wav"), 0.5));
+        await repo.AddMarkerAsync(admin.Segments[0].Id, 250, "Pausa");
+
+        // Una hora que no se entiende no crea evento.
+        admin.NewEventTime = "ocho";
+        await admin.AddEventAsync();
+        Assert.Empty(admin.Events);
         // Lunes y miércoles desde el lunes 2 de marzo de 2026.
-        await repo.CreateEventAsync(pid, new DateTime(2026, 3, 2, 8, 0, 0), true, RecurrenceType.Weekly, "1,3", "");
+        admin.NewEventDate = new DateTime(2026, 3, 2);
+        admin.NewEventTime = "08:00";
+        admin.NewEventRecurrence = RecurrenceType.Weekly;
+        foreach (var d in admin.NewEventDays) d.IsChecked = d.Day is DayOfWeek.Monday or DayOfWeek.Wednesday;
+        await admin.AddEventAsync();
+        Assert.Equal(3, changed);
 
         var segs = await repo.GetSegmentsWithMarkersAsync(pid);
         Assert.Equal(["Apertura", "Cierre"], segs.Select(s => s.Title));
-        Assert.Equal(15_000, Assert.Single(segs[0].Markers).PositionMs);
-        Assert.Equal(TimeSpan.FromSeconds(90), await repo.GetProgramDurationAsync(pid));
+        Assert.Equal(250, Assert.Single(segs[0].Markers).PositionMs);
+        Assert.InRange((await repo.GetProgramDurationAsync(pid)).TotalMilliseconds, 1490, 1510);
 
         var wed = await repo.GetEventsForDateAsync(new DateOnly(2026, 3, 11));
         var ev = Assert.Single(wed, e => e.ProgramId == pid);
         Assert.Equal(new DateTime(2026, 3, 11, 8, 0, 0), ev.StartDateTime);
         Assert.DoesNotContain(await repo.GetEventsForDateAsync(new DateOnly(2026, 3, 10)), e => e.ProgramId == pid);
+    }
+
+    private static string Silence(string path, double seconds)
+    {
+        using var w = new NAudio.Wave.WaveFileWriter(path, new NAudio.Wave.WaveFormat(8000, 16, 1));
+        w.Write(new byte[(int)(8000 * 2 * seconds)], 0, (int)(8000 * 2 * seconds));
+        return path;
     }
 
     [Fact]

@@ -1,0 +1,32 @@
+/*
+ * Programas del Schedule: programas, sus archivos y sus eventos (ScheduleAdminViewModel). Aquí
+ * solo queda elegir archivos, que el XAML no puede expresar.
+ */
+using System.Windows;
+using EvreRia.ViewModels;
+
+namespace EvreRia.Views.Dialogs;
+
+public partial class ScheduleAdminWindow : Window
+{
+    private readonly ScheduleAdminViewModel _vm;
+
+    public ScheduleAdminWindow(ScheduleAdminViewModel vm)
+    {
+        InitializeComponent();
+        _vm = vm;
+        DataContext = vm;
+    }
+
+    private async void OnAddSegmentsClick(object sender, RoutedEventArgs e)
+    {
+        var dlg = new Microsoft.Win32.OpenFileDialog
+        {
+            Multiselect = true,
+            Filter = "Audio|*.mp3;*.wav;*.wma;*.aac;*.m4a;*.flac;*.ogg|Todos|*.*"
+        };
+        if (dlg.ShowDialog(this) != true) return;
+        foreach (var path in dlg.FileNames)
+            await _vm.AddSegmentAsync(path);
+    }
+}
