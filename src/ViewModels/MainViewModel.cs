@@ -158,6 +158,19 @@ public partial class MainViewModel : ObservableObject
             f.Album ?? string.Empty, f.Genre ?? string.Empty, f.Year ?? string.Empty);
     }
 
+    /// <summary>Revisión a mano de la pauta: el bloque anterior o siguiente al que está en turno.</summary>
+    [RelayCommand]
+    private Task PreviousPautaBlock() => BrowsePautasAsync(-1);
+
+    [RelayCommand]
+    private Task NextPautaBlock() => BrowsePautasAsync(+1);
+
+    private async Task BrowsePautasAsync(int direction)
+    {
+        var block = await _pautasRepo.GetAdjacentBlockAsync(Pautas.CurrentBlock?.FechaHora, direction);
+        if (block is not null) Pautas.BrowseTo(block);
+    }
+
     /// <summary>Un solo botón: conecta si no está al aire, desconecta si lo está.</summary>
     [RelayCommand]
     public void ToggleStreaming()

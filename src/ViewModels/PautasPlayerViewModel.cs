@@ -129,6 +129,24 @@ public partial class PautasPlayerViewModel : ObservableObject, IDisposable
         if (oldIndex != newIndex) CurrentAudios.Move(oldIndex, newIndex);
     }
 
+    /// <summary>
+    /// Revisión a mano (◀ ▶): pone en turno otro bloque mientras nada suena, y el Reloj no carga
+    /// pendientes hasta que la revisión termina, al terminar de sonar el bloque o al desmarcarla.
+    /// </summary>
+    public void BrowseTo(PautaBlock block)
+    {
+        if (IsPlaying) return;
+        ClearBlock();
+        IsManualBrowsing = true;
+        TryLoadIfEmpty(block);
+    }
+
+    partial void OnIsManualBrowsingChanged(bool value)
+    {
+        // Al dejar la revisión, la cola queda libre para el próximo bloque pendiente.
+        if (!value && !IsPlaying) ClearBlock();
+    }
+
     [RelayCommand]
     public void DeleteFromEnTurno(PautaAudio? audio)
     {
@@ -183,6 +201,7 @@ public partial class PautasPlayerViewModel : ObservableObject, IDisposable
             IsPlaying = false;
             CurrentAudio = null;
             ClearBlock();
+            IsManualBrowsing = false;
             AllBlocksFinished?.Invoke();
             return;
         }

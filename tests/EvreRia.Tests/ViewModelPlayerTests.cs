@@ -158,6 +158,15 @@ public class ViewModelPlayerTests
         // Ya transmitido, el mismo bloque no vuelve a cargarse en el minuto siguiente.
         for (int i = 0; i < 50 && (await repo.GetOldestPendingBlockAsync())?.HoraId == block.HoraId; i++) await Task.Delay(100);
         Assert.NotEqual(block.HoraId, (await repo.GetOldestPendingBlockAsync())?.HoraId);
+        // Revisión a mano (◀): el bloque ya transmitido vuelve a turno con su estado de la bitácora.
+        var previous = await repo.GetAdjacentBlockAsync(DateTime.Now.AddMinutes(1).ToString("yyyy-MM-dd HH:mm"), -1);
+        Assert.Equal(block.HoraId, previous?.HoraId);
+        Assert.All(previous!.Audios, a => Assert.Equal("Reproducido", a.Estado));
+        pautas.BrowseTo(previous);
+        Assert.True(pautas.IsManualBrowsing && pautas.HasItems);
+        pautas.IsManualBrowsing = false;
+        Assert.False(pautas.HasItems);
+
         var bitacora = new PautasBitacoraViewModel(repo, "Reproducido");
         Assert.True(SpinWait.SpinUntil(() => !bitacora.IsLoading, 5000));
         Assert.Equal(new[] { "spot1", "spot2" }, bitacora.Items.Select(b => b.Title).OrderBy(t => t));
