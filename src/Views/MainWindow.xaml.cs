@@ -78,15 +78,20 @@ public partial class MainWindow : Window
         e.Handled = true;
     }
 
-    private async void OnAddPautaAudiosClick(object sender, RoutedEventArgs e)
+    /// <summary>Elige archivos de audio; ninguno si se cancela.</summary>
+    internal static string[] PickAudioFiles(Window owner)
     {
         var dlg = new Microsoft.Win32.OpenFileDialog
         {
             Multiselect = true,
             Filter = "Audio|*.mp3;*.wav;*.wma;*.aac;*.m4a;*.flac;*.ogg|Todos|*.*"
         };
-        if (dlg.ShowDialog(this) != true) return;
-        foreach (var path in dlg.FileNames)
+        return dlg.ShowDialog(owner) == true ? dlg.FileNames : [];
+    }
+
+    private async void OnAddPautaAudiosClick(object sender, RoutedEventArgs e)
+    {
+        foreach (var path in PickAudioFiles(this))
             await _vm.PautasAdmin.AddAudioAsync(path);
     }
 

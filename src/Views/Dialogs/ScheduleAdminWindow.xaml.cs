@@ -20,13 +20,7 @@ public partial class ScheduleAdminWindow : Window
 
     private async void OnAddSegmentsClick(object sender, RoutedEventArgs e)
     {
-        var dlg = new Microsoft.Win32.OpenFileDialog
-        {
-            Multiselect = true,
-            Filter = "Audio|*.mp3;*.wav;*.wma;*.aac;*.m4a;*.flac;*.ogg|Todos|*.*"
-        };
-        if (dlg.ShowDialog(this) != true) return;
-        foreach (var path in dlg.FileNames)
+        foreach (var path in MainWindow.PickAudioFiles(this))
             await _vm.AddSegmentAsync(path);
     }
 }
