@@ -276,7 +276,8 @@ public partial class App : Application
                 sp.GetRequiredService<PautasMixer>(),
                 sp.GetRequiredService<ScheduleMixer>(),
                 sp.GetRequiredService<Core.AppSettingsService>(),
-                GetMasterOutputSampleRate(sp)));
+                GetMasterOutputSampleRate(sp),
+                sp.GetRequiredService<MixerEngine>().OutputDsp));
 
         // ── Licencias ──
         services.AddSingleton<Core.OperatorSession>();

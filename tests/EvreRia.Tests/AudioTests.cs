@@ -83,11 +83,18 @@ public class AudioTests
         using var schedule = new ScheduleMixer(new App2.AudioFormat(Rate, 2), settings, Rate);
         player.AddSource(new Constant(0.2f));
         pautas.AddSource(new Constant(0.3f));
-        using var broadcast = new BroadcastMixer(new StreamEncoder(), shots, player, pautas, schedule, settings, Rate);
+        using var engine = new MixerEngine(settings);
+        using var broadcast = new BroadcastMixer(new StreamEncoder(), shots, player, pautas, schedule, settings, Rate, engine.OutputDsp);
 
         var block = ReadBlock(broadcast.Output);
         Assert.All(block, s => Assert.Equal((0.2f + 0.3f) * Headroom * 0.5f, s, 3));
         Assert.Equal((0.2f + 0.3f) * Headroom * 0.5f, broadcast.LevelL, 3);
+
+        // DSP de salida (Preferencias): MixerEngine aplica el preset del bus "OutputBus" a la cadena que procesa la mezcla al aire.
+        settings.Settings.DspPresets.Add(new DspPreset { Name = "Salida", Limiter = { IsEnabled = true, Threshold = -20f } });
+        settings.Settings.OutputDspEnabled = true;
+        settings.NotifyDspPresetChanged("OutputBus", "Salida");
+        Assert.All(ReadBlock(broadcast.Output), s => Assert.Equal(0.1f, s, 3));
     }
 
     [Fact]

@@ -1,6 +1,8 @@
 /*
  * The air bus: the outputs of the four window mixers (Shots, Player, Pautas, Schedule) summed in
- * stereo IEEE float at the master rate, scaled by the master volume and metered. Every block that
+ * stereo IEEE float at the master rate, scaled by the master volume, passed through the output DSP
+ * chain (MixerEngine.OutputDsp, which follows the "OutputBus" preset) when Preferencias turns it
+ * on, and metered. Every block that
  * is read is handed to StreamEncoder.OnSamplesAvailable, and the settings' master bus device reads
  * the sum through a PhysicalChannelRouter. A device change rebuilds that output; if the device
  * can't be opened, nothing reads the bus until the next change.
@@ -9,6 +11,7 @@ using App2;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using EvreRia.Core.AudioEngine;
+using EvreRia.Core.DSP;
 using MeteringSampleProvider = EvreRia.Core.AudioEngine.MeteringSampleProvider;
 
 namespace EvreRia.Core.Streaming;
@@ -23,7 +26,7 @@ public sealed class BroadcastMixer : IDisposable
     private readonly object _busLock = new();
 
     public BroadcastMixer(StreamEncoder encoder, ShotsMixer shots, PlayerMixer player, PautasMixer pautas,
-        ScheduleMixer schedule, AppSettingsService settingsService, int sampleRate = 44100)
+        ScheduleMixer schedule, AppSettingsService settingsService, int sampleRate = 44100, DspChain? outputDsp = null)
     {
         _settingsService = settingsService;
         NativeFormat = WaveFormat.CreateIeeeFloatWaveFormat(sampleRate, 2);
@@ -31,7 +34,13 @@ public sealed class BroadcastMixer : IDisposable
         foreach (IWindowMixer window in new IWindowMixer[] { shots, player, pautas, schedule })
             mixer.AddMixerInput(WaveFormatConverter.ConvertTo(window.WindowOutput, NativeFormat));
         _masterVolume = new VolumeSampleProvider(mixer) { Volume = settingsService.Settings.MasterVolume };
-        _meter = new MeteringSampleProvider(_masterVolume);
+        ISampleProvider processed = _masterVolume;
+        if (outputDsp is not null)
+        {
+            outputDsp.SetInput(_masterVolume);
+            processed = new OutputDspProvider(_masterVolume, outputDsp, () => _settingsService.Settings.OutputDspEnabled);
+        }
+        _meter = new MeteringSampleProvider(processed);
         Output = new SamplesAvailableProvider(_meter, encoder.OnSamplesAvailable);
 
         _settingsService.SettingsChanged += OnSettingsChanged;
@@ -91,5 +100,14 @@ public sealed class BroadcastMixer : IDisposable
             _busOutput = null;
         }
         GC.SuppressFinalize(this);
+    }
+
+    /// <summary>Lee la cadena de salida si el DSP de salida está activado y tiene efectos; si no, la mezcla tal cual.</summary>
+    private sealed class OutputDspProvider(ISampleProvider dry, DspChain chain, Func<bool> enabled) : ISampleProvider
+    {
+        public WaveFormat WaveFormat => dry.WaveFormat;
+
+        public int Read(float[] buffer, int offset, int count)
+            => (enabled() && chain.HasActiveEffects && chain.Output is { } wet ? wet : dry).Read(buffer, offset, count);
     }
 }
