@@ -102,9 +102,12 @@ public class AudioTests
     {
         var settings = Settings();
         settings.Settings.DspPresets.Add(new DspPreset { Name = "Limitador", Limiter = { IsEnabled = true, Threshold = -6f } });
-        settings.Settings.BusPresets["PlayerBus"] = "Limitador";
         using var mixer = new PlayerMixer(new App2.AudioFormat(Rate, 2), settings, Rate);
         mixer.AddSource(new Constant(0.9f));
+        // Como la pestaña DSP de Preferencias: el preset elegido para el bus llega al mixer.
+        var buses = new BusPresetManager(settings);
+        buses.PresetChanged += settings.NotifyDspPresetChanged;
+        buses["PlayerBus"] = "Limitador";
         float limit = MathF.Pow(10, -6f / 20);
         Assert.All(ReadBlock(mixer.WindowOutput), s => Assert.Equal(limit, s, 3));
 

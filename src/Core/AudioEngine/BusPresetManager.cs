@@ -1,7 +1,7 @@
 /*
- * The DSP preset assigned to the output bus, kept in the settings' BusPresets under "OutputBus".
- * Changing it raises PresetChanged with the bus key and the preset name; SaveBusPresets writes the
- * assignments to the settings file.
+ * The DSP preset assigned to each bus, kept in the settings' BusPresets under the bus key
+ * ("OutputBus" for the air output, and the window mixers' keys). Changing one raises PresetChanged
+ * with the bus key and the preset name; SaveBusPresets writes the assignments to the settings file.
  */
 namespace EvreRia.Core.AudioEngine;
 
@@ -18,11 +18,21 @@ public class BusPresetManager
 
     public string OutputBusPreset
     {
-        get => _settingsService.Settings.BusPresets.TryGetValue("OutputBus", out var preset) ? preset : "None";
+        get => this["OutputBus"];
+        set => this["OutputBus"] = value;
+    }
+
+    /// <summary>
+    /// Preset de cualquier bus por su clave de BusPresets: "OutputBus" o el de un mixer de ventana
+    /// ("PlayerBus", "CommercialsBus", "ShotsBus", "ScheduleBus").
+    /// </summary>
+    public string this[string busKey]
+    {
+        get => _settingsService.Settings.BusPresets.TryGetValue(busKey, out var preset) ? preset : "None";
         set
         {
-            _settingsService.SetBusPreset("OutputBus", value);
-            PresetChanged?.Invoke("OutputBus", value);
+            _settingsService.SetBusPreset(busKey, value);
+            PresetChanged?.Invoke(busKey, value);
         }
     }
 
