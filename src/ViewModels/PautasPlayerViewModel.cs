@@ -3,7 +3,8 @@
  * por el PautasMixer. Play avisa AboutToInterruptPlayer y corre la cola desde el primer audio no
  * transmitido; cada audio termina cuando el mixer avisa SourceEnded. "COMANDO:HORA" anuncia la hora
  * con el DecirHoraSequencer del mismo mixer y "COMANDO:PAUSA" detiene la corrida hasta el próximo
- * Play. Al terminar el último audio el bloque sale de turno, la cola queda vacía y se dispara
+ * Play. Cada audio que termina (u omite un archivo ilegible) se avisa con AudioCompleted, para la
+ * bitácora. Al terminar el último audio el bloque sale de turno, la cola queda vacía y se dispara
  * AllBlocksFinished. YieldForSchedule corta la corrida para un programa del Schedule y avisa
  * YieldedForSchedule. Los avisos del mixer se pasan al contexto de sincronización del constructor.
  */
