@@ -180,12 +180,13 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(StreamingButtonText));
     }
 
-    /// <summary>Al cerrar la ventana principal: baja el stream, detiene el aire y deja constancia.</summary>
+    /// <summary>Al cerrar la ventana principal: baja el stream, detiene el aire, cierra la sesión y deja constancia.</summary>
     public void Shutdown()
     {
         if (Streaming.IsStreaming) Streaming.StopStreaming();
         Player.Stop();
         Pautas.Stop();
+        _session.Logout();
         Audit(AuditCategory.System, AuditEvent.AppClosed, string.Empty);
     }
 
