@@ -2,7 +2,8 @@
  * Administración de programas del Schedule sobre ScheduledProgramRepository: los programas, sus
  * segmentos (los archivos que suenan, en orden) y los eventos que los ponen al aire, únicos o
  * recurrentes. Cada cambio se escribe primero en el repositorio y después se relee la lista
- * afectada; Changed avisa para que el Schedule relea su día.
+ * afectada; Changed avisa para que el Schedule relea su día. También muestra la bitácora del
+ * Schedule (lo que el Schedule salió al aire o canceló) de una fecha.
  */
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -45,6 +46,10 @@ public partial class ScheduleAdminViewModel : ObservableObject
     [ObservableProperty] private DateTime? _newEventEndDate;
     [ObservableProperty] private string _statusText = "Listo";
 
+    public ObservableCollection<ScheduledEventBitacora> Bitacora { get; } = [];
+    /// <summary>Fecha (aaaa-mm-dd) de la bitácora; vacía: todas.</summary>
+    [ObservableProperty] private string _bitacoraFecha = DateTime.Today.ToString("yyyy-MM-dd");
+
     /// <summary>Se escribió un programa, segmento o evento.</summary>
     public event Action? Changed;
 
@@ -81,6 +86,15 @@ public partial class ScheduleAdminViewModel : ObservableObject
     {
         await LoadProgramAsync(SelectedProgram);
         Changed?.Invoke();
+    }
+
+    [RelayCommand]
+    public async Task LoadBitacoraAsync()
+    {
+        Bitacora.Clear();
+        var fecha = string.IsNullOrWhiteSpace(BitacoraFecha) ? null : BitacoraFecha.Trim();
+        foreach (var b in await _repo.GetBitacoraAsync(dateFilter: fecha))
+            Bitacora.Add(b);
     }
 
     [RelayCommand]

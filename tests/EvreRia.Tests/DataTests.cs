@@ -163,6 +163,14 @@ public class DataTests
         var ev = Assert.Single(wed, e => e.ProgramId == pid);
         Assert.Equal(new DateTime(2026, 3, 11, 8, 0, 0), ev.StartDateTime);
         Assert.DoesNotContain(await repo.GetEventsForDateAsync(new DateOnly(2026, 3, 10)), e => e.ProgramId == pid);
+
+        // Lo que escribe el Schedule al poner el programa al aire se ve en la bitácora de esa fecha.
+        await repo.UpsertBitacoraEventAsync(ev.Id, pid, "Noticias", "2026-03-11 08:00");
+        await repo.MarkEventTransmitidoAsync(ev.Id, "2026-03-11 08:00", new DateTime(2026, 3, 11, 8, 0, 5));
+        admin.BitacoraFecha = "2026-03-11";
+        await admin.LoadBitacoraAsync();
+        var row = Assert.Single(admin.Bitacora, b => b.ProgramId == pid);
+        Assert.Equal(("Transmitido", "2026-03-11 08:00:05"), (row.Estado, row.FechaHoraTransmitida));
     }
 
     private static string Silence(string path, double seconds)

@@ -1,6 +1,7 @@
 /*
- * Programas del Schedule: programas, sus archivos y sus eventos (ScheduleAdminViewModel). Aquí
- * solo queda elegir archivos, que el XAML no puede expresar.
+ * Programas del Schedule: programas, sus archivos y sus eventos, y la bitácora del día
+ * (ScheduleAdminViewModel). Aquí solo quedan elegir archivos, que el XAML no puede expresar, y la
+ * primera carga de la bitácora.
  */
 using System.Windows;
 using EvreRia.ViewModels;
@@ -16,6 +17,7 @@ public partial class ScheduleAdminWindow : Window
         InitializeComponent();
         _vm = vm;
         DataContext = vm;
+        _ = vm.LoadBitacoraAsync();
     }
 
     private async void OnAddSegmentsClick(object sender, RoutedEventArgs e)
