@@ -1,6 +1,6 @@
 /*
  * El operador que inició sesión y lo que su rol le permite. Login y Logout quedan en la auditoría
- * una vez que App adjunta el AuditService.
+ * una vez que App adjunta el AuditService; un login anterior se registra al adjuntarlo.
  */
 using EvreRia.Data.Models;
 
@@ -16,7 +16,13 @@ public class OperatorSession
     /// <summary>Administradores y SuperAdmin gestionan operadores.</summary>
     public bool CanManageOperators => CurrentOperator?.Role is OperatorRole.SuperAdmin or OperatorRole.Admin;
 
-    public void AttachAuditService(AuditService audit) => _audit = audit;
+    public void AttachAuditService(AuditService audit)
+    {
+        _audit = audit;
+        // El login del arranque ocurre antes de que App cree la auditoría: queda registrado al adjuntarla.
+        if (CurrentOperator != null)
+            _audit.Log(AuditCategory.Operator, AuditEvent.OperatorLogin, CurrentOperator.EffectiveName);
+    }
 
     public void Login(Operator op)
     {

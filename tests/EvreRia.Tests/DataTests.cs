@@ -72,7 +72,6 @@ public class DataTests
         await repo.CreateAsync("jefe-dt", "Jefe", "clave123", OperatorRole.Admin);
         var audit = AuditRepo();
         var session = new OperatorSession();
-        session.AttachAuditService(new AuditService(audit, session));
 
         var login = new LoginViewModel(repo, session) { Username = "basico-dt" };
         await login.LoginAsync("mala");
@@ -87,6 +86,8 @@ public class DataTests
         await login.LoginAsync("clave123");
         Assert.True(session.CanManageOperators);
 
+        // Como en App: la auditoría se adjunta a la sesión al resolver MainViewModel, después del login.
+        session.AttachAuditService(new AuditService(audit, session));
         await Task.Delay(200);
         var rows = await audit.QueryAsync(new AuditFilter { Category = AuditCategory.Operator, SearchText = "Jefe" });
         Assert.Contains(rows, r => r.Event == AuditEvent.OperatorLogin && r.OperatorName == "Jefe");
