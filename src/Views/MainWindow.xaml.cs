@@ -46,8 +46,9 @@ public partial class MainWindow : Window
 
     private async void OnAddToPlaylistClick(object sender, RoutedEventArgs e)
     {
+        // Por ruta: solo entran los archivos ya indexados, con su Id del índice.
         foreach (var item in FilesGrid.SelectedItems.OfType<AudioFileItem>().ToList())
-            await _vm.Playlist.AddTrackAsync(item.AudioFile);
+            await _vm.Playlist.AddTrackFromPathAsync(item.AudioFile.FilePath);
     }
 
     private async void OnAssignShotClick(object sender, RoutedEventArgs e)
