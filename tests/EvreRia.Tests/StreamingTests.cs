@@ -13,9 +13,9 @@ public class StreamingTests
 {
     private const string Server = "http://127.0.0.1:18000";
 
-    private static StreamConfig Icecast(string mount, string password = "evreria") => new()
+    private static StreamConfig Icecast(string mount, string password = "evreria", int port = 18000) => new()
     {
-        Host = "127.0.0.1", Port = 18000, Username = "source", Password = password,
+        Host = "127.0.0.1", Port = port, Username = "source", Password = password,
         MountPoint = mount, Name = "EvreRia prueba", BitRate = 128, SampleRate = 44100
     };
 
@@ -39,10 +39,45 @@ public class StreamingTests
         encoder.Start(WaveFormat.CreateIeeeFloatWaveFormat(44100, 2), 44100, 2);
         Assert.True(encoder.IcecastConnected, encoder.LastError);
         FeedTone(encoder, 3);
+        await AssertListenerDecodesTone("/prueba-tono");
+    }
 
-        // Un oyente recibe lo que el servidor guarda del stream (burst-on-connect).
+    [Fact]
+    public async Task StreamEncoder_ShoutcastV1_TransmiteYRechazaLaContrasenaIncorrecta()
+    {
+        // El <shoutcast-mount> del Icecast local toma la fuente v1 en el puerto siguiente.
+        using var encoder = new StreamEncoder { ShoutcastConfig = Icecast("", port: 18001) };
+        encoder.Start(WaveFormat.CreateIeeeFloatWaveFormat(44100, 2), 44100, 2);
+        Assert.True(encoder.ShoutcastConnected, encoder.LastError);
+        FeedTone(encoder, 3);
+        await AssertListenerDecodesTone("/shoutcast");
+
+        // Icecast cierra sin responder a una contraseña v1 incorrecta; un DNAS responde así.
+        var dnas = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        dnas.Start();
+        _ = Task.Run(() =>
+        {
+            using var client = dnas.AcceptTcpClient();
+            var stream = client.GetStream();
+            stream.Read(new byte[256]);
+            stream.Write("invalid password\r\n"u8);
+            Thread.Sleep(500);
+        });
+        using var wrong = new StreamEncoder
+        {
+            ShoutcastConfig = Icecast("", "otra", ((System.Net.IPEndPoint)dnas.LocalEndpoint).Port)
+        };
+        wrong.Start(WaveFormat.CreateIeeeFloatWaveFormat(44100, 2));
+        dnas.Stop();
+        Assert.False(wrong.IsStreaming);
+        Assert.Equal("Shoutcast v1: invalid password", wrong.LastError);
+    }
+
+    /// <summary>Un oyente del montaje recibe lo que el servidor guarda del stream (burst-on-connect) y es el tono.</summary>
+    private static async Task AssertListenerDecodesTone(string mount)
+    {
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
-        await using var listen = await http.GetStreamAsync(Server + "/prueba-tono");
+        await using var listen = await http.GetStreamAsync(Server + mount);
         var mp3 = new MemoryStream();
         var buf = new byte[4096];
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(8));

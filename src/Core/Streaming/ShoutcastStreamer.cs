@@ -18,7 +18,7 @@ namespace EvreRia.Core.Streaming;
 /// Streams MP3 data to a Shoutcast v1 DNAS server.
 ///
 /// Protocol (source client → Shoutcast v1):
-///   Auth header  : SOURCE:password\r\n
+///   Auth line    : password\r\n  (the server answers OK2 when it is right)
 ///   Metadata     : icy-name / icy-genre / icy-pub / icy-br
 /// </summary>
 public class ShoutcastStreamer : IDisposable
@@ -42,7 +42,7 @@ public class ShoutcastStreamer : IDisposable
             // Plain text lines rather than an HTTP request line: the password line first, then the
             // icy-* station fields, ended by a blank line.
             string header =
-                $"SOURCE:{_cfg.Password}\r\n" +
+                $"{_cfg.Password}\r\n" +
                 $"icy-name:{_cfg.Name}\r\n" +
                 $"icy-genre:{_cfg.Genre}\r\n" +
                 $"icy-pub:{(_cfg.IsPublic ? 1 : 0)}\r\n" +
@@ -62,9 +62,9 @@ public class ShoutcastStreamer : IDisposable
                 return true;
             }
 
-            // Same rule as the Icecast streamer: an empty reply counts as connected, and otherwise
-            // the text must contain "200".
-            if (!response.Contains("200"))
+            // An empty reply counts as connected; otherwise the text must be the v1 server's "OK2"
+            // or contain "200".
+            if (!response.StartsWith("OK2") && !response.Contains("200"))
             {
                 ConnectError = firstLine.Length > 0 ? firstLine : "Servidor rechazó la conexión";
                 _connected   = false;
