@@ -75,6 +75,9 @@ public partial class FileBrowserViewModel : ObservableObject
         _indexer = indexer;
         _settings = settings;
         _watcher = new FolderWatcher(indexer);
+        // Los avisos del vigilante llegan en hilos del pool; el árbol y la lista cambian en el de la UI.
+        _watcher.DirectoryChanged += folder => Application.Current.Dispatcher.InvokeAsync(() => OnDiskChanged(folder));
+        _watcher.FileChanged += (folder, _) => Application.Current.Dispatcher.InvokeAsync(() => OnDiskChanged(folder));
 
         // Indexer progress and settings changes are routed into this view model for its whole
         // lifetime.
@@ -187,6 +190,29 @@ public partial class FileBrowserViewModel : ObservableObject
         // Only nodes whose children were already loaded are resynced.
         if (!node.IsLoaded) return;
         node.SyncWithDisk();
+    }
+
+    /// <summary>
+    /// Un cambio en disco bajo una raíz: el nodo de esa carpeta, si ya está cargado, sigue sus
+    /// subcarpetas, y si es la carpeta seleccionada (sin búsqueda activa) su lista se resincroniza.
+    /// </summary>
+    private void OnDiskChanged(string folder)
+    {
+        if (FindNode(RootNodes, folder) is { } node)
+            SyncNodeChildren(node);
+        if (string.IsNullOrWhiteSpace(SearchText) && folder.Equals(SelectedPath, StringComparison.OrdinalIgnoreCase))
+            _ = SelectNodeAsync(folder);
+    }
+
+    private static FolderNode? FindNode(IEnumerable<FolderNode> nodes, string path)
+    {
+        foreach (var node in nodes)
+        {
+            if (node.FullPath.Equals(path, StringComparison.OrdinalIgnoreCase)) return node;
+            if (path.StartsWith(node.FullPath, StringComparison.OrdinalIgnoreCase) && FindNode(node.Children, path) is { } found)
+                return found;
+        }
+        return null;
     }
 
     // ── Comandos ─────────────────────────────────────────────────────

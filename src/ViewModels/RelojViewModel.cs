@@ -9,6 +9,7 @@
  * setters before ad automation can act.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using EvreRia.Core;
 using EvreRia.Core.Licensing;
 using System.Windows.Threading;
@@ -142,6 +143,7 @@ public partial class RelojViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>Revalida la licencia bajo demanda (botón manual). No arranca ni reinicia el timer horario.</summary>
+    [RelayCommand]
     public async Task RevalidarLicenciaAsync()
     {
         await EjecutarValidacionLicenciaAsync();

@@ -107,6 +107,17 @@ public partial class MainWindow : Window
         admin.ReorderAudios(index, index + offset);
     }
 
+    private void OnTrackUpClick(object sender, RoutedEventArgs e) => MoveTrack(-1);
+    private void OnTrackDownClick(object sender, RoutedEventArgs e) => MoveTrack(+1);
+
+    private void MoveTrack(int offset)
+    {
+        var playlist = _vm.Playlist;
+        if (playlist.SelectedTrack is not { } track) return;
+        int index = playlist.Tracks.IndexOf(track);
+        playlist.ReorderTracks(index, index + offset);
+    }
+
     private void OnFolderSelected(object sender, RoutedPropertyChangedEventArgs<object> e)
     {
         if (e.NewValue is FolderNode node) _vm.FileBrowser.SelectNode(node);

@@ -121,10 +121,17 @@ public class DataTests
         var pl = await playlists.CreateAsync(new Playlist { Name = "Mañana" });
         for (int i = 0; i < ids.Count; i++)
             await playlists.AddItemAsync(new PlaylistItem { PlaylistId = pl, AudioFileId = ids[i], Position = i });
-        var items = await playlists.GetItemsAsync(pl);
-        await playlists.ReorderItemsAsync(pl, [items[2].Id, items[0].Id, items[1].Id]);
+        // Como la pestaña Playlist: elegir la lista y llevar la última pista al comienzo.
+        var vm = new PlaylistViewModel(playlists, files);
+        await vm.LoadAsync();
+        vm.SelectedPlaylist = vm.Playlists.Single(p => p.Id == pl);
+        Assert.True(SpinWait.SpinUntil(() => vm.Tracks.Count == 3, 5000));
+        vm.ReorderTracks(2, 0);
 
-        Assert.Equal(["tres", "uno", "dos"], (await playlists.GetItemsAsync(pl)).Select(i => i.AudioFile!.Title));
+        string[] order = [];
+        Assert.True(SpinWait.SpinUntil(() =>
+            (order = playlists.GetItemsAsync(pl).Result.Select(i => i.AudioFile!.Title!).ToArray())[0] == "tres", 5000));
+        Assert.Equal(["tres", "uno", "dos"], order);
         Assert.Contains(await playlists.GetAllAsync(), p => p.Id == pl && p.Name == "Mañana");
     }
 
