@@ -326,8 +326,8 @@ CREATE INDEX IF NOT EXISTS idx_bitacora_fechaprog  ON PautaBitacora(FechaHoraPro
         using var migrate = conn.CreateCommand();
         // Rebuilds the table instead of adding columns. The old table is renamed, the new layout
         // is created, and Id, ProgramId, Slot, FilePath and Name are copied, so existing row Ids
-        // and program links survive; then the old copy is dropped. Copied rows get '' for Artist
-        // and Format and 0 for DurationMs from the column defaults.
+        // and program links survive; then the old copy is dropped. Copied rows get '' for FileName,
+        // Artist, Album, Genre, Year and Format and 0 for DurationMs from the column defaults.
         migrate.CommandText = @"
             ALTER TABLE ShotItems RENAME TO ShotItems_old;
 
@@ -336,8 +336,12 @@ CREATE INDEX IF NOT EXISTS idx_bitacora_fechaprog  ON PautaBitacora(FechaHoraPro
                 ProgramId  INTEGER NOT NULL,
                 Slot       INTEGER NOT NULL DEFAULT 0,
                 FilePath   TEXT    NOT NULL DEFAULT '',
+                FileName   TEXT    NOT NULL DEFAULT '',
                 Name       TEXT    NOT NULL DEFAULT '',
                 Artist     TEXT    NOT NULL DEFAULT '',
+                Album      TEXT    NOT NULL DEFAULT '',
+                Genre      TEXT    NOT NULL DEFAULT '',
+                Year       TEXT    NOT NULL DEFAULT '',
                 Format     TEXT    NOT NULL DEFAULT '',
                 DurationMs INTEGER NOT NULL DEFAULT 0,
                 FOREIGN KEY (ProgramId) REFERENCES ShotPrograms(Id) ON DELETE CASCADE

@@ -1,4 +1,6 @@
+using System.Reflection;
 using EvreRia.Data;
+using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace EvreRia.Tests;
@@ -23,5 +25,44 @@ public class DatabaseStartTests
         Assert.Contains("ScheduledEventBitacora", TestEnvironment.Tables(main.OpenConnection()));
         Assert.Contains("Operators", TestEnvironment.Tables(security.OpenConnection()));
         Assert.Contains("AuditLog", TestEnvironment.Tables(audit.OpenConnection()));
+    }
+
+    [Fact]
+    public void Migracion_ShotItemsSinArtist_QuedaConLasColumnasDelEsquemaActual()
+    {
+        // Un archivo anterior: ShotItems sin Artist. Migrate_ShotItemsArtistFormat rehace la tabla.
+        var old = new SqliteConnection("Data Source=:memory:");
+        old.Open();
+        using (var cmd = old.CreateCommand())
+        {
+            cmd.CommandText = "CREATE TABLE ShotPrograms(Id INTEGER PRIMARY KEY);"
+                            + "CREATE TABLE ShotItems(Id INTEGER PRIMARY KEY, ProgramId INTEGER, Slot INTEGER, FilePath TEXT, Name TEXT);"
+                            + "INSERT INTO ShotPrograms VALUES (1); INSERT INTO ShotItems VALUES (1, 1, 2, '/s/id.wav', 'ID');";
+            cmd.ExecuteNonQuery();
+        }
+        typeof(DatabaseContext).GetMethod("Migrate_ShotItemsArtistFormat", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [old]);
+
+        TestEnvironment.UseTempAppData();
+        var main = new DatabaseContext();
+        main.Initialize();
+        using (var read = old.CreateCommand())
+        {
+            read.CommandText = "SELECT Name FROM ShotItems WHERE Slot = 2";
+            Assert.Equal("ID", read.ExecuteScalar());
+        }
+        Assert.Equal(Columns(main.OpenConnection()), Columns(old));
+    }
+
+    private static List<string> Columns(SqliteConnection conn)
+    {
+        using (conn)
+        {
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "PRAGMA table_info(ShotItems)";
+            using var r = cmd.ExecuteReader();
+            var names = new List<string>();
+            while (r.Read()) names.Add(r.GetString(1));
+            return names;
+        }
     }
 }

@@ -20,15 +20,15 @@ public class CommercialRepository
         var list = new List<CommercialSpot>();
         await using var conn = _db.OpenConnection();
         await using var cmd  = conn.CreateCommand();
-        // The dates are compared as text against SQLite's UTC date('now'), so this only works for
-        // yyyy-MM-dd strings; a NULL bound leaves that side of the range open.
+        // The dates are compared as text against the station's local date('now','localtime'), so
+        // this only works for yyyy-MM-dd strings; a NULL bound leaves that side of the range open.
         cmd.CommandText = @"
             SELECT cs.*, af.FilePath, af.FileName, af.Duration, af.Title, af.Artist
             FROM CommercialSpots cs
             JOIN AudioFiles af ON af.Id = cs.AudioFileId
             WHERE cs.IsActive=1
-              AND (cs.StartDate IS NULL OR cs.StartDate <= date('now'))
-              AND (cs.EndDate   IS NULL OR cs.EndDate   >= date('now'))
+              AND (cs.StartDate IS NULL OR cs.StartDate <= date('now','localtime'))
+              AND (cs.EndDate   IS NULL OR cs.EndDate   >= date('now','localtime'))
             ORDER BY cs.Id";
         await using var r = await cmd.ExecuteReaderAsync();
         // A NULL TimesPerDay becomes 1, and IsActive is fixed at 1 because the WHERE clause
