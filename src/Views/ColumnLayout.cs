@@ -196,8 +196,12 @@ public static class ColumnLayout
                     // the menu cannot stand in as the last visible one.
                     var visibleCount = grid.Columns.Count(c => c.Visibility == Visibility.Visible
                         && !string.IsNullOrWhiteSpace(c.Header?.ToString()) && c.CanUserReorder);
+                    // The checkable item has already unchecked itself, so its mark is put back.
                     if (visibleCount <= 1)
+                    {
+                        item.IsChecked = true;
                         return;
+                    }
                     captured.Visibility = Visibility.Collapsed;
                 }
                 else

@@ -129,14 +129,15 @@ public partial class PlayerWindow : System.Windows.Controls.UserControl
             if (from < 0) return;
 
             // ObservableCollection.Move takes the final index of the item, so a drop with no row
-            // target moves the entry to the last slot.
-            int target = insertAt < 0 ? Vm.Playlist.Count - 1 : insertAt;
+            // target moves the entry to the last slot. insertAt counts the entry itself, so a move
+            // down lands one before it: the lower half of the last row gives Count - 1.
+            int target = insertAt < 0 ? Vm.Playlist.Count - 1 : insertAt > from ? insertAt - 1 : insertAt;
+            // Drop bubbles from the grid to the UserControl, and marking it handled keeps OnDrop
+            // from running HandleDrop a second time, also when the entry stays where it was.
+            e.Handled = true;
             if (from == target) return;
 
             Vm.Playlist.Move(from, target);
-            // Drop bubbles from the grid to the UserControl, and marking it handled keeps OnDrop
-            // from running HandleDrop a second time.
-            e.Handled = true;
             return;
         }
 
@@ -257,13 +258,13 @@ public partial class PlayerWindow : System.Windows.Controls.UserControl
         // Preview handler, so the press is recorded before the grid's own mouse handling runs.
         _dragStart = e.GetPosition(null);
         _isDragging = false;
-        // Use the DataGrid selection instead of DataGridRow.DataContext.
-        _draggedEntry = LvPlaylist.SelectedItem as PlaylistEntry;
+        // The row under the press: the grid updates its selection only after this handler.
+        _draggedEntry = FindAncestor<DataGridRow>(e.OriginalSource as DependencyObject)?.Item as PlaylistEntry;
     }
 
     private void OnPlaylistMouseMove(object sender, MouseEventArgs e)
     {
-        // No drag starts when nothing was selected at press time.
+        // No drag starts when the press was not on a row.
         if (e.LeftButton != MouseButtonState.Pressed || _isDragging || _draggedEntry == null)
             return;
 

@@ -128,10 +128,12 @@ DependencyProperty.Register(
 
         /// <summary>
         /// Shared callback for every property that changes the look; InvalidateVisual schedules a
-        /// new OnRender pass instead of drawing at once.
+        /// new OnRender pass, with fresh pens, instead of drawing at once.
         /// </summary>
         private static void OnVisualPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
+            // The cached pens bake in colours and thickness, so they are rebuilt on the next render.
+            ((KnobControlNP)d).InvalidatePens();
             ((KnobControlNP)d).InvalidateVisual();
         }
         /// <summary>
@@ -286,12 +288,12 @@ DependencyProperty.Register(
         }
         /// <summary>
         /// Setting Width to Height makes the control square, which drawing relies on since radii
-        /// come from ActualWidth while the center uses both dimensions; the ratio and pens are then
-        /// refreshed for the new size.
+        /// come from ActualWidth while the center uses both dimensions; without a Height, the
+        /// height follows the width instead. The ratio and pens are then refreshed for the new size.
         /// </summary>
         private void OnSizeChanged(object sender, SizeChangedEventArgs e)
         {
-            Width = Height;
+            if (double.IsNaN(Height)) Height = ActualWidth; else Width = Height;
             UpdateDrawRatio();
             InvalidatePens();
         }
@@ -303,8 +305,10 @@ DependencyProperty.Register(
 
         private void OnLostFocus(object sender, RoutedEventArgs e)
         {
-            // Losing focus also ends a drag so a later move cannot keep turning the knob.
+            // Losing focus also ends a drag so a later move cannot keep turning the knob, and gives
+            // back the mouse capture and cursor the drag took.
             _isFocused = false;
+            if (_isKnobRotating) { ReleaseMouseCapture(); Cursor = Cursors.Arrow; }
             _isKnobRotating = false;
             InvalidateVisual();
         }

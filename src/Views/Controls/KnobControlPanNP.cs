@@ -246,13 +246,21 @@ namespace EvreRia.Views.Controls
         {
             Focusable = true;
             GotFocus  += (_, _) => { _isFocused = true;  InvalidateVisual(); };
-            // Losing focus also clears the drag flag, which stops any drag in progress.
-            LostFocus += (_, _) => { _isFocused = false; _isDragging = false; InvalidateVisual(); };
+            // Losing focus also clears the drag flag, which stops any drag in progress, and gives
+            // back the mouse capture and cursor the drag took.
+            LostFocus += (_, _) =>
+            {
+                _isFocused = false;
+                if (_isDragging) { ReleaseMouseCapture(); Cursor = Cursors.Arrow; }
+                _isDragging = false;
+                InvalidateVisual();
+            };
             SizeChanged += (_, _) =>
             {
-                // The width follows the height so the circle fits. The pens are dropped because
-                // the pointer pen's width depends on ActualWidth.
-                Width = Height; // keep square
+                // The width follows the height so the circle fits, or the height the width when no
+                // Height is set. The pens are dropped because the pointer pen's width depends on
+                // ActualWidth.
+                if (double.IsNaN(Height)) Height = ActualWidth; else Width = Height; // keep square
                 InvalidatePens();
                 InvalidateVisual();
             };

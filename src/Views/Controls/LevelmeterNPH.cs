@@ -156,7 +156,10 @@ namespace EvreRia.Views.Controls
             // thread and take turns with OnRender on the held-peak fields.
             _decayTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50.0) };
             _decayTimer.Tick += OnDecayTick;
-            _decayTimer.Start();
+            // Ticks only while the meter is in a window; a stopped timer is no longer held by the
+            // dispatcher, so a closed view lets the meter go.
+            Loaded += (_, _) => _decayTimer.Start();
+            Unloaded += (_, _) => _decayTimer.Stop();
         }
 
         private void OnDecayTick(object? sender, EventArgs e)

@@ -31,17 +31,22 @@ public partial class MixerPanel : UserControl
 
     private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
     {
+        // The replaced view model no longer drives this panel.
+        if (e.OldValue is MixerViewModel old)
+            old.PropertyChanged -= OnViewModelPropertyChanged;
         if (e.NewValue is MixerViewModel vm)
         {
-            vm.PropertyChanged += (_, pe) =>
-            {
-                if (pe.PropertyName == nameof(MixerViewModel.IsExpanded))
-                    ApplyExpanded(vm.IsExpanded);
-            };
+            vm.PropertyChanged += OnViewModelPropertyChanged;
             // Applies the current state at once, since no PropertyChanged is raised for a value
             // that is already set.
             ApplyExpanded(vm.IsExpanded);
         }
+    }
+
+    private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs pe)
+    {
+        if (pe.PropertyName == nameof(MixerViewModel.IsExpanded))
+            ApplyExpanded(((MixerViewModel)sender!).IsExpanded);
     }
 
     private void OnTabClick(object sender, RoutedEventArgs e)
