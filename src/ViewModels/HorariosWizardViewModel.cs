@@ -181,8 +181,9 @@ public partial class HorariosWizardViewModel : ObservableObject
         // equivalents such as "8:00" against "08:00".
         if (string.IsNullOrEmpty(raw) || PreviewHours.Contains(raw)) return;
 
-        // Intentar parsear en cualquier formato: "H:mm", "HH:mm", "M:mm"
-        if (!TimeSpan.TryParse(raw, out var ts)) return;
+        // Intentar parsear en cualquier formato: "H:mm", "HH:mm", "M:mm"; un número solo es la
+        // hora en punto ("9" → 09:00), no una cantidad de días.
+        if (!TimeSpan.TryParse(raw.Contains(':') ? raw : raw + ":00", out var ts)) return;
 
         // Normalizar a HH:mm con padding de 2 dígitos
         var formatted = $"{(int)ts.TotalHours:D2}:{ts.Minutes:D2}";
@@ -312,8 +313,9 @@ public partial class HorariosWizardViewModel : ObservableObject
     private List<string> BuildHourList()
     {
         var list = new List<string>();
-        // An unparseable start hour yields no hours at all.
-        if (!TimeSpan.TryParse(StartHourText, out var start)) return list;
+        // An unparseable start hour yields no hours at all. A bare number is a whole hour, as in
+        // AddHourToPreview.
+        if (!TimeSpan.TryParse(StartHourText.Contains(':') ? StartHourText : StartHourText + ":00", out var start)) return list;
 
         for (int i = 0; i < SlotCount; i++)
         {
@@ -374,5 +376,10 @@ public partial class HorariosWizardViewModel : ObservableObject
     /// <summary>
     /// IsModeRotacion is computed from IsModeBloque, so its bindings are notified here.
     /// </summary>
-    partial void OnIsModeBloqueChanged(bool value)   => OnPropertyChanged(nameof(IsModeRotacion));
+    partial void OnIsModeBloqueChanged(bool value)
+    {
+        OnPropertyChanged(nameof(IsModeRotacion));
+        // The slot total depends on the mode, so the stats are recomputed.
+        RefreshStats();
+    }
 }

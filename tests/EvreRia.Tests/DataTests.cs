@@ -226,6 +226,11 @@ public class DataTests
             foreach (var h in (await repo.GetHorasAsync(f.Id)).OrderBy(h => h.Hora))
                 slots.Add($"{f.Fecha} {h.Hora} " + string.Join(",", (await repo.GetAudiosAsync(h.Id)).Select(a => a.Title)));
         Assert.Equal(new[] { "2040-03-10 08:00 A", "2040-03-10 08:30 B", "2040-03-11 08:00 C", "2040-03-11 08:30 A" }, slots);
+
+        // Una hora escrita sin minutos es la hora en punto.
+        wizard.NewManualHour = "9";
+        wizard.AddHourToPreview();
+        Assert.Equal(["08:00", "08:30", "09:00"], wizard.PreviewHours);
     }
 
     [Fact]
