@@ -183,6 +183,9 @@ public partial class PlaylistViewModel : ObservableObject
         foreach (var item in list)
             Tracks.Add(item);
         NotifyStats();
+        // The new order is saved as ReorderTracks does.
+        if (SelectedPlaylist is not null)
+            _ = _repo.ReorderItemsAsync(SelectedPlaylist.Id, Tracks.Select(t => t.Id).Where(id => id != 0).ToList());
         StatusText = "Lista revuelta";
     }
 
@@ -217,6 +220,10 @@ public partial class PlaylistViewModel : ObservableObject
     [RelayCommand]
     public void ClearTracks()
     {
+        // As in RemoveTrack, stored items are deleted without awaiting, so a reload keeps the
+        // list empty.
+        foreach (var item in Tracks.Where(t => t.Id != 0))
+            _ = _repo.DeleteItemAsync(item.Id);
         Tracks.Clear();
         NotifyStats();
         StatusText = "Lista vaciada";

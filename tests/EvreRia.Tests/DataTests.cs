@@ -133,6 +133,10 @@ public class DataTests
             (order = playlists.GetItemsAsync(pl).Result.Select(i => i.AudioFile!.Title!).ToArray())[0] == "tres", 5000));
         Assert.Equal(["tres", "uno", "dos"], order);
         Assert.Contains(await playlists.GetAllAsync(), p => p.Id == pl && p.Name == "Mañana");
+
+        // Vaciar la lista la deja vacía también al volver a leerla.
+        vm.ClearTracks();
+        Assert.True(SpinWait.SpinUntil(() => playlists.GetItemsAsync(pl).Result.Count == 0, 5000));
     }
 
     [Fact]
