@@ -209,13 +209,15 @@ public partial class ScheduleViewModel : ObservableObject, IDisposable
         pautas.AllBlocksFinished += OnPautasBlocksFinished;
         pautas.AboutToInterruptPlayer += OnAboutToInterruptPlayer;
         pautas.YieldedForSchedule += OnPautasYieldedForSchedule;
-        pautas.PropertyChanged += (_, e) =>
-        {
-            // The Pause command is enabled only while the queue has items, so its state is
-            // refreshed whenever HasItems changes.
-            if (e.PropertyName == nameof(PautasPlayerViewModel.HasItems))
-                PauseCommand.NotifyCanExecuteChanged();
-        };
+        pautas.PropertyChanged += OnPautasPropertyChanged;
+    }
+
+    private void OnPautasPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        // The Pause command is enabled only while the queue has items, so its state is
+        // refreshed whenever HasItems changes.
+        if (e.PropertyName == nameof(PautasPlayerViewModel.HasItems))
+            PauseCommand.NotifyCanExecuteChanged();
     }
 
     // Avisa al Reloj del programa al aire (null al terminar).
@@ -335,7 +337,9 @@ public partial class ScheduleViewModel : ObservableObject, IDisposable
         // (_activeEvent/_starting) impide un doble arranque.
         foreach (ScheduleEventRow row in TodayEvents)
         {
-            if (row.IsOnAir || row.IsDone) continue;
+            // A reload labels a row on air by its times alone, so the label does not tell whether
+            // the event was started; the occurrences already started are kept apart for that.
+            if (row.IsDone || _startedOccurrences.Contains((row.Event.Id, row.Event.StartDateTime))) continue;
             // Example: with a start at 14:00:00, a tick at 14:00:25 gives diff 25 and starts the
             // event; a first tick at 14:00:35 gives 35, and this check skips the event.
             double diff = (now - row.Event.StartDateTime).TotalSeconds;
@@ -370,6 +374,7 @@ public partial class ScheduleViewModel : ObservableObject, IDisposable
             // already see an event on air.
             _activeEvent = row;
             _activeProgram = program;
+            _startedOccurrences.Add((row.Event.Id, row.Event.StartDateTime));
             row.IsOnAir = true;
             row.IsDone = false;
             row.StatusLabel = "🔴 Al aire";
@@ -396,8 +401,11 @@ public partial class ScheduleViewModel : ObservableObject, IDisposable
         catch (Exception ex)
         {
             StatusText = "Error al iniciar '" + row.ProgramName + "': " + ex.Message;
-            _activeEvent = null;
-            _activeProgram = null;
+            // Undoes whatever the start got to: player interrupted, Pautas in program mode, title
+            // timer, file in the mixer, the Reloj notice and the row on air.
+            AbortActiveProgram();
+            _notifyRelojProgram?.Invoke(null);
+            row.StatusLabel = "❌ Error";
         }
         finally
         {
@@ -617,6 +625,12 @@ public partial class ScheduleViewModel : ObservableObject, IDisposable
     private bool _starting;
 
     /// <summary>
+    /// Occurrences (event Id and start) started in this session, so the clock tick does not start
+    /// again one that was stopped or finished inside its start window.
+    /// </summary>
+    private readonly HashSet<(int, DateTime)> _startedOccurrences = [];
+
+    /// <summary>
     /// Event queued in "wait for end" mode; it starts when the player's track ends, a Pautas run
     /// ends, or the program on air finishes.
     /// </summary>
@@ -756,6 +770,9 @@ public partial class ScheduleViewModel : ObservableObject, IDisposable
         {
             _inPautasBreak = true;
             _pautasBreakIsSegmentBoundary = false;
+            // As at a marker: with the break already flagged, OnAboutToInterruptPlayer leaves the
+            // chain alone, so it is taken out here and re-added when the queue finishes.
+            if (_activeChain != null) _scheduleMixer.RemoveSource(_activeChain);
         }
         _pautas?.PlayCommand.Execute(null);
     }
@@ -989,6 +1006,7 @@ public partial class ScheduleViewModel : ObservableObject, IDisposable
             _pautas.AllBlocksFinished -= OnPautasBlocksFinished;
             _pautas.AboutToInterruptPlayer -= OnAboutToInterruptPlayer;
             _pautas.YieldedForSchedule -= OnPautasYieldedForSchedule;
+            _pautas.PropertyChanged -= OnPautasPropertyChanged;
         }
         GC.SuppressFinalize(this);
     }
