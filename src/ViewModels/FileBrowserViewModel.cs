@@ -169,6 +169,9 @@ public partial class FileBrowserViewModel : ObservableObject
         // 2. Sincronizar con el disco (mueve el trabajo I/O a un hilo de fondo)
         //    Se omite si la fecha de modificación de la carpeta no cambió
         bool changed = await Task.Run(() => SyncFolderAsync(folder, forceCheck: false));
+        // Si mientras tanto se eligió otra carpeta, la lista ya es de ella y su propia selección
+        // sigue desde aquí.
+        if (!folder.Equals(SelectedPath, StringComparison.OrdinalIgnoreCase)) return;
 
         // 3. Recargar si hubo cambios
         if (changed)
@@ -238,7 +241,7 @@ public partial class FileBrowserViewModel : ObservableObject
     /// Maps a folder path, compared case-insensitively, to its UTC last-write time at the last
     /// sync.
     /// </summary>
-    private readonly Dictionary<string, DateTime> _folderWriteCache = new(StringComparer.OrdinalIgnoreCase);
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, DateTime> _folderWriteCache = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Runs synchronously and blocks on each repository task; callers run it inside Task.Run so
@@ -476,8 +479,11 @@ public partial class FileBrowserViewModel : ObservableObject
         }
 
         // Guardar estado antes de la primera búsqueda
-        _nodeBeforeSearch = SelectedNode;
-        _fileBeforeSearch = SelectedFile;
+        if (_nodeBeforeSearch is null)
+        {
+            _nodeBeforeSearch = SelectedNode;
+            _fileBeforeSearch = SelectedFile;
+        }
 
         // Quitar la selección del nodo mientras se muestran resultados
         if (SelectedNode is not null)
@@ -520,7 +526,7 @@ public partial class FileBrowserViewModel : ObservableObject
         IsIndexing = false;
         // Removing the cached time forces the next selection of this folder to resync with the
         // disk.
-        _folderWriteCache.Remove(path);
+        _folderWriteCache.TryRemove(path, out _);
 
         // Recargar la carpeta actual
         if (SelectedNode is not null)
