@@ -241,6 +241,7 @@ namespace EvreRia.ViewModels
                 _        => null,
             };
             if (cfg == null) return;
+            cfg.DeviceId = row.SelectedDevice?.DeviceId ?? "";
             cfg.ChannelL = row.ChannelL;
             cfg.ChannelR = row.ChannelR;
             cfg.IsMono   = row.IsMono;
@@ -263,9 +264,10 @@ namespace EvreRia.ViewModels
 
             try
             {
-                var enumerator = new MMDeviceEnumerator();
+                using var enumerator = new MMDeviceEnumerator();
                 foreach (var dev in enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active))
                 {
+                    using var _ = dev;
                     AudioOutputDevices.Add(new AudioDeviceInfo
                     {
                         DeviceId = dev.ID,
@@ -610,6 +612,9 @@ namespace EvreRia.ViewModels
         private static void MoveDirectoryContents(string src, string dst)
         {
             try { Directory.CreateDirectory(dst); } catch { return; }
+            // A file that cannot be moved (already at the destination, or locked) keeps the source
+            // folder, so it is not lost.
+            bool allMoved = true;
             foreach (var file in Directory.EnumerateFiles(src, "*", SearchOption.AllDirectories))
             {
                 try
@@ -619,9 +624,10 @@ namespace EvreRia.ViewModels
                     Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                     File.Move(file, dest, overwrite: false);
                 }
-                catch { }
+                catch { allMoved = false; }
             }
-            try { Directory.Delete(src, recursive: true); } catch { }
+            if (allMoved)
+                try { Directory.Delete(src, recursive: true); } catch { }
         }
 
         private static bool GetStartWithWindows()
