@@ -157,6 +157,9 @@ public partial class ReportsViewModel : ObservableObject
         if (dlg.ShowDialog() != true) return;
 
         var doc = BuildPrintDocument(items);
+        // One column as wide as the page; the automatic width would split each page into narrow
+        // columns and squeeze the table.
+        doc.ColumnWidth = dlg.PrintableAreaWidth;
         var paginator = ((IDocumentPaginatorSource)doc).DocumentPaginator;
         // Setting the page size to the printer's printable area makes the FlowDocument reflow into
         // pages of that size.
