@@ -50,7 +50,7 @@ namespace EvreRia.ViewModels
         private bool _shoutcastV2Enabled;
 
         // ── Conexión ───────────────────────────────────────────────────────────
-        [ObservableProperty] private bool _isConnected;
+        [ObservableProperty, NotifyPropertyChangedFor(nameof(IsStreaming))] private bool _isConnected;
         /// <summary>
         /// Set by a failed Connect or by ReportError, and cleared at the start of Connect and by
         /// Disconnect.
