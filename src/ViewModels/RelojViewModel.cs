@@ -302,20 +302,23 @@ public partial class RelojViewModel : ObservableObject, IDisposable
         // Turning automatic mode on triggers an immediate refresh instead of waiting for the next
         // minute. A change in playing state rebuilds the title so the ad-break label appears or
         // clears.
-        pautas.PropertyChanged += (_, e) =>
-        {
-            if (e.PropertyName == nameof(PautasPlayerViewModel.IsAutomatic))
-            {
-                IsAutomaticoPautas = pautas.IsAutomatic;
-                if (pautas.IsAutomatic) _ = RefreshQueueAndMaybePlayAsync(DateTime.Now);
-                return;
-            }
-            if (e.PropertyName == nameof(PautasPlayerViewModel.IsPlaying))
-            {
-                RecomputeStreamingText();
-            }
-        };
+        pautas.PropertyChanged += OnPautasPropertyChanged;
         IsAutomaticoPautas = pautas.IsAutomatic;
+    }
+
+    private void OnPautasPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (sender is not PautasPlayerViewModel pautas) return;
+        if (e.PropertyName == nameof(PautasPlayerViewModel.IsAutomatic))
+        {
+            IsAutomaticoPautas = pautas.IsAutomatic;
+            if (pautas.IsAutomatic) _ = RefreshQueueAndMaybePlayAsync(DateTime.Now);
+            return;
+        }
+        if (e.PropertyName == nameof(PautasPlayerViewModel.IsPlaying))
+        {
+            RecomputeStreamingText();
+        }
     }
 
     public void SetPlayer(PlayerViewModel player)
@@ -432,14 +435,15 @@ public partial class RelojViewModel : ObservableObject, IDisposable
 
     public void Dispose()
     {
-        // Repeated calls do nothing. The first call stops both timers and detaches the licence and
-        // track-ended handlers.
+        // Repeated calls do nothing. The first call stops both timers and detaches the licence,
+        // track-ended and Pautas handlers.
         if (_disposed) return;
         _disposed = true;
         _timer.Stop();
         _licenseTimer?.Stop();
         if (_license is not null) _license.StateChanged -= OnLicenseStateChanged;
         if (_player is not null) _player.TrackEnded -= OnPlayerTrackEnded;
+        if (_pautas is not null) _pautas.PropertyChanged -= OnPautasPropertyChanged;
         GC.SuppressFinalize(this);
     }
 }
