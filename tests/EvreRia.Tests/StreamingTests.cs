@@ -19,14 +19,15 @@ public class StreamingTests
         MountPoint = mount, Name = "EvreRia prueba", BitRate = 128, SampleRate = 44100
     };
 
-    /// <summary>Empuja segundos de un tono de 440 Hz (amplitud 0,5) en bloques de 0,1 s.</summary>
-    private static void FeedTone(StreamEncoder encoder, double seconds)
+    /// <summary>Empuja segundos de un tono de 440 Hz (amplitud 0,5) en bloques de 0,1 s; con más de
+    /// dos canales, el tono va en los dos primeros y el resto calla.</summary>
+    private static void FeedTone(StreamEncoder encoder, double seconds, int channels = 2)
     {
-        var block = new float[4410 * 2];
+        var block = new float[4410 * channels];
         for (int b = 0; b < seconds * 10; b++)
         {
             for (int i = 0; i < 4410; i++)
-                block[2 * i] = block[2 * i + 1] = 0.5f * MathF.Sin(2 * MathF.PI * 440 * (b * 4410 + i) / 44100f);
+                block[channels * i] = block[channels * i + 1] = 0.5f * MathF.Sin(2 * MathF.PI * 440 * (b * 4410 + i) / 44100f);
             encoder.OnSamplesAvailable(block, block.Length);
             Thread.Sleep(20);
         }
@@ -40,6 +41,16 @@ public class StreamingTests
         Assert.True(encoder.IcecastConnected, encoder.LastError);
         FeedTone(encoder, 3);
         await AssertListenerDecodesTone("/prueba-tono");
+    }
+
+    [Fact]
+    public async Task StreamEncoder_DispositivoDeCuatroCanales_ElOyenteRecibeElTonoEnEstereo()
+    {
+        using var encoder = new StreamEncoder { IcecastConfig = Icecast("/prueba-canales") };
+        encoder.Start(WaveFormat.CreateIeeeFloatWaveFormat(44100, 4), 44100, 2);
+        Assert.True(encoder.IcecastConnected, encoder.LastError);
+        FeedTone(encoder, 3, channels: 4);
+        await AssertListenerDecodesTone("/prueba-canales");
     }
 
     [Fact]

@@ -1,7 +1,7 @@
 /*
  * Turns float PCM pushed in by an audio source into MP3 and sends the bytes to up to three
  * broadcast servers. Start builds a chain from a bounded queue, read through
- * BlockingSampleProvider, with optional resampling and mono/stereo conversion, ending in a
+ * BlockingSampleProvider, with optional resampling and channel conversion, ending in a
  * LameMP3FileWriter that writes into a MemoryStream. It then connects each configured server and
  * starts the worker thread only if at least one accepted. OnSamplesAvailable copies each buffer
  * into the queue. The worker pulls fixed-size blocks through the chain, converts them to 16-bit
@@ -84,15 +84,18 @@ namespace EvreRia.Core.Streaming
                 ? new WdlResamplingSampleProvider(buffered, targetSr)
                 : buffered;
 
-            // Step 2 — convert channels: downmix stereo→mono or upmix mono→stereo
+            // Step 2 — convert channels: downmix stereo→mono, upmix mono→stereo, or map the rest
             if (pipeline.WaveFormat.Channels != targetCh)
             {
-                // Only 2→1 and 1→2 are converted; any other mismatch leaves the chain at its
-                // current channel count.
+                // 2→1 and 1→2 have their own converters; any other mismatch is mapped channel by
+                // channel, output n taking source channel n modulo the source count, so a 6-channel
+                // device aimed at stereo keeps its first two channels.
                 if (pipeline.WaveFormat.Channels == 2 && targetCh == 1)
                     pipeline = new StereoToMonoSampleProvider(pipeline);
                 else if (pipeline.WaveFormat.Channels == 1 && targetCh == 2)
                     pipeline = new MonoToStereoSampleProvider(pipeline);
+                else
+                    pipeline = new MultiplexingSampleProvider(new[] { pipeline }, targetCh);
             }
 
             _pipeProvider = pipeline;
@@ -158,10 +161,11 @@ namespace EvreRia.Core.Streaming
             // Completing the queue makes the blocked TryTake in BlockingSampleProvider return
             // false once the queue is empty. Read then returns short or zero and WorkerLoop exits.
             try { _pcmQueue?.CompleteAdding(); } catch { }
-            // If the worker has not finished within 2000 ms, Stop carries on regardless.
-            _worker?.Join(2000);
+            // If the worker has not finished within 2000 ms, Stop carries on regardless; the queue
+            // is then left undisposed, since the worker still reads it once its send returns.
+            bool ended = _worker?.Join(2000) ?? true;
             _worker = null;
-            _pcmQueue?.Dispose();
+            if (ended) _pcmQueue?.Dispose();
             _pcmQueue = null;
             _pipeProvider = null;
 
@@ -171,26 +175,33 @@ namespace EvreRia.Core.Streaming
             _shoutcast?.Disconnect();
             _shoutcastV2?.Disconnect();
 
-            _lameWriter?.Dispose();
-            _lameWriter = null;
-            _lameMemory?.Dispose();
-            _lameMemory = null;
+            // Under the lock, so a worker still inside a send finishes with them first, and then
+            // finds them null and ends.
+            lock (_lameLock)
+            {
+                _lameWriter?.Dispose();
+                _lameWriter = null;
+                _lameMemory?.Dispose();
+                _lameMemory = null;
+            }
         }
 
         // ── Feed samples from AudioEngine ────────────────────────────────────
 
         public void OnSamplesAvailable(float[] buffer, int count)
         {
-            // Samples are dropped when not streaming or after teardown has cleared the queue.
-            if (!IsStreaming || _pcmQueue == null) return;
+            // Samples are dropped when not streaming or after teardown has cleared the queue. The
+            // field is read once, since Stop may clear it on another thread.
+            var queue = _pcmQueue;
+            if (!IsStreaming || queue == null) return;
             // Only the first count samples are copied into a new array, e.g. a 4096-float buffer
             // with count 1024 queues a 1024-float array, so the caller may reuse its buffer.
             var copy = new float[count];
             System.Array.Copy(buffer, copy, count);
             // TryAdd returns false without waiting when 50 buffers are queued, and throws
-            // InvalidOperationException after CompleteAdding; in both cases this buffer is
-            // dropped.
-            try { _pcmQueue.TryAdd(copy); } catch (InvalidOperationException) { }
+            // InvalidOperationException after CompleteAdding (ObjectDisposedException, a kind of
+            // it, once Stop disposed the queue); in all cases this buffer is dropped.
+            try { queue.TryAdd(copy); } catch (InvalidOperationException) { }
         }
 
         // ── Worker: reads the pipeline provider → LAME → servers ─────────────
@@ -282,7 +293,8 @@ namespace EvreRia.Core.Streaming
         private BlockingCollection<float[]>? _pcmQueue;
         private Thread?         _worker;
         /// <summary>
-        /// Only the worker takes it in this file, around each convert, encode and send step.
+        /// The worker takes it around each convert, encode and send step, and Stop around
+        /// disposing the writer and its stream.
         /// </summary>
         private readonly object _lameLock = new();
         private LameMP3FileWriter? _lameWriter;
