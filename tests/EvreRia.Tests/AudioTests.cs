@@ -25,13 +25,13 @@ public class AudioTests
         public int Read(float[] buffer, int offset, int count) { Array.Fill(buffer, value, offset, count); return count; }
     }
 
-    private static string Tone(string path, double seconds)
+    private static string Tone(string path, double seconds, int rate = Rate)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        using var w = new WaveFileWriter(path, WaveFormat.CreateIeeeFloatWaveFormat(Rate, 2));
-        for (int i = 0; i < (int)(Rate * seconds); i++)
+        using var w = new WaveFileWriter(path, WaveFormat.CreateIeeeFloatWaveFormat(rate, 2));
+        for (int i = 0; i < (int)(rate * seconds); i++)
         {
-            float s = 0.5f * MathF.Sin(2 * MathF.PI * 441 * i / Rate);
+            float s = 0.5f * MathF.Sin(2 * MathF.PI * 441 * i / rate);
             w.WriteSample(s); w.WriteSample(s);
         }
         return path;
@@ -98,6 +98,19 @@ public class AudioTests
     }
 
     [Fact]
+    public void MixerEngine_OtraVozA48kHz_ReemplazaEnElMixerALaConvertida()
+    {
+        var folder = TestEnvironment.UseTempAppData();
+        using var engine = new MixerEngine();
+        // A 48 kHz la voz entra al mixer de 44,1 kHz por el conversor; la segunda debe sacar esa entrada.
+        engine.LoadVoice(Tone(Path.Combine(folder, "voz1-" + Guid.NewGuid().ToString("N") + ".wav"), 0.2, 48000));
+        engine.LoadVoice(Tone(Path.Combine(folder, "voz2-" + Guid.NewGuid().ToString("N") + ".wav"), 0.2, 48000));
+        var mixer = (NAudio.Wave.SampleProviders.MixingSampleProvider)typeof(MixerEngine)
+            .GetField("mixer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(engine)!;
+        Assert.Single(mixer.MixerInputs);
+    }
+
+    [Fact]
     public void PresetDelBus_ConLimitador_TopeaLaSalida_YElFadeBajaANada()
     {
         var settings = Settings();
@@ -120,6 +133,11 @@ public class AudioTests
         Assert.Equal(0.5f, fading[0], 3);
         Assert.Equal(0.25f, fading[fading.Length / 2], 2);
         Assert.All(ReadBlock(chain.Output!), s => Assert.Equal(0f, s, 3));
+
+        // Ducking pedido antes de armar la cadena: el procesador nuevo baja igual al nivel (sin fundido).
+        var duck = new EvreRia.Core.DSP.Effects.DuckingEffect { FadeSeconds = 0 };
+        duck.StartDucking();
+        Assert.All(ReadBlock(duck.Process(new Constant(0.5f))), s => Assert.Equal(0.5f * duck.DuckLevel, s, 3));
     }
 
     [Fact]

@@ -20,6 +20,8 @@ public class MixerEngine : IDisposable
     private readonly MixingSampleProvider mixer;
     private readonly WaveFormat mixerFormat;
     private bool isVoiceDucked;
+    // What AddToMixer gave the mixer, the converted provider when the voice needed conversion.
+    private ISampleProvider? voiceInput;
 
     private float duckLevel = 0.15f;
     private float duckFadeSeconds = 0.3f;
@@ -124,8 +126,8 @@ public class MixerEngine : IDisposable
         }
         // The mixer needs every input in its own format, so the output is resampled and
         // channel-adapted to 44.1 kHz stereo first.
-        ISampleProvider sampleProvider = WaveFormatConverter.ConvertTo(player.Output, mixerFormat) ?? player.Output;
-        mixer.AddMixerInput(sampleProvider);
+        voiceInput = WaveFormatConverter.ConvertTo(player.Output, mixerFormat) ?? player.Output;
+        mixer.AddMixerInput(voiceInput);
     }
 
     private void FadeOutAndRemove(DeckPlayer player)
@@ -134,16 +136,19 @@ public class MixerEngine : IDisposable
         {
             return;
         }
-        // The mixer is asked to remove the player's current Output; Unload then disposes the file
-        // reader.
-        mixer.RemoveMixerInput(player.Output);
+        // The mixer is asked to remove the input added for the player's current Output; Unload
+        // then disposes the file reader.
+        mixer.RemoveMixerInput(voiceInput ?? player.Output);
         player.Unload();
     }
 
     public void Dispose()
     {
         if (settingsService != null)
+        {
+            settingsService.AllAudioDevicesChanged -= OnAllAudioDevicesChanged;
             settingsService.DspPresetChanged -= OnPresetChanged;
+        }
         // Disposing the deck cancels its polling task and closes the file.
         VoicePlayer.Dispose();
         GC.SuppressFinalize(this);

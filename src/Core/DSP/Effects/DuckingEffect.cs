@@ -2,7 +2,8 @@
  * Creates a DuckingProcessor on each Process call and keeps only the latest one, so StartDucking
  * and StopDucking steer whichever pipeline was built most recently. DuckLevel and FadeSeconds are
  * copied into the processor when it is created, so later changes need a new Process call. Before
- * any Process call the two methods only set IsDucking.
+ * any Process call the two methods only set IsDucking, and a processor created while IsDucking is
+ * true starts its fade down to DuckLevel at once.
  */
 using App2;
 using NAudio.Wave;
@@ -33,6 +34,7 @@ public class DuckingEffect : IDspEffect
     public ISampleProvider Process(ISampleProvider input)
     {
         _processor = new DuckingProcessor(input, DuckLevel, FadeSeconds);
+        if (IsDucking) _processor.SetDucking(true);
         return _processor;
     }
 
