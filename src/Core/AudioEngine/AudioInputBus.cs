@@ -20,8 +20,8 @@ namespace EvreRia.Core.AudioEngine
     public sealed class AudioInputBus : IDisposable
     {
         /// <summary>
-        /// Created in Start, then disposed and nulled either by the RecordingStopped handler or by
-        /// Dispose.
+        /// Created in Start, then disposed and nulled by the RecordingStopped handler, by a failed
+        /// Start or by Dispose.
         /// </summary>
         private WasapiCapture? _capture;
         /// <summary>
@@ -68,9 +68,9 @@ namespace EvreRia.Core.AudioEngine
             // devices.
             if (_isActive) return;
 
-            var enumerator = new MMDeviceEnumerator();
+            using var enumerator = new MMDeviceEnumerator();
             // A null or empty id selects the default multimedia capture endpoint.
-            MMDevice captureDevice = string.IsNullOrEmpty(captureDeviceId) 
+            using MMDevice captureDevice = string.IsNullOrEmpty(captureDeviceId) 
                 ? enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia)
                 : enumerator.GetDevice(captureDeviceId);
 
@@ -81,62 +81,75 @@ namespace EvreRia.Core.AudioEngine
             _capture.DataAvailable += OnDataAvailable;
             _capture.RecordingStopped += OnRecordingStopped;
 
-            // Output 1 (Cue/Monitoreo)
-            if (!string.IsNullOrEmpty(cueDeviceId))
+            try
             {
-                // Dropping overflow instead of throwing keeps the capture callback working if the
-                // cue device stops pulling or falls behind.
-                _micBuffer = new BufferedWaveProvider(sourceFormat) { DiscardOnBufferOverflow = true };
-                var micSample = _micBuffer.ToSampleProvider();
-                
-                // Mono captures are widened to stereo so the EQ and the output see two channels;
-                // other channel counts pass through unchanged.
-                if (sourceFormat.Channels == 1)
-                    micSample = micSample.ToStereo();
-
-                // Starts at the stored gain so earlier SetGain calls take effect.
-                _volCueProvider = new VolumeSampleProvider(micSample)
+                // Output 1 (Cue/Monitoreo)
+                if (!string.IsNullOrEmpty(cueDeviceId))
                 {
-                    Volume = _micGain
-                };
-                // EQ gains begin at 0 dB on every Start, so SetEq calls made before Start are not
-                // carried over.
-                _cueMic = new ChannelEqProvider(_volCueProvider);
-                _outputDevice1 = WasapiHelper.CreateOutput(cueDeviceId, 200);
-                _outputDevice1.Init(_cueMic);
-                _outputDevice1.Volume = cueVolume;
-                _outputDevice1.Play();
-            }
+                    // Dropping overflow instead of throwing keeps the capture callback working if
+                    // the cue device stops pulling or falls behind.
+                    _micBuffer = new BufferedWaveProvider(sourceFormat) { DiscardOnBufferOverflow = true };
+                    var micSample = _micBuffer.ToSampleProvider();
+                
+                    // Mono captures are widened to stereo so the EQ and the output see two
+                    // channels; other channel counts pass through unchanged.
+                    if (sourceFormat.Channels == 1)
+                        micSample = micSample.ToStereo();
 
-            // Output 2 (Main)
-            if (!string.IsNullOrEmpty(mainDeviceId))
+                    // Starts at the stored gain so earlier SetGain calls take effect.
+                    _volCueProvider = new VolumeSampleProvider(micSample)
+                    {
+                        Volume = _micGain
+                    };
+                    // EQ gains begin at 0 dB on every Start, so SetEq calls made before Start are
+                    // not carried over.
+                    _cueMic = new ChannelEqProvider(_volCueProvider);
+                    _outputDevice1 = WasapiHelper.CreateOutput(cueDeviceId, 200);
+                    _outputDevice1.Init(_cueMic);
+                    _outputDevice1.Volume = cueVolume;
+                    _outputDevice1.Play();
+                }
+
+                // Output 2 (Main)
+                if (!string.IsNullOrEmpty(mainDeviceId))
+                {
+                    _auxBuffer = new BufferedWaveProvider(sourceFormat) { DiscardOnBufferOverflow = true };
+                    var auxSample = _auxBuffer.ToSampleProvider();
+                
+                    if (sourceFormat.Channels == 1)
+                        auxSample = auxSample.ToStereo();
+
+                    _volMainProvider = new VolumeSampleProvider(auxSample)
+                    {
+                        Volume = _micGain
+                    };
+                    _mainMic = new ChannelEqProvider(_volMainProvider);
+                
+                    // The router maps the stereo chain onto mainChL and mainChR within the device's
+                    // full channel count and clamps out-of-range indices.
+                    var router = new PhysicalChannelRouter(
+                        _mainMic, WasapiHelper.GetOutputChannelCount(mainDeviceId!), mainChL, mainChR);
+
+                    _outputDevice2 = WasapiHelper.CreateOutput(mainDeviceId!, 200);
+                    _outputDevice2.Init(router);
+                    _outputDevice2.Volume = mainVolume;
+                    _outputDevice2.Play();
+                }
+
+                // Recording begins only after the outputs are playing, and _isActive is set last,
+                // so an exception above leaves the bus reporting inactive.
+                _capture.StartRecording();
+            }
+            catch
             {
-                _auxBuffer = new BufferedWaveProvider(sourceFormat) { DiscardOnBufferOverflow = true };
-                var auxSample = _auxBuffer.ToSampleProvider();
-                
-                if (sourceFormat.Channels == 1)
-                    auxSample = auxSample.ToStereo();
-
-                _volMainProvider = new VolumeSampleProvider(auxSample)
-                {
-                    Volume = _micGain
-                };
-                _mainMic = new ChannelEqProvider(_volMainProvider);
-                
-                // The router maps the stereo chain onto mainChL and mainChR within the device's
-                // full channel count and clamps out-of-range indices.
-                var router = new PhysicalChannelRouter(
-                    _mainMic, WasapiHelper.GetOutputChannelCount(mainDeviceId!), mainChL, mainChR);
-
-                _outputDevice2 = WasapiHelper.CreateOutput(mainDeviceId!, 200);
-                _outputDevice2.Init(router);
-                _outputDevice2.Volume = mainVolume;
-                _outputDevice2.Play();
+                // A failed Start releases what it had built: Stop needs the bus marked active,
+                // and the capture, never started, raises no RecordingStopped to dispose it.
+                _isActive = true;
+                Stop();
+                _capture?.Dispose();
+                _capture = null;
+                throw;
             }
-
-            // Recording begins only after the outputs are playing, and _isActive is set last, so
-            // an exception above leaves the bus reporting inactive.
-            _capture.StartRecording();
             _isActive = true;
         }
 
@@ -218,8 +231,9 @@ namespace EvreRia.Core.AudioEngine
         {
             // Each enabled buffer gets its own copy of the block so cue and main consume it
             // independently.
-            if (_micBuffer != null) _micBuffer.AddSamples(e.Buffer, 0, e.BytesRecorded);
-            if (_auxBuffer != null) _auxBuffer.AddSamples(e.Buffer, 0, e.BytesRecorded);
+            // Each field is read once, since Stop may null it on another thread.
+            _micBuffer?.AddSamples(e.Buffer, 0, e.BytesRecorded);
+            _auxBuffer?.AddSamples(e.Buffer, 0, e.BytesRecorded);
             
             // Peaks are recomputed for every block, so PeakL and PeakR reflect only the latest
             // block, not a held maximum.
@@ -302,9 +316,11 @@ namespace EvreRia.Core.AudioEngine
         private void OnRecordingStopped(object? sender, StoppedEventArgs e)
         {
             // Also runs when the device stops on its own, so IsActive turns false without a Stop
-            // call.
+            // call. A capture ended by Stop may report after a prompt Start made a new one, so it
+            // disposes only itself and leaves the new capture and the flag alone.
+            (sender as IDisposable)?.Dispose();
+            if (!ReferenceEquals(sender, _capture)) return;
             _isActive = false;
-            _capture?.Dispose();
             _capture = null;
         }
 

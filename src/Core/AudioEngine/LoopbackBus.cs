@@ -38,9 +38,9 @@ public sealed class LoopbackBus : IDisposable
 
         try
         {
-            var enumerator = new MMDeviceEnumerator();
-            var sourceDevice = enumerator.GetDevice(sourceDeviceId);
-            var cueDevice = enumerator.GetDevice(cueDeviceId);
+            using var enumerator = new MMDeviceEnumerator();
+            using var sourceDevice = enumerator.GetDevice(sourceDeviceId);
+            using var cueDevice = enumerator.GetDevice(cueDeviceId);
 
             capture = new WasapiLoopbackCapture(sourceDevice);
             // With overflow discarding on, audio arriving while 200 ms is already queued is
