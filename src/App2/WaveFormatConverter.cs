@@ -21,10 +21,13 @@ namespace App2
 			}
 			if (source.WaveFormat.Channels != targetFormat.Channels)
 			{
-				// Any source with more than one channel is downmixed to mono, and mono becomes
-				// stereo; 48 kHz mono aimed at 44.1 kHz stereo is resampled, then doubled to
-				// stereo.
-				source = ((source.WaveFormat.Channels != 1) ? new StereoToMonoSampleProvider(source) : new MonoToStereoSampleProvider(source));
+				// Stereo aimed at mono is downmixed and mono aimed at stereo doubled; 48 kHz mono
+				// aimed at 44.1 kHz stereo is resampled, then doubled to stereo. Any other count is
+				// mapped channel by channel, output n taking source channel n modulo the source
+				// count, so 5.1 aimed at stereo keeps its front pair.
+				source = ((source.WaveFormat.Channels == 2 && targetFormat.Channels == 1) ? new StereoToMonoSampleProvider(source)
+					: (source.WaveFormat.Channels == 1 && targetFormat.Channels == 2) ? new MonoToStereoSampleProvider(source)
+					: new MultiplexingSampleProvider(new[] { source }, targetFormat.Channels));
 			}
 			return source;
 		}
