@@ -93,7 +93,9 @@ namespace EvreRia.Core.Automation
                 if (!ct.IsCancellationRequested && pathMin != null)
                     await PlayPartAsync(pathMin, isHora: false, ct);
             }
-            catch (OperationCanceledException) { IsRunning = false; return; }
+            // A Start that cancelled this run has already stored its own token source, and its
+            // sequence is the one running now.
+            catch (OperationCanceledException) { if (_cts == null) IsRunning = false; return; }
             catch (Exception) { /* ignore playback errors */ }
 
             // Reached after normal completion or after a swallowed playback error.
@@ -130,12 +132,13 @@ namespace EvreRia.Core.Automation
             finally
             {
                 // Runs on end, cancellation or error, unhooking the event, removing the source and
-                // disposing the reader before the fields are cleared.
+                // disposing the reader before the fields are cleared, unless a newer part has
+                // already replaced them.
                 _mixer.SourceEnded -= onEnded;
                 _mixer.RemoveSource(sp);
                 r.Dispose();
-                if (isHora) { _provider1 = null; _reader1 = null; _vol1 = null; }
-                else { _provider2 = null; _reader2 = null; _vol2 = null; }
+                if (isHora && _reader1 == r) { _provider1 = null; _reader1 = null; _vol1 = null; }
+                else if (!isHora && _reader2 == r) { _provider2 = null; _reader2 = null; _vol2 = null; }
             }
         }
 

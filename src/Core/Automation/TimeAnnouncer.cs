@@ -78,10 +78,13 @@ namespace EvreRia.Core.Automation
             var tcs = new TaskCompletionSource<bool>();
             // Completes on the player's PlaybackEnded event, and TrySetResult ignores any later
             // firings.
-            player.PlaybackEnded += _ => tcs.TrySetResult(true);
+            Action<EvreRia.Core.AudioEngine.DeckPlayer> onEnded = _ => tcs.TrySetResult(true);
+            player.PlaybackEnded += onEnded;
             // Whichever task finishes first ends the wait; the one-minute timeout neither stops
-            // playback nor throws.
+            // playback nor throws. The handler is then removed, so they do not pile up on the
+            // player.
             await Task.WhenAny(tcs.Task, Task.Delay(TimeSpan.FromMinutes(1)));
+            player.PlaybackEnded -= onEnded;
         }
     }
 }
