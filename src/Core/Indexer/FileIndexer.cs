@@ -51,7 +51,9 @@ namespace EvreRia.Core.Indexer
             // A call made while a scan is running returns at once without scanning.
             if (IsIndexing) return;
             IsIndexing = true;
-            // Linking lets either the caller's token or Cancel stop the scan.
+            // Linking lets either the caller's token or Cancel stop the scan. The previous scan's
+            // source is disposed first, releasing its registration on that caller's token.
+            _cts?.Dispose();
             _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
             try
@@ -73,8 +75,10 @@ namespace EvreRia.Core.Indexer
 
                 var currentPaths = new HashSet<string>(files, StringComparer.OrdinalIgnoreCase);
                 // Example: the store holds a.mp3 and b.mp3 and the disk has only a.mp3, so b.mp3
-                // is deleted before any file is read.
-                var missingPaths = existingByPath.Keys.Where(p => !currentPaths.Contains(p)).ToList();
+                // is deleted before any file is read. The stored entries reach into subfolders, so
+                // a scan that is not recursive judges only those directly in the folder.
+                var missingPaths = existingByPath.Keys.Where(p => !currentPaths.Contains(p)
+                    && (recursive || string.Equals(Path.GetDirectoryName(p), Path.TrimEndingDirectorySeparator(folderPath), StringComparison.OrdinalIgnoreCase))).ToList();
                 if (missingPaths.Count > 0)
                     await _repo.DeleteMissingAsync(missingPaths);
 
@@ -95,7 +99,8 @@ namespace EvreRia.Core.Indexer
                     Parallel.ForEach(files, options, filePath =>
                     {
                         // An exception for one file is caught and ignored, so that file is neither
-                        // counted nor reported, and the loop goes on.
+                        // counted nor reported, and the loop goes on; the final report shows it
+                        // missing from the count.
                         try
                         {
                             if (_cts.Token.IsCancellationRequested) return;
@@ -147,13 +152,13 @@ namespace EvreRia.Core.Indexer
                     });
                 }, _cts.Token);
 
-                // Processed is set to total even when some files failed, so the final report shows
-                // 100%.
+                // Processed counts only the files that were skipped or indexed, so files whose read
+                // or write failed leave the final report short of 100%.
                 ReportProgress(new IndexProgress
                 {
                     Total = total,
-                    Processed = total,
-                    Phase = $"Completado: {total} archivos.",
+                    Processed = processed,
+                    Phase = $"Completado: {processed} archivos.",
                     IsComplete = true
                 });
             }

@@ -62,7 +62,9 @@ namespace EvreRia.Core.Indexer
             watcher.Deleted += OnChanged;
             watcher.Changed += OnChanged;
             watcher.Renamed += OnRenamed;
-            watcher.Error += (_, _) => { };
+            // Events lost to a buffer overflow are made up by rescanning the root while it is
+            // still there; a missing folder would make the scan delete its stored files.
+            watcher.Error += (_, _) => { if (Directory.Exists(folderPath)) _ = _indexer.IndexFolderAsync(folderPath, recursive: true); };
 
             _watchers[folderPath] = watcher;
         }

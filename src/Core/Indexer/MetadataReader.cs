@@ -55,10 +55,10 @@ namespace EvreRia.Core.Indexer
                 audio.BitRate     = tagFile.Properties.AudioBitrate;
 
                 audio.Title  = tagFile.Tag.Title?.Trim();
-                // Album artist takes priority over performer. An empty but non-null album artist
-                // still wins, because ?? checks only for null.
-                audio.Artist = tagFile.Tag.FirstAlbumArtist?.Trim()
-                            ?? tagFile.Tag.FirstPerformer?.Trim();
+                // Album artist takes priority over performer, unless it is empty or blank.
+                audio.Artist = string.IsNullOrWhiteSpace(tagFile.Tag.FirstAlbumArtist)
+                            ? tagFile.Tag.FirstPerformer?.Trim()
+                            : tagFile.Tag.FirstAlbumArtist.Trim();
                 audio.Album  = tagFile.Tag.Album?.Trim();
                 audio.Genre  = tagFile.Tag.FirstGenre?.Trim();
                 // A year of 0 is stored as null.
