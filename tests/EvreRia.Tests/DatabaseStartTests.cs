@@ -54,15 +54,5 @@ public class DatabaseStartTests
     }
 
     private static List<string> Columns(SqliteConnection conn)
-    {
-        using (conn)
-        {
-            using var cmd = conn.CreateCommand();
-            cmd.CommandText = "PRAGMA table_info(ShotItems)";
-            using var r = cmd.ExecuteReader();
-            var names = new List<string>();
-            while (r.Read()) names.Add(r.GetString(1));
-            return names;
-        }
-    }
+        => TestEnvironment.Tables(conn, "SELECT name FROM pragma_table_info('ShotItems')");
 }

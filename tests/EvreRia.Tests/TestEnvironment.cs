@@ -25,12 +25,13 @@ public static class TestEnvironment
         }
     }
 
-    public static List<string> Tables(SqliteConnection conn)
+    /// <summary>Los nombres que devuelve la consulta (por omisión, las tablas), cerrando la conexión.</summary>
+    public static List<string> Tables(SqliteConnection conn, string query = "SELECT name FROM sqlite_master WHERE type='table'")
     {
         using (conn)
         {
             using var cmd = conn.CreateCommand();
-            cmd.CommandText = "SELECT name FROM sqlite_master WHERE type='table'";
+            cmd.CommandText = query;
             using var r = cmd.ExecuteReader();
             var names = new List<string>();
             while (r.Read()) names.Add(r.GetString(0));
