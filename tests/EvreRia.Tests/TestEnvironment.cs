@@ -1,4 +1,9 @@
 using Microsoft.Data.Sqlite;
+using Xunit;
+
+// Todas las pruebas comparten la carpeta de datos (y sus bases): dos Initialize a la vez sobre el
+// mismo archivo agregarían la misma columna dos veces, así que las clases no corren en paralelo.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace EvreRia.Tests;
 
