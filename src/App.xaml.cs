@@ -43,7 +43,7 @@ public partial class App : Application
     /// </summary>
     public App()
     {
-        // RIA-03: Sin esto no queda ningún rastro de un cierre inesperado — la app
+        // Sin esto no queda ningún rastro de un cierre inesperado — la app
         // simplemente desaparecía, sin forma de diagnosticarlo. Registramos TODAS
         // las excepciones no controladas (incluso en hilos de fondo y Tasks sin
         // esperar) a un archivo antes de dejar que el proceso termine.
@@ -202,7 +202,7 @@ public partial class App : Application
         var browserVm = _serviceProvider.GetRequiredService<FileBrowserViewModel>();
         browserVm.LoadAllFolders();   // carga RAÍZ + IMPORTACIONES en paralelo
         // Not awaited, so the main window opens without waiting for the cleanup to finish.
-        browserVm.CleanupOrphansAsync(); // RIA-06: limpieza de marcadores huérfanos, en segundo plano
+        browserVm.CleanupOrphansAsync(); // limpieza de marcadores huérfanos, en segundo plano
 
         // MainWindow is a singleton, so this is the same instance for the whole run.
         _serviceProvider.GetRequiredService<Views.MainWindow>().Show();
