@@ -134,13 +134,11 @@ public class DeckPlayer : IDisposable
     /// </summary>
     public void Load(string filePath, double silenceEndMs = 0.0, double silenceStartMs = 0.0, DspChain? dspChain = null)
     {
-        string str;
         Unload();
         FilePath = filePath;
         SilenceEndMs = silenceEndMs;
         SilenceStartMs = silenceStartMs;
-        str = filePath;
-        audioFile = new AudioFileReader(str);
+        audioFile = new AudioFileReader(filePath);
         if (silenceEndMs > 0.0)
         {
             audioFile.CurrentTime = TimeSpan.FromMilliseconds(silenceEndMs);
