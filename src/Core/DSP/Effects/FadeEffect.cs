@@ -44,8 +44,8 @@ namespace App2
         /// unchanged whatever the state.
         /// </summary>
         private double _multiplier = 1.0;
-        private readonly float _fadeInStep;
-        private readonly float _fadeOutStep;
+        private readonly float _fadeInSeconds;
+        private readonly float _fadeOutSeconds;
 
         public WaveFormat WaveFormat => _source.WaveFormat;
 
@@ -54,8 +54,8 @@ namespace App2
             _source = source;
             // These store the fade durations in seconds; the per-sample step is derived from them
             // in the Begin methods.
-            _fadeInStep = fadeInSec;
-            _fadeOutStep = fadeOutSec;
+            _fadeInSeconds = fadeInSec;
+            _fadeOutSeconds = fadeOutSec;
         }
 
         public void BeginFadeIn()
@@ -65,14 +65,14 @@ namespace App2
             // The step counts every interleaved sample; for example, 44100 Hz stereo over 1 s
             // gives 1/88200 per sample. A duration of 0 gives an infinite step, so the gain jumps
             // to 1 after the first sample.
-            _multiplierStep = 1.0 / (_source.WaveFormat.SampleRate * _source.WaveFormat.Channels * _fadeInStep);
+            _multiplierStep = 1.0 / (_source.WaveFormat.SampleRate * _source.WaveFormat.Channels * _fadeInSeconds);
         }
 
         public void BeginFadeOut()
         {
             _state = FadeState.FadingOut;
             _multiplier = 1.0;
-            _multiplierStep = 1.0 / (_source.WaveFormat.SampleRate * _source.WaveFormat.Channels * _fadeOutStep);
+            _multiplierStep = 1.0 / (_source.WaveFormat.SampleRate * _source.WaveFormat.Channels * _fadeOutSeconds);
         }
 
         private double _multiplierStep;
