@@ -28,7 +28,7 @@ namespace EvreRia.Core.AudioEngine
         /// Scratch space for stereo source reads on the multichannel path; it grows when a larger
         /// block is needed and is otherwise reused.
         /// </summary>
-        private float[] _monoBuf = Array.Empty<float>();
+        private float[] _stereoBuf = Array.Empty<float>();
 
         public WaveFormat WaveFormat => _waveFormat;
 
@@ -109,17 +109,17 @@ namespace EvreRia.Core.AudioEngine
             if (frames == 0) { Array.Clear(buffer, offset, count); return count; }
 
             int wanted = frames * 2; // siempre estéreo en la fuente
-            if (_monoBuf.Length < wanted) _monoBuf = new float[wanted];
+            if (_stereoBuf.Length < wanted) _stereoBuf = new float[wanted];
 
             // Source reads are stereo, so halving the sample count gives frames; count 1600 on 4
             // channels asks for 400 frames, that is 800 stereo samples.
-            int read = _source.Read(_monoBuf, 0, wanted) / 2; // frames realmente leídos
+            int read = _source.Read(_stereoBuf, 0, wanted) / 2; // frames realmente leídos
 
             int l = _channelL, r = _channelR;
             for (int f = 0; f < read; f++)
             {
-                float left  = _monoBuf[f * 2];
-                float right = _monoBuf[f * 2 + 1];
+                float left  = _stereoBuf[f * 2];
+                float right = _stereoBuf[f * 2 + 1];
                 int baseIdx = offset + f * _totalChannels;
 
                 if (isMono)
