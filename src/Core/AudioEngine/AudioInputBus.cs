@@ -219,13 +219,13 @@ namespace EvreRia.Core.AudioEngine
             _mainMic?.SetGains(bassDb, midDb, trebleDb);
         }
 
-        private volatile float _levelL;
-        private volatile float _levelR;
+        private volatile float _peakL;
+        private volatile float _peakR;
 
         /// <summary>Pico absoluto del canal izquierdo capturado (0-1).</summary>
-        public float PeakL => System.Threading.Volatile.Read(ref _levelL);
+        public float PeakL => System.Threading.Volatile.Read(ref _peakL);
         /// <summary>Pico absoluto del canal derecho capturado (0-1). En mono = PeakL.</summary>
-        public float PeakR => System.Threading.Volatile.Read(ref _levelR);
+        public float PeakR => System.Threading.Volatile.Read(ref _peakR);
 
         private void OnDataAvailable(object? sender, WaveInEventArgs e)
         {
@@ -309,8 +309,8 @@ namespace EvreRia.Core.AudioEngine
             }
             // Volatile writes let other threads read the peaks through PeakL and PeakR without
             // locking.
-            System.Threading.Volatile.Write(ref _levelL, peakL);
-            System.Threading.Volatile.Write(ref _levelR, peakR);
+            System.Threading.Volatile.Write(ref _peakL, peakL);
+            System.Threading.Volatile.Write(ref _peakR, peakR);
         }
 
         private void OnRecordingStopped(object? sender, StoppedEventArgs e)
