@@ -28,10 +28,10 @@ namespace EvreRia.Core.AudioEngine
         /// Each enabled output gets its own buffer because every Read consumes buffered data, so
         /// two chains sharing one buffer would each get only part of the samples.
         /// </summary>
-        private BufferedWaveProvider? _micBuffer;
-        private BufferedWaveProvider? _auxBuffer;
-        private WasapiOut? _outputDevice1; // Cue
-        private WasapiOut? _outputDevice2; // Main
+        private BufferedWaveProvider? _cueBuffer;
+        private BufferedWaveProvider? _mainBuffer;
+        private WasapiOut? _cueOutput;
+        private WasapiOut? _mainOutput;
         private ChannelEqProvider? _cueMic;
         private ChannelEqProvider? _mainMic;
         private VolumeSampleProvider? _volCueProvider;
@@ -88,38 +88,38 @@ namespace EvreRia.Core.AudioEngine
                 {
                     // Dropping overflow instead of throwing keeps the capture callback working if
                     // the cue device stops pulling or falls behind.
-                    _micBuffer = new BufferedWaveProvider(sourceFormat) { DiscardOnBufferOverflow = true };
-                    var micSample = _micBuffer.ToSampleProvider();
+                    _cueBuffer = new BufferedWaveProvider(sourceFormat) { DiscardOnBufferOverflow = true };
+                    var cueSample = _cueBuffer.ToSampleProvider();
                 
                     // Mono captures are widened to stereo so the EQ and the output see two
                     // channels; other channel counts pass through unchanged.
                     if (sourceFormat.Channels == 1)
-                        micSample = micSample.ToStereo();
+                        cueSample = cueSample.ToStereo();
 
                     // Starts at the stored gain so earlier SetGain calls take effect.
-                    _volCueProvider = new VolumeSampleProvider(micSample)
+                    _volCueProvider = new VolumeSampleProvider(cueSample)
                     {
                         Volume = _micGain
                     };
                     // EQ gains begin at 0 dB on every Start, so SetEq calls made before Start are
                     // not carried over.
                     _cueMic = new ChannelEqProvider(_volCueProvider);
-                    _outputDevice1 = WasapiHelper.CreateOutput(cueDeviceId, 200);
-                    _outputDevice1.Init(_cueMic);
-                    _outputDevice1.Volume = cueVolume;
-                    _outputDevice1.Play();
+                    _cueOutput = WasapiHelper.CreateOutput(cueDeviceId, 200);
+                    _cueOutput.Init(_cueMic);
+                    _cueOutput.Volume = cueVolume;
+                    _cueOutput.Play();
                 }
 
                 // Output 2 (Main)
                 if (!string.IsNullOrEmpty(mainDeviceId))
                 {
-                    _auxBuffer = new BufferedWaveProvider(sourceFormat) { DiscardOnBufferOverflow = true };
-                    var auxSample = _auxBuffer.ToSampleProvider();
+                    _mainBuffer = new BufferedWaveProvider(sourceFormat) { DiscardOnBufferOverflow = true };
+                    var mainSample = _mainBuffer.ToSampleProvider();
                 
                     if (sourceFormat.Channels == 1)
-                        auxSample = auxSample.ToStereo();
+                        mainSample = mainSample.ToStereo();
 
-                    _volMainProvider = new VolumeSampleProvider(auxSample)
+                    _volMainProvider = new VolumeSampleProvider(mainSample)
                     {
                         Volume = _micGain
                     };
@@ -130,10 +130,10 @@ namespace EvreRia.Core.AudioEngine
                     var router = new PhysicalChannelRouter(
                         _mainMic, WasapiHelper.GetOutputChannelCount(mainDeviceId!), mainChL, mainChR);
 
-                    _outputDevice2 = WasapiHelper.CreateOutput(mainDeviceId!, 200);
-                    _outputDevice2.Init(router);
-                    _outputDevice2.Volume = mainVolume;
-                    _outputDevice2.Play();
+                    _mainOutput = WasapiHelper.CreateOutput(mainDeviceId!, 200);
+                    _mainOutput.Init(router);
+                    _mainOutput.Volume = mainVolume;
+                    _mainOutput.Play();
                 }
 
                 // Recording begins only after the outputs are playing, and _isActive is set last,
@@ -164,19 +164,19 @@ namespace EvreRia.Core.AudioEngine
             // get released.
             try { _capture?.StopRecording(); } catch { }
             
-            _outputDevice1?.Stop();
-            _outputDevice1?.Dispose();
-            _outputDevice1 = null;
+            _cueOutput?.Stop();
+            _cueOutput?.Dispose();
+            _cueOutput = null;
             
-            _outputDevice2?.Stop();
-            _outputDevice2?.Dispose();
-            _outputDevice2 = null;
+            _mainOutput?.Stop();
+            _mainOutput?.Dispose();
+            _mainOutput = null;
             
-            _micBuffer?.ClearBuffer();
-            _micBuffer = null;
+            _cueBuffer?.ClearBuffer();
+            _cueBuffer = null;
             
-            _auxBuffer?.ClearBuffer();
-            _auxBuffer = null;
+            _mainBuffer?.ClearBuffer();
+            _mainBuffer = null;
             
             // With the providers dropped, SetGain only stores the value and SetEq does nothing
             // until the next Start.
@@ -190,14 +190,14 @@ namespace EvreRia.Core.AudioEngine
         {
             // Device volume applies after gain and EQ. Before Start or after Stop the value is
             // ignored and not remembered, unlike gain.
-            if (_outputDevice1 != null)
-                _outputDevice1.Volume = volume;
+            if (_cueOutput != null)
+                _cueOutput.Volume = volume;
         }
 
         public void SetMainVolume(float volume)
         {
-            if (_outputDevice2 != null)
-                _outputDevice2.Volume = volume;
+            if (_mainOutput != null)
+                _mainOutput.Volume = volume;
         }
 
         public void SetGain(float gain)
@@ -232,8 +232,8 @@ namespace EvreRia.Core.AudioEngine
             // Each enabled buffer gets its own copy of the block so cue and main consume it
             // independently.
             // Each field is read once, since Stop may null it on another thread.
-            _micBuffer?.AddSamples(e.Buffer, 0, e.BytesRecorded);
-            _auxBuffer?.AddSamples(e.Buffer, 0, e.BytesRecorded);
+            _cueBuffer?.AddSamples(e.Buffer, 0, e.BytesRecorded);
+            _mainBuffer?.AddSamples(e.Buffer, 0, e.BytesRecorded);
             
             // Peaks are recomputed for every block, so PeakL and PeakR reflect only the latest
             // block, not a held maximum.
