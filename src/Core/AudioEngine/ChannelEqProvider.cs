@@ -14,7 +14,7 @@ namespace EvreRia.Core.AudioEngine
 {
     public sealed class ChannelEqProvider : ISampleProvider
     {
-        private enum EqBand2 { Bass, Mid, Treble }
+        private enum Band { Bass, Mid, Treble }
 
         private readonly ISampleProvider _source;
         /// <summary>
@@ -36,9 +36,9 @@ namespace EvreRia.Core.AudioEngine
             _channels = source.WaveFormat.Channels;
             _sampleRate = source.WaveFormat.SampleRate;
             // Filters at 0 dB leave the signal at unity until SetGains is called.
-            _filtersLow = CreateFilters(EqBand2.Bass, 0);
-            _filtersMid = CreateFilters(EqBand2.Mid, 0);
-            _filtersHigh = CreateFilters(EqBand2.Treble, 0);
+            _filtersLow = CreateFilters(Band.Bass, 0);
+            _filtersMid = CreateFilters(Band.Mid, 0);
+            _filtersHigh = CreateFilters(Band.Treble, 0);
         }
         
         public void SetGains(int bassDb, int midDb, int trebleDb)
@@ -48,17 +48,17 @@ namespace EvreRia.Core.AudioEngine
             if (_lowDb != bassDb)
             {
                 _lowDb = bassDb;
-                _filtersLow = CreateFilters(EqBand2.Bass, bassDb);
+                _filtersLow = CreateFilters(Band.Bass, bassDb);
             }
             if (_midDb != midDb)
             {
                 _midDb = midDb;
-                _filtersMid = CreateFilters(EqBand2.Mid, midDb);
+                _filtersMid = CreateFilters(Band.Mid, midDb);
             }
             if (_highDb != trebleDb)
             {
                 _highDb = trebleDb;
-                _filtersHigh = CreateFilters(EqBand2.Treble, trebleDb);
+                _filtersHigh = CreateFilters(Band.Treble, trebleDb);
             }
         }
 
@@ -84,15 +84,15 @@ namespace EvreRia.Core.AudioEngine
             return read;
         }
 
-        private BiQuadFilter[] CreateFilters(EqBand2 band, int db)
+        private BiQuadFilter[] CreateFilters(Band band, int db)
         {
             // Each channel gets its own filter instance with the same parameters; the default arm
             // is unreachable for the three defined bands.
             return Enumerable.Range(0, _channels).Select(_ => band switch
             {
-                EqBand2.Bass => BiQuadFilter.LowShelf(_sampleRate, 200, 0.7f, db),
-                EqBand2.Mid => BiQuadFilter.PeakingEQ(_sampleRate, 1000, 0.7f, db),
-                EqBand2.Treble => BiQuadFilter.HighShelf(_sampleRate, 8000, 0.7f, db),
+                Band.Bass => BiQuadFilter.LowShelf(_sampleRate, 200, 0.7f, db),
+                Band.Mid => BiQuadFilter.PeakingEQ(_sampleRate, 1000, 0.7f, db),
+                Band.Treble => BiQuadFilter.HighShelf(_sampleRate, 8000, 0.7f, db),
                 _ => throw new ArgumentOutOfRangeException()
             }).ToArray();
         }
