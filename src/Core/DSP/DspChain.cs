@@ -154,71 +154,51 @@ public class DspChain
 
         if (preset.Equalizer.IsEnabled)
         {
-            var bands = Equalizer;
-            if (bands != null)
+            // Bands are matched by position up to the shorter list: a three-band preset
+            // updates bands 0 to 2 and leaves the other two unchanged; band frequencies are
+            // not copied.
+            for (int i = 0; i < Math.Min(preset.Equalizer.Bands.Count, Equalizer.Bands.Count); i++)
             {
-                // Bands are matched by position up to the shorter list: a three-band preset
-                // updates bands 0 to 2 and leaves the other two unchanged; band frequencies are
-                // not copied.
-                for (int i = 0; i < Math.Min(preset.Equalizer.Bands.Count, bands.Bands.Count); i++)
-                {
-                    bands.Bands[i].Gain = preset.Equalizer.Bands[i].Gain;
-                    bands.Bands[i].Bandwidth = preset.Equalizer.Bands[i].Bandwidth;
-                }
+                Equalizer.Bands[i].Gain = preset.Equalizer.Bands[i].Gain;
+                Equalizer.Bands[i].Bandwidth = preset.Equalizer.Bands[i].Bandwidth;
             }
         }
 
         Compressor.IsEnabled = preset.Compressor.IsEnabled;
         if (preset.Compressor.IsEnabled)
         {
-            var comp = Compressor;
-            if (comp != null)
-            {
-                comp.ThresholdDb = preset.Compressor.Threshold;
-                comp.Ratio = preset.Compressor.Ratio;
-                comp.AttackMs = preset.Compressor.AttackMs;
-                comp.ReleaseMs = preset.Compressor.ReleaseMs;
-            }
+            Compressor.ThresholdDb = preset.Compressor.Threshold;
+            Compressor.Ratio = preset.Compressor.Ratio;
+            Compressor.AttackMs = preset.Compressor.AttackMs;
+            Compressor.ReleaseMs = preset.Compressor.ReleaseMs;
         }
 
         Limiter.IsEnabled = preset.Limiter.IsEnabled;
         if (preset.Limiter.IsEnabled)
         {
-            var lim = Limiter;
-            if (lim != null)
-            {
-                lim.ThresholdDb = preset.Limiter.Threshold;
-                // The preset's AttackMs is used as the limiter's lookahead.
-                lim.LookaheadMs = preset.Limiter.AttackMs;
-            }
+            Limiter.ThresholdDb = preset.Limiter.Threshold;
+            // The preset's AttackMs is used as the limiter's lookahead.
+            Limiter.LookaheadMs = preset.Limiter.AttackMs;
         }
 
         Agc.IsEnabled = preset.Agc.IsEnabled;
         if (preset.Agc.IsEnabled)
         {
-            var agc = Agc;
-            if (agc != null)
-            {
-                agc.TargetDb = preset.Agc.TargetLevel;
-                // One response time drives both AGC time constants, converted from milliseconds to
-                // seconds: 200 becomes 0.2 s.
-                agc.AttackSec = preset.Agc.ResponseTimeMs / 1000f;
-                agc.ReleaseSec = preset.Agc.ResponseTimeMs / 1000f;
-            }
+            Agc.TargetDb = preset.Agc.TargetLevel;
+            // One response time drives both AGC time constants, converted from milliseconds to
+            // seconds: 200 becomes 0.2 s.
+            Agc.AttackSec = preset.Agc.ResponseTimeMs / 1000f;
+            Agc.ReleaseSec = preset.Agc.ResponseTimeMs / 1000f;
         }
 
         Fade.IsEnabled = preset.Fade.IsEnabled;
         if (preset.Fade.IsEnabled)
         {
-            var fade = Fade;
-            if (fade != null)
-            {
-                // The single duration sets both fade directions, so 1000 ms gives 1 s in and 1 s
-                // out.
-                var s = preset.Fade.FadeDurationMs / 1000f;
-                fade.FadeInSeconds = s;
-                fade.FadeOutSeconds = s;
-            }
+            // The single duration sets both fade directions, so 1000 ms gives 1 s in and 1 s
+            // out.
+            var s = preset.Fade.FadeDurationMs / 1000f;
+            Fade.FadeInSeconds = s;
+            Fade.FadeOutSeconds = s;
         }
 
         RebuildChain();
