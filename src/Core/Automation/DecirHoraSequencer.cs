@@ -119,7 +119,7 @@ namespace EvreRia.Core.Automation
             // cleanup below inline.
             var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             // Matches on the provider returned by AddSource, so other sources ending are ignored.
-            EventHandler<ISampleProvider> onEnded = (s, b) => { if (b == sp) tcs.TrySetResult(true); };
+            EventHandler<ISampleProvider> onEnded = (_, ended) => { if (ended == sp) tcs.TrySetResult(true); };
             _mixer.SourceEnded += onEnded;
             // Cancellation completes the task as canceled, and the await then throws
             // OperationCanceledException, which RunSequenceAsync catches.
