@@ -123,14 +123,14 @@ namespace App2
         private double B0, B1, B2, A1, A2;
         private double X1, X2, Y1, Y2; // History
 
-        public static BiquadFilter Create(int sr, float f0, float Q, float gainDb)
+        public static BiquadFilter Create(int sr, float f0, float bandwidth, float gainDb)
         {
             var s = new BiquadFilter();
-            s.Update(sr, f0, Q, gainDb);
+            s.Update(sr, f0, bandwidth, gainDb);
             return s;
         }
 
-        public void Update(int sr, float f0, float Q, float gainDb)
+        public void Update(int sr, float f0, float bandwidth, float gainDb)
         {
             // A is the square root of the linear amplitude gain; for example, +6 dB gives
             // 10^(6/40) ≈ 1.413.
@@ -138,9 +138,8 @@ namespace App2
             // w0 is the centre frequency in radians per sample; for example, 1000 Hz at 48000 Hz
             // gives about 0.131.
             double w0 = 2 * Math.PI * f0 / sr;
-            // This sinh form is the bandwidth-in-octaves peaking formula, so the Q argument is
-            // taken as a bandwidth.
-            double alpha = Math.Sin(w0) * Math.Sinh(Math.Log(2) / 2 * Q * w0 / Math.Sin(w0));
+            // This sinh form is the bandwidth-in-octaves peaking formula.
+            double alpha = Math.Sin(w0) * Math.Sinh(Math.Log(2) / 2 * bandwidth * w0 / Math.Sin(w0));
 
             double a0 = 1 + alpha / A;
 
