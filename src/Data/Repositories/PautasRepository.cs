@@ -465,7 +465,7 @@ public class PautasRepository
     // Returns the oldest pending block.
     public async Task<PautaBlock?> GetOldestPendingBlockAsync()
     {
-        (int hId, string f, string h)? row = null;
+        (int id, string fecha, string hora)? row = null;
         using (var conn = _db.OpenConnection())
         using (var c = conn.CreateCommand())
         {
@@ -489,12 +489,12 @@ public class PautasRepository
         // Returns null when no hour qualifies, or when its pending audios are gone by the time
         // they are reloaded.
         if (row == null) return null;
-        var aList = await GetPendingAudiosForHoraAsync(row.Value.hId);
+        var aList = await GetPendingAudiosForHoraAsync(row.Value.id);
         if (aList.Count == 0) return null;
         var block = new PautaBlock
         {
-            HoraId     = row.Value.hId,
-            FechaHora  = $"{row.Value.f} {row.Value.h}",
+            HoraId     = row.Value.id,
+            FechaHora  = $"{row.Value.fecha} {row.Value.hora}",
             OrigenCarga = "Automatico"
         };
         foreach (var a in aList) block.Audios.Add(a);
