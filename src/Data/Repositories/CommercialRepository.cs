@@ -66,7 +66,7 @@ public class CommercialRepository
                             SELECT last_insert_rowid();";
         // An Id of 0 becomes NULL so SQLite assigns a new rowid. A nonzero Id makes REPLACE delete
         // the existing row and insert the new one under that same id.
-        cmd.Parameters.AddWithValue("@id",  spot.Id == 0 ? DBNull.Value : (object)spot.Id);
+        cmd.Parameters.AddWithValue("@id",  spot.Id == 0 ? DBNull.Value : spot.Id);
         cmd.Parameters.AddWithValue("@af",  spot.AudioFileId);
         cmd.Parameters.AddWithValue("@cl",  spot.Client    ?? (object)DBNull.Value);
         cmd.Parameters.AddWithValue("@sd",  spot.StartDate ?? (object)DBNull.Value);
