@@ -37,7 +37,7 @@ VALUES (@ts, @cat, @ev, @oid, @oname, @det, @ext)";
                 cmd.ExecuteNonQuery();
             });
 
-        /// <summary>Filtreli sayfa okuma — okuma thread'i.</summary>
+        /// <summary>Lectura filtrada de una página — en un hilo aparte.</summary>
         public async Task<List<AuditLog>> QueryAsync(AuditFilter f)
             => await Task.Run(() =>
             {
