@@ -144,8 +144,8 @@ public class FolderNode : ObservableObject
 
         // LastChildSync starts at MinValue, so the first call always scans; after a load at t=0, a
         // call at t=3 returns false and one at t=7 scans.
-        var elaptedTime = DateTime.UtcNow - LastChildSync;
-        if (elaptedTime.TotalSeconds < ChildSyncCooldownSeconds)
+        var elapsedTime = DateTime.UtcNow - LastChildSync;
+        if (elapsedTime.TotalSeconds < ChildSyncCooldownSeconds)
             return false;
 
 
