@@ -168,7 +168,7 @@ public partial class FileBrowserViewModel : ObservableObject
 
         // 2. Sincronizar con el disco (mueve el trabajo I/O a un hilo de fondo)
         //    Se omite si la fecha de modificación de la carpeta no cambió
-        bool changed = await Task.Run(() => SyncFolderAsync(folder, forceCheck: false));
+        bool changed = await Task.Run(() => SyncFolder(folder, forceCheck: false));
         // Si mientras tanto se eligió otra carpeta, la lista ya es de ella y su propia selección
         // sigue desde aquí.
         if (!folder.Equals(SelectedPath, StringComparison.OrdinalIgnoreCase)) return;
@@ -229,7 +229,7 @@ public partial class FileBrowserViewModel : ObservableObject
         StatusText = "Actualizando…";
         
         // Forzar comprobación del disco
-        bool changed = await Task.Run(() => SyncFolderAsync(path, forceCheck: true));
+        bool changed = await Task.Run(() => SyncFolder(path, forceCheck: true));
 
         await LoadFilesFromFolderAsync(path);
         StatusText = changed
@@ -248,7 +248,7 @@ public partial class FileBrowserViewModel : ObservableObject
     /// those waits stay off the UI thread. It returns true when any record was renamed, deleted or
     /// added.
     /// </summary>
-    private bool SyncFolderAsync(string folder, bool forceCheck)
+    private bool SyncFolder(string folder, bool forceCheck)
     {
         if (!Directory.Exists(folder)) return false;
 
