@@ -223,7 +223,7 @@ public partial class PautasAdminViewModel : ObservableObject
         var cmd = new PautaAudio
         {
             HoraId   = SelectedHora.Id,
-            FilePath = "COMANDO:HORA",
+            FilePath = PautasPlayerViewModel.ComandoHora,
             Title    = "🕐 Anunciar hora",
             SortOrder = -1
         };
