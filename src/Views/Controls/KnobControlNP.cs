@@ -641,7 +641,7 @@ DependencyProperty.Register(
         {
             // With thickness 3 the ring's center line is 2.5 out and its stroke spans 1 to 4 units
             // past the knob edge, inside the thickness + 2 = 5 units GetKnobRadius leaves.
-            double ringRadius = radius + ProgressRingThickness / 2 + 1; // Un poco mÃ¡s afuera del knob
+            double ringRadius = radius + ProgressRingThickness / 2 + 1; // Un poco más afuera del knob
 
             // Pens solo una vez
             if (_penRingBack is null)
