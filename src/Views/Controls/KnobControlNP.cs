@@ -399,7 +399,7 @@ DependencyProperty.Register(
             // Integer arithmetic runs left to right: one notch (Delta 120) over 0..100 with 10
             // partitions gives 1 * 100 / 10 = 10, two notches down give -20, and a Delta below 120
             // divides to 0 and moves nothing.
-            int step = (e.Delta / 120) * (Maximum - Minimum) / MouseWheelBarPartitions;
+            int step = (e.Delta / Mouse.MouseWheelDeltaForOneLine) * (Maximum - Minimum) / MouseWheelBarPartitions;
             SetProperValue(Value + step);
             e.Handled = true;
         }

@@ -362,7 +362,7 @@ namespace EvreRia.Views.Controls
             // Evaluated left to right in integers. Example: a Delta of 120, a range of 100 and 10
             // partitions give 1*100/10 = 10. A Delta below 120 gives 0, so that event has no
             // effect.
-            int step = (e.Delta / 120) * (Maximum - Minimum) / MouseWheelBarPartitions;
+            int step = (e.Delta / Mouse.MouseWheelDeltaForOneLine) * (Maximum - Minimum) / MouseWheelBarPartitions;
             Clamp(Value + step);
             e.Handled = true;
         }
