@@ -548,7 +548,7 @@ DependencyProperty.Register(
                 // A thin outline in the lightened color rims the ball.
                 var penBrush = new SolidColorBrush(KnobUtils.LightenColor(PointerColor, 55)); penBrush.Freeze();
                 var pen = new Pen(penBrush, 1); pen.Freeze();
-                dc.DrawEllipse(brush, pen, new Point(pos.X, pos.Y), maxSize / 2.0, maxSize / 2.0);
+                dc.DrawEllipse(brush, pen, pos, maxSize / 2.0, maxSize / 2.0);
             }
         }
 
