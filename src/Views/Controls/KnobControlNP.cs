@@ -508,8 +508,8 @@ DependencyProperty.Register(
                 // InvalidatePens clears it.
                 if (_penPointerLine is null)
                 {
-                    var _bPointerLine = new SolidColorBrush(PointerColor); _bPointerLine.Freeze();
-                    _penPointerLine = new Pen(_bPointerLine, Math.Max(1.0, l2 / 4)); _penPointerLine.Freeze();
+                    var bPointerLine = new SolidColorBrush(PointerColor); bPointerLine.Freeze();
+                    _penPointerLine = new Pen(bPointerLine, Math.Max(1.0, l2 / 4)); _penPointerLine.Freeze();
                 }
                 dc.DrawLine(_penPointerLine, lp[0], lp[1]);
             }
