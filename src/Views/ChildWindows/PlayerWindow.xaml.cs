@@ -302,8 +302,8 @@ public partial class PlayerWindow : System.Windows.Controls.UserControl
 
         // The entry removed is the view model's selected item; the row test above only decides
         // whether the click counts.
-        var row = Vm?.SelectedItem;
-        if (row != null) Vm?.RemoveSelectedCommand.Execute(row);
+        var selected = Vm?.SelectedItem;
+        if (selected != null) Vm?.RemoveSelectedCommand.Execute(selected);
     }
 
     // ── Playlist keyboard: Delete to remove ──────────────────────
