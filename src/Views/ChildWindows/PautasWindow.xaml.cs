@@ -38,13 +38,13 @@ public partial class PautasWindow : System.Windows.Controls.UserControl
     {
         ColumnLayout.Restore(ColumnKey, this.DgEnTurno);
         ColumnLayout.AttachWidthSave(ColumnKey, this.DgEnTurno);
-        this.DgEnTurno.ColumnReordered += new System.EventHandler<System.Windows.Controls.DataGridColumnEventArgs>(this.OnColumnReordered);
+        this.DgEnTurno.ColumnReordered += this.OnColumnReordered;
     }
 
     private void OnDgEnTurnoUnloaded(object sender, System.Windows.RoutedEventArgs e)
     {
         ColumnLayout.DetachWidthSave(this.DgEnTurno);
-        this.DgEnTurno.ColumnReordered -= new System.EventHandler<System.Windows.Controls.DataGridColumnEventArgs>(this.OnColumnReordered);
+        this.DgEnTurno.ColumnReordered -= this.OnColumnReordered;
         ColumnLayout.Save(ColumnKey, this.DgEnTurno);
     }
 
