@@ -12,48 +12,48 @@ using EvreRia.ViewModels;
 
 namespace EvreRia.Views.ChildWindows;
 
-public partial class PautasWindow : System.Windows.Controls.UserControl
+public partial class PautasWindow : UserControl
 {
-    private System.Windows.Point _dragStart;
+    private Point _dragStart;
     private bool _isDragging;
-    private EvreRia.Data.Models.PautaAudio? _draggedAudio;
-    private System.Windows.Point _cmdDragStart;
+    private PautaAudio? _draggedAudio;
+    private Point _cmdDragStart;
     private bool _cmdIsDragging;
-    private System.Windows.FrameworkElement? _cmdDragSource;
+    private FrameworkElement? _cmdDragSource;
     private const string ColumnKey = "Audio.Pautas";
 
-    private EvreRia.ViewModels.PautasPlayerViewModel? Vm => base.DataContext as EvreRia.ViewModels.PautasPlayerViewModel;
+    private PautasPlayerViewModel? Vm => base.DataContext as PautasPlayerViewModel;
 
     public PautasWindow()
     {
         this.InitializeComponent();
     }
 
-    private void OnWindowLoaded(object sender, System.Windows.RoutedEventArgs e)
+    private void OnWindowLoaded(object sender, RoutedEventArgs e)
     {
         ColumnLayout.Restore(ColumnKey, this.DgEnTurno);
     }
 
-    private void OnDgEnTurnoLoaded(object sender, System.Windows.RoutedEventArgs e)
+    private void OnDgEnTurnoLoaded(object sender, RoutedEventArgs e)
     {
         ColumnLayout.Restore(ColumnKey, this.DgEnTurno);
         ColumnLayout.AttachWidthSave(ColumnKey, this.DgEnTurno);
         this.DgEnTurno.ColumnReordered += this.OnColumnReordered;
     }
 
-    private void OnDgEnTurnoUnloaded(object sender, System.Windows.RoutedEventArgs e)
+    private void OnDgEnTurnoUnloaded(object sender, RoutedEventArgs e)
     {
         ColumnLayout.DetachWidthSave(this.DgEnTurno);
         this.DgEnTurno.ColumnReordered -= this.OnColumnReordered;
         ColumnLayout.Save(ColumnKey, this.DgEnTurno);
     }
 
-    private void OnColumnReordered(object? sender, System.Windows.Controls.DataGridColumnEventArgs e)
+    private void OnColumnReordered(object? sender, DataGridColumnEventArgs e)
     {
         ColumnLayout.Save(ColumnKey, this.DgEnTurno);
     }
 
-    private void OnColumnHeaderRightClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void OnColumnHeaderRightClick(object sender, MouseButtonEventArgs e)
     {
         var menu = ColumnLayout.BuildColumnChooserMenu(ColumnKey, this.DgEnTurno);
         if (menu.Items.Count == 0)
@@ -63,34 +63,34 @@ public partial class PautasWindow : System.Windows.Controls.UserControl
         e.Handled = true;
     }
 
-    private void OnDgPreviewMouseRightButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void OnDgPreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
     {
-        if (!(sender is System.Windows.Controls.DataGrid dg))
+        if (!(sender is DataGrid dg))
             return;
 
-        if (FindAncestor<System.Windows.Controls.Primitives.DataGridColumnHeader>(e.OriginalSource as System.Windows.DependencyObject) == null)
+        if (FindAncestor<DataGridColumnHeader>(e.OriginalSource as DependencyObject) == null)
             return;
 
         e.Handled = true;
 
-        var menu = new System.Windows.Controls.ContextMenu();
-        foreach (System.Windows.Controls.DataGridColumn col in dg.Columns)
+        var menu = new ContextMenu();
+        foreach (DataGridColumn col in dg.Columns)
         {
             var header = col.Header?.ToString();
             if (string.IsNullOrEmpty(header))
                 continue;
             var captured = col;
-            var item = new System.Windows.Controls.MenuItem
+            var item = new MenuItem
             {
                 Header = header,
                 IsCheckable = true,
-                IsChecked = col.Visibility == System.Windows.Visibility.Visible
+                IsChecked = col.Visibility == Visibility.Visible
             };
             item.Click += (_, _) =>
             {
-                captured.Visibility = captured.Visibility == System.Windows.Visibility.Visible
-                    ? System.Windows.Visibility.Collapsed
-                    : System.Windows.Visibility.Visible;
+                captured.Visibility = captured.Visibility == Visibility.Visible
+                    ? Visibility.Collapsed
+                    : Visibility.Visible;
             };
             menu.Items.Add(item);
         }
@@ -101,25 +101,25 @@ public partial class PautasWindow : System.Windows.Controls.UserControl
         menu.IsOpen = true;
     }
 
-    private void OnDgEnTurnoDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void OnDgEnTurnoDoubleClick(object sender, MouseButtonEventArgs e)
     {
         if (Vm == null)
             return;
 
-        var row = FindAncestor<System.Windows.Controls.DataGridRow>(e.OriginalSource as System.Windows.DependencyObject);
-        if (!(row?.Item is EvreRia.Data.Models.PautaAudio pautaAudio))
+        var row = FindAncestor<DataGridRow>(e.OriginalSource as DependencyObject);
+        if (!(row?.Item is PautaAudio pautaAudio))
             return;
 
         this.Vm.DeleteFromEnTurnoCommand.Execute(pautaAudio);
         e.Handled = true;
     }
 
-    private void OnDragOver(object sender, System.Windows.DragEventArgs e)
+    private void OnDragOver(object sender, DragEventArgs e)
     {
         var isReorder = e.Data.GetDataPresent("RoverPautaReorder");
         e.Effects = isReorder
             ? DragDropEffects.Move
-            : (e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop)
+            : (e.Data.GetDataPresent(DataFormats.FileDrop)
                 || e.Data.GetDataPresent("AudioFilePath")
                 || e.Data.GetDataPresent("RoverAudioFiles")
                 || e.Data.GetDataPresent("RoverPautaCommand")
@@ -131,12 +131,12 @@ public partial class PautasWindow : System.Windows.Controls.UserControl
             UpdateDropIndicator(e);
     }
 
-    private void OnEnTurnoDragLeave(object sender, System.Windows.DragEventArgs e)
+    private void OnEnTurnoDragLeave(object sender, DragEventArgs e)
     {
         HideDropIndicator();
     }
 
-    private void OnEnTurnoDrop(object sender, System.Windows.DragEventArgs e)
+    private void OnEnTurnoDrop(object sender, DragEventArgs e)
     {
         if (Vm == null)
             return;
@@ -147,7 +147,7 @@ public partial class PautasWindow : System.Windows.Controls.UserControl
         int dropIndex;
         if (e.Data.GetDataPresent("RoverPautaReorder"))
         {
-            if (!(e.Data.GetData("RoverPautaReorder") is EvreRia.Data.Models.PautaAudio audio))
+            if (!(e.Data.GetData("RoverPautaReorder") is PautaAudio audio))
                 return;
 
             var oldIndex = this.Vm.CurrentAudios.IndexOf(audio);
@@ -169,14 +169,14 @@ public partial class PautasWindow : System.Windows.Controls.UserControl
             if (!(e.Data.GetData("RoverPautaCommand") is string cmd))
                 return;
 
-            EvreRia.Data.Models.PautaAudio? commandAudio = cmd switch
+            PautaAudio? commandAudio = cmd switch
             {
-                "DecirHora" => new EvreRia.Data.Models.PautaAudio
+                "DecirHora" => new PautaAudio
                 {
                     FilePath = "COMANDO:HORA",
                     Title = "🕐 Decir Hora"
                 },
-                "Pausa" => new EvreRia.Data.Models.PautaAudio
+                "Pausa" => new PautaAudio
                 {
                     FilePath = "COMANDO:PAUSA",
                     Title = "⏸ Pausa"
@@ -195,16 +195,16 @@ public partial class PautasWindow : System.Windows.Controls.UserControl
         dropIndex = GetDropIndex(e);
         foreach (var file in GetDroppedFiles(e))
         {
-            var title = System.IO.Path.GetFileNameWithoutExtension(file);
+            var title = Path.GetFileNameWithoutExtension(file);
             int duration = 0;
             try
             {
-                using var reader = new NAudio.Wave.AudioFileReader(file);
+                using var reader = new AudioFileReader(file);
                 duration = (int)reader.TotalTime.TotalMilliseconds;
             }
             catch { }
 
-            this.Vm.AddDroppedAudio(new EvreRia.Data.Models.PautaAudio
+            this.Vm.AddDroppedAudio(new PautaAudio
             {
                 FilePath = file,
                 Title = title,
@@ -218,18 +218,18 @@ public partial class PautasWindow : System.Windows.Controls.UserControl
 
     // ---- Drag de comandos (Decir Hora / Pausa) desde la bandeja ----
 
-    private void OnCommandButtonMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void OnCommandButtonMouseDown(object sender, MouseButtonEventArgs e)
     {
         _cmdDragStart = e.GetPosition(null);
         _cmdIsDragging = false;
         _cmdDragSource = sender as FrameworkElement;
     }
 
-    private void OnCommandButtonMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
+    private void OnCommandButtonMouseMove(object sender, MouseEventArgs e)
     {
         if (Vm == null || !Vm.CanEditQueue)
             return;
-        if (e.LeftButton != System.Windows.Input.MouseButtonState.Pressed || _cmdIsDragging || _cmdDragSource == null)
+        if (e.LeftButton != MouseButtonState.Pressed || _cmdIsDragging || _cmdDragSource == null)
             return;
 
         var diff = e.GetPosition(null) - _cmdDragStart;
@@ -253,19 +253,19 @@ public partial class PautasWindow : System.Windows.Controls.UserControl
 
     // ---- Drag de filas: reordenar y eliminar con Delete ----
 
-    private void OnEnTurnoMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void OnEnTurnoMouseDown(object sender, MouseButtonEventArgs e)
     {
         _dragStart = e.GetPosition(null);
         _isDragging = false;
-        var row = FindAncestor<System.Windows.Controls.DataGridRow>(e.OriginalSource as System.Windows.DependencyObject);
-        _draggedAudio = row?.Item as EvreRia.Data.Models.PautaAudio;
+        var row = FindAncestor<DataGridRow>(e.OriginalSource as DependencyObject);
+        _draggedAudio = row?.Item as PautaAudio;
     }
 
-    private void OnEnTurnoMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
+    private void OnEnTurnoMouseMove(object sender, MouseEventArgs e)
     {
         if (Vm == null || !Vm.CanEditQueue)
             return;
-        if (e.LeftButton != System.Windows.Input.MouseButtonState.Pressed || _isDragging || _draggedAudio == null)
+        if (e.LeftButton != MouseButtonState.Pressed || _isDragging || _draggedAudio == null)
             return;
 
         var diff = e.GetPosition(null) - _dragStart;
@@ -280,13 +280,13 @@ public partial class PautasWindow : System.Windows.Controls.UserControl
         _draggedAudio = null;
     }
 
-    private void OnEnTurnoKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    private void OnEnTurnoKeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key != Key.Delete)
             return;
         if (Vm == null)
             return;
-        if (!(this.DgEnTurno.SelectedItem is EvreRia.Data.Models.PautaAudio selected))
+        if (!(this.DgEnTurno.SelectedItem is PautaAudio selected))
             return;
 
         Vm.DeleteFromEnTurnoCommand.Execute(selected);
@@ -295,17 +295,17 @@ public partial class PautasWindow : System.Windows.Controls.UserControl
 
     // ---- Indicador visual de posicion de drop en "En Turno" ----
 
-    private void UpdateDropIndicator(System.Windows.DragEventArgs e)
+    private void UpdateDropIndicator(DragEventArgs e)
     {
         var pos = e.GetPosition(this.DgEnTurno);
-        var row = FindAncestor<System.Windows.Controls.DataGridRow>(
-            this.DgEnTurno.InputHitTest(pos) as System.Windows.DependencyObject);
+        var row = FindAncestor<DataGridRow>(
+            this.DgEnTurno.InputHitTest(pos) as DependencyObject);
 
         double lineTop;
         if (row != null)
         {
             var rowPos = e.GetPosition(row);
-            var rowOffsetInGrid = row.TranslatePoint(new System.Windows.Point(0, 0), this.DropCanvas).Y;
+            var rowOffsetInGrid = row.TranslatePoint(new Point(0, 0), this.DropCanvas).Y;
             lineTop = rowPos.Y < row.ActualHeight / 2
                 ? rowOffsetInGrid
                 : rowOffsetInGrid + row.ActualHeight;
@@ -315,27 +315,27 @@ public partial class PautasWindow : System.Windows.Controls.UserControl
             lineTop = this.DgEnTurno.ActualHeight - 2;
         }
 
-        System.Windows.Controls.Canvas.SetLeft(this.DropLine, 0);
-        System.Windows.Controls.Canvas.SetTop(this.DropLine, lineTop - 1);
+        Canvas.SetLeft(this.DropLine, 0);
+        Canvas.SetTop(this.DropLine, lineTop - 1);
         this.DropLine.Width = this.DgEnTurno.ActualWidth;
-        this.DropLine.Visibility = System.Windows.Visibility.Visible;
+        this.DropLine.Visibility = Visibility.Visible;
     }
 
     private void HideDropIndicator()
     {
-        this.DropLine.Visibility = System.Windows.Visibility.Collapsed;
+        this.DropLine.Visibility = Visibility.Collapsed;
     }
 
     // ---- Calcula el indice de insercion segun la posicion del drop ----
 
-    private int GetDropIndex(System.Windows.DragEventArgs e)
+    private int GetDropIndex(DragEventArgs e)
     {
         var pos = e.GetPosition(this.DgEnTurno);
-        var target = this.DgEnTurno.InputHitTest(pos) as System.Windows.DependencyObject;
+        var target = this.DgEnTurno.InputHitTest(pos) as DependencyObject;
         if (target == null)
             return -1;
 
-        var row = FindAncestor<System.Windows.Controls.DataGridRow>(target);
+        var row = FindAncestor<DataGridRow>(target);
         if (row == null)
             return -1;
 
@@ -353,37 +353,37 @@ public partial class PautasWindow : System.Windows.Controls.UserControl
 
     // ---- Extrae archivos validos de un DragEventArgs (FileDrop, AudioFilePath o RoverAudioFiles) ----
 
-    private static System.Collections.Generic.IEnumerable<string> GetDroppedFiles(System.Windows.DragEventArgs e)
+    private static IEnumerable<string> GetDroppedFiles(DragEventArgs e)
     {
-        var audioExts = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase)
+        var audioExts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             ".mp3", ".wav", ".flac", ".ogg", ".aac", ".m4a"
         };
 
         if (e.Data.GetDataPresent("RoverAudioFiles"))
         {
-            var files = e.Data.GetData("RoverAudioFiles") as System.Collections.Generic.IEnumerable<EvreRia.Data.Models.AudioFile>;
+            var files = e.Data.GetData("RoverAudioFiles") as IEnumerable<AudioFile>;
             if (files != null)
-                return files.Select(a => a.FilePath).Where(p => audioExts.Contains(System.IO.Path.GetExtension(p)));
+                return files.Select(a => a.FilePath).Where(p => audioExts.Contains(Path.GetExtension(p)));
         }
-        if (e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop))
-            return (e.Data.GetData(System.Windows.DataFormats.FileDrop) as string[] ?? [])
-                .Where(f => audioExts.Contains(System.IO.Path.GetExtension(f)));
+        if (e.Data.GetDataPresent(DataFormats.FileDrop))
+            return (e.Data.GetData(DataFormats.FileDrop) as string[] ?? [])
+                .Where(f => audioExts.Contains(Path.GetExtension(f)));
         if (e.Data.GetDataPresent("AudioFilePath"))
         {
             var path = e.Data.GetData("AudioFilePath") as string ?? string.Empty;
-            return audioExts.Contains(System.IO.Path.GetExtension(path)) ? [path] : Array.Empty<string>();
+            return audioExts.Contains(Path.GetExtension(path)) ? [path] : Array.Empty<string>();
         }
         return Array.Empty<string>();
     }
 
-    private static T? FindAncestor<T>(System.Windows.DependencyObject? obj) where T : System.Windows.DependencyObject
+    private static T? FindAncestor<T>(DependencyObject? obj) where T : DependencyObject
     {
         while (obj != null)
         {
             if (obj is T match)
                 return match;
-            obj = System.Windows.Media.VisualTreeHelper.GetParent(obj);
+            obj = VisualTreeHelper.GetParent(obj);
         }
 
         return null;
