@@ -173,12 +173,12 @@ public partial class PautasWindow : UserControl
             {
                 "DecirHora" => new PautaAudio
                 {
-                    FilePath = "COMANDO:HORA",
+                    FilePath = PautasPlayerViewModel.ComandoHora,
                     Title = "🕐 Decir Hora"
                 },
                 "Pausa" => new PautaAudio
                 {
-                    FilePath = "COMANDO:PAUSA",
+                    FilePath = PautasPlayerViewModel.ComandoPausa,
                     Title = "⏸ Pausa"
                 },
                 _ => null
